@@ -1,0 +1,199 @@
+using Helper;
+using System;
+using System.Linq;
+using System.Management;
+using System.Net;
+using System.Text;
+
+namespace SoldaTro
+{
+    public class PublishFunction
+    {
+        #region Publish Function
+        /// <summary>
+        /// Reads two uppercase hex characters into one byte, for example "3F" gives 3*16+15=63.
+        /// Lowercase letters compare above "A" and yield wrong digits; a string shorter than two
+        /// characters throws.
+        /// </summary>
+        public static byte toDec(string v)
+        {
+            byte a = 0;
+            byte mB;
+            byte mbA;
+            int mRtnData;
+            mB = System.Text.Encoding.ASCII.GetBytes(v.Substring(0, 1))[0];
+            mbA = System.Text.Encoding.ASCII.GetBytes(v.Substring(1, 1))[0];
+            if (mB >= System.Text.Encoding.ASCII.GetBytes("A")[0])
+            {
+                mRtnData = mB - System.Text.Encoding.ASCII.GetBytes("A")[0] + 10;
+            }
+            else
+            {
+                mRtnData = mB - System.Text.Encoding.ASCII.GetBytes("0")[0];
+            }
+
+            if (mbA >= System.Text.Encoding.ASCII.GetBytes("A")[0])
+            {
+                mRtnData = mRtnData * 16 + (mbA - System.Text.Encoding.ASCII.GetBytes("A")[0] + 10);
+            }
+            else
+            {
+                mRtnData = mRtnData * 16 + (mbA - System.Text.Encoding.ASCII.GetBytes("0")[0]);
+            }
+            a = Convert.ToByte(mRtnData);
+            return a;
+        }
+
+        /// <summary>
+        /// Takes a decimal string and returns it as uppercase hex, for example "255" gives "FF";
+        /// text that is not an Int32 throws.
+        /// </summary>
+        public static string StrToHex(string mStr)
+        {
+            string x = Convert.ToInt32(mStr).ToString("X");
+            return x;
+        }
+
+        /// <summary>
+        /// The reverse of StrToHex despite the name: "FF" gives 255.
+        /// </summary>
+        public static int HexToStr(string mHex)
+        {
+            return int.Parse(mHex, System.Globalization.NumberStyles.HexNumber);
+        }
+
+        /// <summary>
+        /// Counts seconds from 1 January of the given year in UTC rather than from 1970.
+        /// </summary>
+        public static System.DateTime FromUnixTime(int Year, long unixTime)
+        {
+            System.DateTime start = new System.DateTime(Year, 1, 1, 0, 0, 0, System.DateTimeKind.Utc);
+            return start.AddSeconds(unixTime);
+        }
+
+        /// <summary>
+        /// The stamp is seconds since 2000-01-01; appending seven zeros turns seconds into 100-ns
+        /// ticks, for example "60" becomes 600000000 ticks, one minute.
+        /// </summary>
+        public static System.DateTime StampToDateTime(string timeStamp)
+        {
+            System.DateTime dateTimeStart = System.TimeZone.CurrentTimeZone.ToLocalTime(new System.DateTime(2000, 1, 1));
+            long lTime = long.Parse(timeStamp + "0000000");
+            System.TimeSpan toNow = new System.TimeSpan(lTime);
+            return dateTimeStart.Add(toNow);
+        }
+
+        public static DateTime GetRWTime()
+        {
+            OctopusFunction octopusObj = new OctopusFunction();
+            string mRtnData = "";
+
+            TimeVerPollData mPollData = new TimeVerPollData();
+
+            // The return code and reply text are not checked; the polled values are used as filled
+            // in.
+            int mIntData = octopusObj.DoTimeVer(ref mPollData, out mRtnData);
+
+            return StampToDateTime(mPollData.DevTime.ToString());
+        }
+
+        public static string GetRWDEVID()
+        {
+            OctopusFunction octopusObj = new OctopusFunction();
+            string mRtnData = "";
+
+            TimeVerPollData mPollData = new TimeVerPollData();
+
+            int mIntData = octopusObj.DoTimeVer(ref mPollData, out mRtnData);
+
+            // The device id is returned in hex, for example 4660 becomes "1234".
+            return StrToHex(mPollData.DevID.ToString());
+        }
+
+        /// <summary>
+        /// 获取IP地址
+        /// </summary>
+        /// <returns></returns>
+        public static string GetIpAddress()
+        {
+            IPHostEntry ipEntry = Dns.GetHostEntry(Dns.GetHostName());
+            string IP = "0.0.0.0";
+            if (ipEntry.AddressList != null && ipEntry.AddressList.Count() > 0)
+                foreach (IPAddress address in ipEntry.AddressList)
+                {
+                    if (address.AddressFamily.ToString() == "InterNetwork")
+                    {
+                        IP = address.ToString();
+                    }
+                }
+            return IP;
+        }
+
+        public static string GetMacAddr_Local()
+        {
+            string mac = null;
+            try
+            {
+                ManagementClass mc = new ManagementClass("Win32_NetworkAdapterConfiguration");
+                ManagementObjectCollection moc = mc.GetInstances();
+                foreach (ManagementObject mo in moc)
+                {
+                    // Every IP-enabled adapter overwrites the result, so the last one enumerated
+                    // is returned.
+                    if (Convert.ToBoolean(mo["IPEnabled"]))
+                    {
+                        mac = mo["MacAddress"].ToString();
+                        // Colons are swapped for hyphens, for example 00:1A:2B:3C:4D:5E becomes
+                        // 00-1A-2B-3C-4D-5E.
+                        mac = mac.Replace(':', '-');
+                    }
+                    mo.Dispose();
+                }
+
+                if (mac == null)
+                {
+                    return Settings.DefaultMacAddrWhenUnknown;
+                }
+                else
+                    return mac;
+            }
+            catch (Exception e)
+            {
+                Helper.Log.Instance.SaveLog(e);
+                return "unknown";
+            }
+        }
+
+        public static string GetNICDescription()
+        {
+            string mac = null;
+            try
+            {
+                ManagementClass mc = new ManagementClass("Win32_NetworkAdapterConfiguration");
+                ManagementObjectCollection moc = mc.GetInstances();
+                foreach (ManagementObject mo in moc)
+                {
+                    // As with the MAC lookup, the last IP-enabled adapter's description is kept.
+                    if (Convert.ToBoolean(mo["IPEnabled"]))
+                    {
+                        mac = mo["Description"].ToString();
+                    }
+                    mo.Dispose();
+                }
+
+                if (mac == null)
+                {
+                    return "unknown";
+                }
+                else
+                    return mac;
+            }
+            catch (Exception e)
+            {
+                Helper.Log.Instance.SaveLog(e);
+                return "unknown";
+            }
+        }
+        #endregion
+    }
+}
