@@ -517,7 +517,7 @@ namespace SoldaTro
                         if (f != null)
                         {
                             int ret = FTPHelper.UploadFile(f, "upload", StaffInfo.CurrentUser.FTPHostname,
-                            StaffInfo.CurrentUser.FTPUsername, StaffInfo.CurrentUser.FTPPassword, StaffInfo.CurrentUser.FTPPort, StaffInfo.CurrentUser.FTPEnableSsl, Again);
+                            StaffInfo.CurrentUser.FTPUsername, StaffInfo.CurrentUser.FTPPassword, StaffInfo.CurrentUser.FTPPort, StaffInfo.CurrentUser.FTPEnableSsl, Again, "");
 
                             if (ret == 1)
                             {
@@ -588,7 +588,7 @@ namespace SoldaTro
             {
                 List<string> fileNameList = new List<string>();
                 fileNameList = FTPHelper.ListDirectory("download", StaffInfo.CurrentUser.FTPHostname,
-                        StaffInfo.CurrentUser.FTPUsername, StaffInfo.CurrentUser.FTPPassword, StaffInfo.CurrentUser.FTPPort, StaffInfo.CurrentUser.FTPEnableSsl);
+                        StaffInfo.CurrentUser.FTPUsername, StaffInfo.CurrentUser.FTPPassword, StaffInfo.CurrentUser.FTPPort, StaffInfo.CurrentUser.FTPEnableSsl, "");
 
                 if (fileNameList != null && fileNameList.Count() > 0)
                 {
@@ -620,19 +620,19 @@ namespace SoldaTro
                         if (!string.IsNullOrEmpty(filePath))
                         {
                             int ret = FTPHelper.DownloadFile(filePath, "download", str, StaffInfo.CurrentUser.FTPHostname,
-                                                StaffInfo.CurrentUser.FTPUsername, StaffInfo.CurrentUser.FTPPassword, StaffInfo.CurrentUser.FTPPort, StaffInfo.CurrentUser.FTPEnableSsl);
+                                                StaffInfo.CurrentUser.FTPUsername, StaffInfo.CurrentUser.FTPPassword, StaffInfo.CurrentUser.FTPPort, StaffInfo.CurrentUser.FTPEnableSsl, 1);
 
                             if (ret != 1)
                             {
                                 Thread.Sleep(200);
                                 ret = FTPHelper.DownloadFile(filePath, "download", str, StaffInfo.CurrentUser.FTPHostname,
-                                                StaffInfo.CurrentUser.FTPUsername, StaffInfo.CurrentUser.FTPPassword, StaffInfo.CurrentUser.FTPPort, StaffInfo.CurrentUser.FTPEnableSsl);
+                                                StaffInfo.CurrentUser.FTPUsername, StaffInfo.CurrentUser.FTPPassword, StaffInfo.CurrentUser.FTPPort, StaffInfo.CurrentUser.FTPEnableSsl, 2);
                             }
                             if (ret != 1)
                             {
                                 Thread.Sleep(300);
                                 ret = FTPHelper.DownloadFile(filePath, "download", str, StaffInfo.CurrentUser.FTPHostname,
-                                                StaffInfo.CurrentUser.FTPUsername, StaffInfo.CurrentUser.FTPPassword, StaffInfo.CurrentUser.FTPPort, StaffInfo.CurrentUser.FTPEnableSsl);
+                                                StaffInfo.CurrentUser.FTPUsername, StaffInfo.CurrentUser.FTPPassword, StaffInfo.CurrentUser.FTPPort, StaffInfo.CurrentUser.FTPEnableSsl, 3);
                             }
                             if (ret != 1)
                             {

@@ -6,11 +6,11 @@ using System.IO;
 using Newtonsoft.Json;
 using Helper;
 using System.Text;
-using SoldaTro.Model;
+using Model;
 using CefSharp;
 using CefSharp.WinForms;
 using Microsoft.Win32;
-using SoldaTro.Model.ReturnData;
+using Model.ReturnData;
 
 namespace SoldaTro
 {

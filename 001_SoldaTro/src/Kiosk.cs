@@ -4,6 +4,7 @@ using CefSharp.WinForms.Internals;
 using EFTECRCOMDLL;
 using Helper;
 using Model;
+using StateLog = Model.StateLog;
 using MQTTnet.Client.Receiving;
 using Newtonsoft.Json;
 using System;
@@ -24,6 +25,67 @@ namespace SoldaTro
 {
     public partial class Kiosk : System.Windows.Forms.Form
     {
+        private const string OCTOPUS_BOXTITLE = "八達通上數";
+        private bool isRunning, A8isRunning, ORisRunning, InterfaceisRunning;
+        private int RunCount, XFileErrorCount;
+        private Dictionary<object, object> parameters = new Dictionary<object, object>();
+        private byte cPort;
+        private OctopusFunction octopusFunction = new OctopusFunction();
+        private string Message;
+        private MqttService mqttService;
+        private DateTime _lastOctopusSettlementAttempt = DateTime.MinValue;
+        private string _octopusSettlementFailureEmailSentDate = string.Empty;
+        private ChromiumWebBrowser chromeBrowser;
+
+        [DllImport("user32.dll", EntryPoint = "FindWindow", CharSet = CharSet.Auto)]
+        private static extern IntPtr FindWindow(string lpClassName, string lpWindowName);
+        [DllImport("user32.dll", EntryPoint = "PostMessage", CharSet = CharSet.Auto)]
+        private static extern int PostMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
+        [DllImport("shell32.dll", CharSet = CharSet.Auto)]
+        private static extern IntPtr ShellExecute(IntPtr hwnd, string lpOperation, string lpFile, string lpParameters, string lpDirectory, ShowCommands nShowCmd);
+        private enum ShowCommands { SW_HIDE = 0 }
+
+        /// <summary>
+        /// 今日結數時間（CutoffTime 的時分）
+        /// </summary>
+        private DateTime GetTodayCutoffTime()
+        {
+            return Convert.ToDateTime(DateTime.Now.ToString("yyyy-MM-dd") + " " + StaffInfo.CurrentUser.CutoffTime.ToString("HH:mm"));
+        }
+
+        private void UpdateLastUploadTimeMarker(DateTime uploadTime)
+        {
+            StaffInfo.CurrentUser.LastUploadTime = uploadTime.ToString("yyyy-MM-dd HH:mm:ss");
+        }
+
+        private bool TryGetTodayLastUploadTime(out DateTime uploadTime)
+        {
+            return DateTime.TryParse(StaffInfo.CurrentUser.LastUploadTime, out uploadTime) && uploadTime.Date == DateTime.Today;
+        }
+
+        private bool IsUploadCompletedForTodayCutoff()
+        {
+            return TryGetTodayLastUploadTime(out DateTime uploadTime) && uploadTime >= GetTodayCutoffTime();
+        }
+
+        private bool IsOctopusV2SettlementCompletedForTodayCutoff()
+        {
+            return StaffInfo.CurrentUser.OctopusSettlementLastAddTime >= GetTodayCutoffTime();
+        }
+
+        /// <summary>
+        /// 今日結數時間後已結數或已上數，則不再觸發
+        /// </summary>
+        private bool ShouldSkipOctopusUploadForTodayCutoff()
+        {
+            return IsUploadCompletedForTodayCutoff() || (!StaffInfo.CurrentUser.EnableOctopusV3 && IsOctopusV2SettlementCompletedForTodayCutoff());
+        }
+
+        private bool IsOctopusSettlementEnabled()
+        {
+            return StaffInfo.CurrentUser.EnableOctopus;
+        }
+
         /// <summary>
         /// Closing runs the transit-card upload reminder only when the card reader and the reminder
         /// setting are both on; otherwise it goes straight to the plain exit confirmation.

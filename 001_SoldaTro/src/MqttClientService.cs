@@ -170,4 +170,10 @@ namespace SoldaTro
         public string Topic { get { return topic; } }
         public string JsonData { get { return jsonData; } }
     }
+
+    public class MqttParameters
+    {
+        public string Server { get; set; }
+        public int Port { get; set; }
+    }
 }

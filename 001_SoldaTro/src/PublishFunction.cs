@@ -195,5 +195,32 @@ namespace SoldaTro
             }
         }
         #endregion
+
+        /// <summary>
+        /// 錯誤信息：JSON 字串數組以 " / " 連接，其他文字原樣返回；為空時返回 fallback
+        /// </summary>
+        public static string FormatErrMsg(string errorMessage, string fallback = "")
+        {
+            if (string.IsNullOrEmpty(errorMessage))
+                return fallback;
+            try
+            {
+                string[] msgarray = Newtonsoft.Json.JsonConvert.DeserializeObject<string[]>(errorMessage);
+                if (msgarray != null && msgarray.Length > 0)
+                    return string.Join(" / ", msgarray);
+            }
+            catch (Newtonsoft.Json.JsonException)
+            {
+            }
+            return errorMessage;
+        }
+
+        /// <summary>
+        /// 接口日誌頭：時間、用戶及接口名稱
+        /// </summary>
+        public static string BaiduTJAPILogHead(long UserId, string ApiName)
+        {
+            return "<Date & Time><" + DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss") + ">\r\n<UserId><" + UserId + ">\r\n<Api><" + ApiName + ">\r\n";
+        }
     }
 }

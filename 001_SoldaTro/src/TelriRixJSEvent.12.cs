@@ -1,4 +1,3 @@
-using EFTSrvWrapper;
 using Helper;
 using Model;
 using Newtonsoft.Json;

@@ -3,13 +3,12 @@ using System.Collections.Generic;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
-using SoldaTro.Views;
 using CefSharp.WinForms;
 using EFTECRCOMDLL;
 using Helper;
 using Model;
 using Newtonsoft.Json;
-using SerialPortRequest.OctopusReaderInvoke;
+using static SerialPortRequest.OctopusReaderInvoke;
 
 namespace SoldaTro
 {
@@ -185,7 +184,7 @@ namespace SoldaTro
         /// so support can see it. For example 4352 gives the out-of-paper text, and 12345 gives the
         /// generic text ending "(12345)".
         /// </summary>
-        private string ErrorMessage(Int32 Status)
+        private static string ErrorMessage(Int32 Status)
         {
             String Message = "線下支付終端異常(" + Status.ToString() + ")";
 

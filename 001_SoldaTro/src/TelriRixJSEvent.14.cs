@@ -24,6 +24,13 @@ namespace SoldaTro
     {
         #region 八達通管理
         /// <summary>
+        /// PerformStatus 解析出的本次交易參數，供本地 V3 八達通機的 PerformStatusTask() 使用
+        /// </summary>
+        private string PerformAction, HInvoiceIdList, TransID, UserToken, ChargeType;
+        private long UserId;
+        private TelriRixJSEvent sb => this;
+
+        /// <summary>
         /// 通知接口 八達通繳費狀態
         /// </summary>
         public async void PerformStatusTask()
@@ -98,7 +105,7 @@ namespace SoldaTro
                                 else
                                 {
                                     object[] objArray1 = {
-                                        string.IsNullOrWhiteSpace(OctopusErrData) ? $"取消失敗，當前無法取消" : sb.FormatErrMsg(OctopusErrData)
+                                        string.IsNullOrWhiteSpace(OctopusErrData) ? $"取消失敗，當前無法取消" : PublishFunction.FormatErrMsg(OctopusErrData)
                                         , Convert.ToInt32(State.Code.Fail).ToString()
                                     };
                                     sb.chromeBrowser?.ExecuteScriptAsync("ShowCancelResult", objArray1);
@@ -336,7 +343,7 @@ namespace SoldaTro
                             }
                             else if (flag == -1)
                             {
-                                string msg = sb.FormatErrMsg(OctopusErrData);
+                                string msg = PublishFunction.FormatErrMsg(OctopusErrData);
                                 if (isRtyErr && !string.IsNullOrEmpty(msg))
                                 {
                                     sb.chromeBrowser?.Invoke(new Action(() => sb.chromeBrowser.Enabled = false));
@@ -382,7 +389,7 @@ namespace SoldaTro
                                 }
                                 else
                                 {
-                                    string msg = sb.FormatErrMsg(OctopusErrData);
+                                    string msg = PublishFunction.FormatErrMsg(OctopusErrData);
                                     object[] objArray1 = {
                                     string.IsNullOrWhiteSpace(OctopusErrData) ? $"正在等待八達通機返回繳費結果" : msg
                                     , flag
@@ -461,7 +468,7 @@ namespace SoldaTro
                             else if (flag == -1)
                             {
                                 object[] objArray1 = {
-                                string.IsNullOrWhiteSpace(OctopusErrData) ? $"獲取交易記錄失敗，請重試" : sb.FormatErrMsg(OctopusErrData)
+                                string.IsNullOrWhiteSpace(OctopusErrData) ? $"獲取交易記錄失敗，請重試" : PublishFunction.FormatErrMsg(OctopusErrData)
                                 , Convert.ToInt32(State.Code.Fail).ToString()
                                 };
                                 StaffInfo.CurrentUser.WBJSFunctionName = "ShowFailResult";
@@ -631,7 +638,7 @@ namespace SoldaTro
                             else if (flag == -1)
                             {
                                 object[] objArray1 = {
-                                string.IsNullOrWhiteSpace(OctopusErrData) ? $"獲取交易記錄失敗，請重試" : sb.FormatErrMsg(OctopusErrData)
+                                string.IsNullOrWhiteSpace(OctopusErrData) ? $"獲取交易記錄失敗，請重試" : PublishFunction.FormatErrMsg(OctopusErrData)
                                 , Convert.ToInt32(State.Code.Fail).ToString()
                                 };
                                 StaffInfo.CurrentUser.WBJSFunctionName = "ShowFailResult";
@@ -646,7 +653,7 @@ namespace SoldaTro
                                 }
                                 else
                                 {
-                                    string msg = sb.FormatErrMsg(OctopusErrData);
+                                    string msg = PublishFunction.FormatErrMsg(OctopusErrData);
                                     objArray1 = new object[2] {
                             string.IsNullOrWhiteSpace(OctopusErrData) ? $"正在等待八達通機返回增值結果" : msg ,
                             flag
@@ -695,7 +702,7 @@ namespace SoldaTro
                             else if (flag == -1)
                             {
                                 object[] objArray1 = {
-                                string.IsNullOrWhiteSpace(OctopusErrData) ? $"獲取交易記錄失敗，請重試" : sb.FormatErrMsg(OctopusErrData)
+                                string.IsNullOrWhiteSpace(OctopusErrData) ? $"獲取交易記錄失敗，請重試" : PublishFunction.FormatErrMsg(OctopusErrData)
                                 , Convert.ToInt32(State.Code.Fail).ToString()
                                 };
                                 StaffInfo.CurrentUser.WBJSFunctionName = "ShowFailResult";

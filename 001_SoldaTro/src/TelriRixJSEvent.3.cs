@@ -17,8 +17,6 @@ using Model;
 using MQTTnet;
 using MQTTnet.Client;
 using Newtonsoft.Json;
-using Org.BouncyCastle.Math;
-using PDF;
 using SerialPortRequest;
 using Helper;
 

@@ -873,5 +873,13 @@ namespace SoldaTro
 
         #endregion
         #endregion
+
+        /// <summary>
+        /// 八達通機回覆是否成功（"result":"ok"）
+        /// </summary>
+        private bool success(string text)
+        {
+            return System.Text.RegularExpressions.Regex.IsMatch(text ?? "", "\"result\"\\s*:\\s*\"ok\"");
+        }
     }
 }

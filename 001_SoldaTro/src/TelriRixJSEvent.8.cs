@@ -1,7 +1,3 @@
-using SoldaTro.Common;
-using SoldaTro.Common.SosBarcode.Barcode;
-using SoldaTro.Common.SosBarcode.Barcode.Helper;
-using SoldaTro.Common.SosBarcode.Properties;
 using CefSharp;
 using CefSharp.WinForms;
 using EFTECRCOMDLL;

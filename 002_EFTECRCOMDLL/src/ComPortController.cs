@@ -121,11 +121,8 @@ namespace EFTECRCOMDLL
                     if (id == -1)
                         return null;
 
-                    // The '{' index is taken from the whole respString but applied to the md5
-                    // substring. These offsets agree only when the last '@' is at index 0;
-                    // otherwise Substring may throw, and the catch turns that into null.
                     String md5 = respString.Substring(id);
-                    String sPayload = (md5.Substring(respString.IndexOf('{')));
+                    String sPayload = (md5.Substring(md5.IndexOf('{')));
                     String payload = sPayload;
                     sPayload = "@" + CalculateMD5Hash(sPayload) + sPayload;
 

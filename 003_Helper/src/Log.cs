@@ -4,7 +4,7 @@ using System.Configuration;
 namespace Helper
 {
     //日志类型
-    public enum LogType { CommonFault, GrossError, Serious, Message, OctopusReconnect, RequestData }
+    public enum LogType { CommonFault, GrossError, Serious, Message, OctopusReconnect, RequestData, OctopusFizzError, SendErrorMail, Custom, ERROR, Error, Octopus, KioskHasPaySuccessInvoiceByOctopus, INFO, INCOMING, WARNING, Normal, TransactionDataInterface, SystemErrorLog, A8, Sys, Damage, EXCEPTION }
 
     public class Log
     {

@@ -1181,6 +1181,17 @@ namespace Model
         /// 提交时间
         /// </summary>
         public long commitTime { get; set; }
+
+        /// <summary>
+        /// V3 server API: "Kinetics_URL=…", "Life_URL=…" or "Swisn_URL=…" picks the server; "" leaves the default.
+        /// </summary>
+        public string OctopusInfoData { get; set; }
+        public decimal DeductAmount { get; set; }
+        public decimal AddValueAmount { get; set; }
+        public string BookingNo { get; set; }
+        public string TransID { get; set; }
+        public string VANMerchantId { get; set; }
+        public string IpAddress { get; set; }
     }
 
     /// <summary>
@@ -1928,6 +1939,16 @@ namespace Model
         /// </summary>
         public bool IsInitComm { get; set; }
 
+        /// <summary>
+        /// 是否取消八達通交易
+        /// </summary>
+        public bool IsCancelPayment { get; set; }
+
+        /// <summary>
+        /// 結算後是否下載結算文件
+        /// </summary>
+        public bool IsDownloadSettlementFile { get; set; }
+
     }
 
     /// <summary>
@@ -2193,6 +2214,37 @@ namespace Model
             [Description("交易處理中，請等待或主動查詢交易結果")]
             KPay20011 = 20011,
 
+            // Other names the kiosk uses for the codes above (no new numbers).
+            [Description("失败")] _1000 = 1000,
+            [Description("成功")] _1001 = 1001,
+            [Description("成功")] OK = 1001,
+            [Description("成功")] Ok = 1001,
+            [Description("正常")] NORMAL = 1001,
+            [Description("成功")] StatusCode = 1001,
+            [Description("成功")] HttpOK = 1001,
+            [Description("成功")] CatchSuccess = 1001,
+            [Description("成功")] 返回成功 = 1001,
+            [Description("支付成功")] 支付成功 = 1001,
+            [Description("交易成功")] A8EFTCharge_PollStatusSuccess = 1001,
+            [Description("取消成功")] A8EFTCharge_CancelSuccess = 1001,
+            [Description("失败")] 失败 = 1000,
+            [Description("失败")] Fail = 1000,
+            [Description("失败")] ERROR = 1000,
+            [Description("失败")] Error = 1000,
+            [Description("失败")] DefaultFail = 1000,
+            [Description("失败")] HttpFail = 1000,
+            [Description("返回失敗")] 返回失敗 = 1000,
+            [Description("系统异常")] CatchError = 1000,
+            [Description("请求异常")] RequestException = 1000,
+            [Description("处理失败")] HandleFailure = 1000,
+            [Description("八达通机异常")] Error_OctopusReader = 1000,
+            [Description("交易失败")] A8EFTCharge_PollStatusFail = 1000,
+            [Description("取消失败")] A8EFTCharge_CancelFail = 1000,
+            [Description("交易已完成，無法關閉")] HttpTradeFinished = 20010,
+            [Description("交易處理中，請等待或主動查詢交易結果")] HttpPaying = 20011,
+            [Description("用户取消交易")] NormalTermination = 1000,
+            [Description("成功")] ExResult = 1001,
+            [Description("线下支付终端未登录")] 未登录终端 = 1000,
 
         }
 

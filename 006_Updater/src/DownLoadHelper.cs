@@ -38,6 +38,9 @@ namespace Updater
 
                 string zipPath = Path.Combine(sourcePath, "temp.zip");
                 string unZipPath = Path.Combine(targetPath, "temp");
+                string backupPath = Path.Combine(sourcePath, "backup");
+                if (Directory.Exists(backupPath)) Directory.Delete(backupPath, true);
+                Directory.CreateDirectory(backupPath);
 
                 zip.UnpackAll(zipPath, unZipPath, (double num) => { pBar.Dispatcher.Invoke(() => { pBar.Value = num; }); });
 
@@ -159,7 +162,7 @@ namespace Updater
                 string[] folders = Directory.GetDirectories(sourcePath);
                 foreach (string folder in folders)
                 {
-                    CopyDirectory(folder, targetPath + @"\" + Path.GetFileName(folder));
+                    CopyDirectory2(folder, targetPath + @"\" + Path.GetFileName(folder));
                 }
             }
             catch (Exception ex)

@@ -17,6 +17,11 @@ namespace Updater
         {
             InitializeComponent();
             txbUserPass.Password = "";
+            keyboard.OnKeyPress += (s, e) =>
+            {
+                var p = txbUserPass.Password; var d = (string[])e.Data;
+                txbUserPass.Password = d[0] == "Delete" ? p.Substring(0, Math.Max(0, p.Length - 1)) : p + d[1];
+            };
         }
 
         private void txbUserPass_PasswordChanged(object sender, RoutedEventArgs e)

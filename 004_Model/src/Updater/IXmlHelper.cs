@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace Model.Updater
 {
-    interface IXmlHelper
+    public interface IXmlHelper
     {
         void   SaveToXml(string path,Dictionary<string,string> dic);
         XDocument ReadFromXml(string path);

@@ -535,6 +535,11 @@ namespace SerialPortRequest
             return ret;
         }
 
+        public int OROpenPort(string port)
+        {
+            return InitComm(port);
+        }
+
 
         public string Deduct(string Amount, string receiptNumber, ref string ResponseData, ref string errorMessage)
         {
@@ -856,6 +861,17 @@ namespace SerialPortRequest
             {
                 Helper.Log.Instance.OctopusSaveLog(get_datetime() + ex.ToString(), DateTime.Now);
             }
+        }
+
+
+        /// <summary>
+        /// scheme.enquiry with the whole reply in ResponseData; 1 for "ok" (RequestAction gives
+        /// null, as the reply has no transactionId), -1 otherwise.
+        /// </summary>
+        public int QueryDiscountStatus(ref string ResponseData)
+        {
+            string errorMessage = "";
+            return RequestAction(schemeEnquiryJson, ref ResponseData, ref errorMessage) == null ? 1 : -1;
         }
 
 

@@ -3,7 +3,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 
-namespace Updater.Utils
+namespace Helper
 {
     public class CryptoUtils
 
@@ -73,12 +73,25 @@ namespace Updater.Utils
 
 
 
-        public static string DESEncode(string strTxt, string strKey)
+        /// <summary>
+        /// DES加密，密鑰為 appSettings 的 MasterSecretCode
+        /// </summary>
+        public static string DESEncode(string strTxt)
+        {
+            return DESEncode(strTxt, System.Configuration.ConfigurationManager.AppSettings.Get("MasterSecretCode"));
+        }
+
+        public static string DESEncodeWithUTF8(string strTxt, string strKey)
+        {
+            return DESEncode(strTxt, strKey, Encoding.UTF8);
+        }
+
+        public static string DESEncode(string strTxt, string strKey, Encoding encoding = null)
         {
             DESCryptoServiceProvider descsp = new DESCryptoServiceProvider();
             descsp.Key = Encoding.ASCII.GetBytes(strKey.Substring(0, 8));
             descsp.IV = Encoding.ASCII.GetBytes(strKey.Substring(0, 8));
-            byte[] btEnEncrptBytes = Encoding.GetEncoding("GB2312").GetBytes(strTxt);
+            byte[] btEnEncrptBytes = (encoding ?? Encoding.GetEncoding("GB2312")).GetBytes(strTxt);
             MemoryStream ms = new MemoryStream();
             CryptoStream cs = new CryptoStream(ms, descsp.CreateEncryptor(), CryptoStreamMode.Write);
             cs.Write(btEnEncrptBytes, 0, btEnEncrptBytes.Length);

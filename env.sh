@@ -1,0 +1,18 @@
+# Shared by test.sh and start.sh: the packages this machine needs, the build, and a display.
+export MONO_IOMAP=all
+need_packages() {
+  local missing=()
+  for p in mono-complete xvfb gcc libx11-dev mosquitto mosquitto-clients python3-pyftpdlib socat; do
+    dpkg -s "$p" >/dev/null 2>&1 || missing+=("$p")
+  done
+  [ ${#missing[@]} -eq 0 ] && return 0
+  if [ "$(id -u)" != 0 ]; then echo "missing Debian packages: ${missing[*]}" >&2; return 1; fi
+  apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${missing[@]}" >/dev/null
+}
+build_all() {
+  dotnet build Kiosk.sln -c Debug -nologo -v q 2>&1 | grep -E "error|Build succeeded" | sort -u
+  [ "${PIPESTATUS[0]}" -eq 0 ]
+}
+run_headless() {
+  if [ -n "${DISPLAY:-}" ]; then "$@"; else xvfb-run -a -s "-screen 0 1280x1024x24" "$@"; fi
+}
