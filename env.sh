@@ -16,3 +16,15 @@ build_all() {
 run_headless() {
   if [ -n "${DISPLAY:-}" ]; then "$@"; else xvfb-run -a -s "-screen 0 1280x1024x24" "$@"; fi
 }
+# The stand-ins the kiosk talks to; their pids go to $1/pids, the backend's requests to $1/requests.jsonl.
+start_standins() {
+  local dir=$1 root=$PWD
+  mkdir -p "$dir"
+  mono stubs/Backend/bin/Debug/net48/Backend.exe http://127.0.0.1:18080/ stubs/Backend/bin/Debug/net48/data.json "$dir/requests.jsonl" > "$dir/backend.log" 2>&1 &
+  echo $! > "$dir/pids"
+  for i in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/18080) 2>/dev/null && break; sleep 0.2; done
+  STANDIN_DIR=$dir
+}
+stop_standins() {
+  [ -n "${STANDIN_DIR:-}" ] && [ -f "$STANDIN_DIR/pids" ] && kill $(cat "$STANDIN_DIR/pids") 2>/dev/null
+}

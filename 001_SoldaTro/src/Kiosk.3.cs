@@ -746,6 +746,7 @@ namespace SoldaTro
             if (Settings.EnableKPay && !string.IsNullOrEmpty(StaffInfo.CurrentUser.MQTTHost))
             {
                 mqttService = new MqttService();
+                TelriRixJSEvent.Instance.mqttService = mqttService;
                 mqttService.UpdateAfterReceive += MqttService_UpdateAfterReceive;
                 await mqttService.Start();
                 mqttService.Subscribe(new List<string>() { $"business/device/" + mqttService.service.serviceId + "/ThirdUpdateStatus" }.ToArray());

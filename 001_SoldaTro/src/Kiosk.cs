@@ -86,6 +86,77 @@ namespace SoldaTro
             return StaffInfo.CurrentUser.EnableOctopus;
         }
 
+        public Kiosk()
+        {
+            InitializeComponent();
+            LoadDeviceConfiguration();
+            if (!Cef.IsInitialized)
+            {
+                Cef.Initialize(new CefSettings() { Locale = "zh-tw" });
+            }
+            chromeBrowser = new ChromiumWebBrowser(Settings.StartPageUrl);
+            chromeBrowser.JavascriptObjectRepository.Settings.LegacyBindingEnabled = true;
+            CefSharpSettings.WcfEnabled = true;
+            chromeBrowser.JavascriptObjectRepository.NameConverter = null;
+            chromeBrowser.JavascriptObjectRepository.Register("TelriRixJSObj", TelriRixJSEvent.Instance, isAsync: false, options: new BindingOptions());
+            chromeBrowser.Dock = DockStyle.Fill;
+            this.Controls.Add(chromeBrowser);
+            chromeBrowser.BringToFront();
+            TelriRixJSEvent.ParentForm = this;
+            TelriRixJSEvent.Instance.chromeBrowser = chromeBrowser;
+            this.Load += Kiosk_Load;
+        }
+
+        private void Kiosk_Load(object sender, EventArgs e)
+        {
+            StartUp("1");
+            ClearWebBrowser();
+            DeleteReceiptFile();
+            DeleteFilesOlderThan(Settings.Old_LogFolderPath, TimeSpan.FromDays(30));
+            StartKiller();
+            CheckWebBrowser();
+            ShowServiceCall();
+            StartTask();
+            A8StartTask();
+            ORStartTask();
+            InterfaceStartTask();
+            KPayStartTask();
+            Task.Run(() => UploadPOSStateLog(0));
+        }
+
+        /// <summary>
+        /// 從 IoT 接口取得本設備的配置（DeviceOperation, DoType 0），寫入 StaffInfo.CurrentUser
+        /// </summary>
+        private void LoadDeviceConfiguration()
+        {
+            try
+            {
+                OctopusParam data = new OctopusParam();
+                data.Version = "1.0.0";
+                data.DeviceInfo = "TelriRix Admin|" + PublishFunction.GetIpAddress() + "|" + Settings.CurrentVersion;
+                data.Language = 1;
+                data.ClientType = 5;
+                data.Location = PublishFunction.GetMacAddr_Local();
+                data.MacAdd = data.Location;
+                data.DoType = 0;
+                parameters = new Dictionary<object, object>();
+                parameters.Add("JsonData", JsonConvert.SerializeObject(data));
+                string back = HttpWebRequestHelper.CreateHttpResponse(Settings.IoTInterfaceUrl, Settings.IoTInterfaceStartHeader, parameters, "DeviceOperation", 60000);
+                Model.ReturnData.SubmitDeviceOperationResult result = JsonConvert.DeserializeObject<Model.ReturnData.SubmitDeviceOperationResult>(back);
+                if (result.StateList[0].StateCode == 1001)
+                {
+                    foreach (var property in typeof(Model.ReturnData.SubmitDeviceOperation).GetProperties())
+                    {
+                        typeof(StaffInfo).GetProperty(property.Name)?.SetValue(StaffInfo.CurrentUser, property.GetValue(result.ResultData));
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.Instance.SaveLog(ex);
+            }
+        }
+
         /// <summary>
         /// Closing runs the transit-card upload reminder only when the card reader and the reminder
         /// setting are both on; otherwise it goes straight to the plain exit confirmation.

@@ -194,6 +194,24 @@ namespace SoldaTro
                 return "unknown";
             }
         }
+
+        /// <summary>
+        /// 記錄八達通伺服器請求的結果：結果的 JSON 存入 ResponseData 並寫入八達通日誌，失敗返回 false
+        /// </summary>
+        public static bool SetPeformLogData(Model.OctopusParam OctopusParam, object Result)
+        {
+            try
+            {
+                OctopusParam.ResponseData = Newtonsoft.Json.JsonConvert.SerializeObject(Result);
+                Helper.Log.Instance.OctopusSaveLog("八達通伺服器請求 BookingNo=" + OctopusParam.BookingNo + "|" + OctopusParam.ResponseData, DateTime.Now);
+                return true;
+            }
+            catch (Exception e)
+            {
+                Helper.Log.Instance.SaveLog(e);
+                return false;
+            }
+        }
         #endregion
 
         /// <summary>

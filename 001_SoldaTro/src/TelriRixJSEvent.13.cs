@@ -405,6 +405,7 @@ namespace SoldaTro
         /// </summary>
         OctopusAccessFunction octopusAccessFunction = new OctopusAccessFunction();
         OctopusFunction octopusFunction = new OctopusFunction();
+        Api.OctopusRequest _octopusRequest = new Api.OctopusRequest();
         Dictionary<Object, Object> parameters = null;
         /// <summary>
         /// 1024 bytes of unmanaged memory, allocated when the instance is created.

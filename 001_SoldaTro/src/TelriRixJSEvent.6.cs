@@ -464,10 +464,12 @@ namespace SoldaTro
                         // without escaping, so it must be valid JSON. The second slot is an int
                         // here, while failure paths use a string.
                         StaffInfo.CurrentUser.objArray = new object[2] { $"var model = {DataResult}; RegisterCloseWindowListener({((IsPeformActionSuccess) ? "true" : "false")});", Convert.ToInt32(State.Code.Success) };
+                        StaffInfo.CurrentUser.WBJSFunctionName = "eval";
                     }
                     else if (PaymentRequestResult.StateList[0].StateCode == 1130)
                     {
                         StaffInfo.CurrentUser.objArray = new object[2] { $"var model = {ApiData}", Convert.ToInt32(State.Code.Error) };
+                        StaffInfo.CurrentUser.WBJSFunctionName = "eval";
                     }
                     else
                     {
@@ -496,6 +498,22 @@ namespace SoldaTro
                     Log.Instance.SaveLogAt(LogType.Custom, "[PaymentRequest] " + ex.Message);
                 }
             });
+        }
+
+        /// <summary>
+        /// 八達通機執行伺服器發起的交易（TransID），最多輪詢 60 次，完成返回 true
+        /// </summary>
+        private bool ChargeAction(PaymentRequestData ResultData)
+        {
+            string TransData = "", ResponseData = "", ErrStr = "";
+            int PerformActionResult = 0, ErrorCode = 0;
+            bool IsRetry = false;
+            if (!StaffInfo.CurrentUser.IsInitComm && SerialPortRequest.OctopusReaderInvoke.ORInstance.InitComm("COM" + StaffInfo.CurrentUser.OctopusChargesReaderPort.ToString()) == 0)
+                StaffInfo.CurrentUser.IsInitComm = true;
+            for (int i = 0; i < 60 && PerformActionResult == 0; i++)
+                PerformActionResult = SerialPortRequest.OctopusReaderInvoke.ORInstance.PerformAction(ResultData.TransID, ref TransData, ref ResponseData, ref ErrStr, ref ErrorCode, ref IsRetry);
+            Log.Instance.OctopusSaveLog("PerformAction 執行結果：" + PerformActionResult + "|TransID=" + ResultData.TransID + "|" + ResponseData, DateTime.Now);
+            return PerformActionResult == 1;
         }
 
         /// <summary>
@@ -639,11 +657,13 @@ namespace SoldaTro
                             // The raw ApiData is sent to the page, unlike TaskChargeV3, which may
                             // send a modified copy.
                             StaffInfo.CurrentUser.objArray = new object[2] { $"var model = {ApiData}; RegisterCloseWindowListener({((IsPeformActionSuccess) ? "true" : "false")});", Convert.ToInt32(State.Code.Success) };
+                            StaffInfo.CurrentUser.WBJSFunctionName = "eval";
                         }
                     }
                     else if (PaymentRequestResult.StateList[0].StateCode == 1130)
                     {
                         StaffInfo.CurrentUser.objArray = new object[2] { $"var model = {ApiData}", Convert.ToInt32(State.Code.Error) };
+                        StaffInfo.CurrentUser.WBJSFunctionName = "eval";
                     }
                     else
                     {
@@ -733,6 +753,7 @@ namespace SoldaTro
                     if (PaymentRequestResult.StateList[0].StateCode == 1001)
                     {
                         StaffInfo.CurrentUser.objArray = new object[2] { $"var model = {ApiData}", Convert.ToInt32(State.Code.Success) };
+                        StaffInfo.CurrentUser.WBJSFunctionName = "eval";
                     }
                     else
                     {
@@ -822,6 +843,7 @@ namespace SoldaTro
                         if (PublishFunction.SetPeformLogData(OctopusParam, EnquireOctopusResult))
                         {
                             StaffInfo.CurrentUser.objArray = new object[2] { $"var model = {ApiData}", Convert.ToInt32(State.Code.Success) };
+                            StaffInfo.CurrentUser.WBJSFunctionName = "eval";
                         }
                         else
                         {
@@ -912,6 +934,7 @@ namespace SoldaTro
                             if (PublishFunction.SetPeformLogData(OctopusParam, EnquireOctopusResult))
                             {
                                 StaffInfo.CurrentUser.objArray = new object[2] { $"var model = {ApiData}", Convert.ToInt32(State.Code.Success) };
+                                StaffInfo.CurrentUser.WBJSFunctionName = "eval";
                             }
                             else
                             {
@@ -1013,6 +1036,7 @@ namespace SoldaTro
                         if (PublishFunction.SetPeformLogData(OctopusParam, AddValueResult))
                         {
                             StaffInfo.CurrentUser.objArray = new object[2] { $"var model = {ApiData}", Convert.ToInt32(State.Code.Success) };
+                            StaffInfo.CurrentUser.WBJSFunctionName = "eval";
                         }
                         else
                         {
@@ -1106,6 +1130,7 @@ namespace SoldaTro
                                 OctopusRequest.GetSettlementFile(SettlementResult.ResultData[0].XFileName);
                             }
                             StaffInfo.CurrentUser.objArray = new object[2] { $"var model = {ApiData}", Convert.ToInt32(State.Code.Success) };
+                            StaffInfo.CurrentUser.WBJSFunctionName = "eval";
                         }
                         else
                         {

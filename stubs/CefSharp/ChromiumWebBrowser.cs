@@ -99,10 +99,10 @@ namespace CefSharp.WinForms
             }
         });
 
-        /// <summary>The page's text: scripts and styles dropped, line-breaking tags as new lines, other tags stripped, entities decoded.</summary>
+        /// <summary>The page's text: head, scripts and styles dropped, line-breaking tags as new lines, other tags stripped, entities decoded.</summary>
         string[] Lines()
         {
-            var text = Regex.Replace(page, @"<(script|style)\b.*?</\1>", "", RegexOptions.Singleline | RegexOptions.IgnoreCase);
+            var text = Regex.Replace(page, @"<(head|script|style)\b.*?</\1>", "", RegexOptions.Singleline | RegexOptions.IgnoreCase);
             text = Regex.Replace(text, @"<br\b[^>]*>|</(p|div|tr|li|h\d)>", "\n", RegexOptions.IgnoreCase);
             text = WebUtility.HtmlDecode(Regex.Replace(text, "<[^>]*>", ""));
             return text.Split('\n').Select(l => l.Trim()).Where(l => l != "").ToArray();

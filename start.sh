@@ -1,0 +1,17 @@
+#!/usr/bin/env bash
+# Starts the stand-ins and the kiosk (under Xvfb when no DISPLAY is set). The page's calls are typed on this
+# terminal, e.g. TelriRixJSObj.ShowTest() ; the kiosk prints "page -> …" and "page <- …".
+set -u
+cd "$(dirname "$0")"
+root=$PWD
+source ./env.sh
+need_packages || exit 1
+[ -f 001_SoldaTro/bin/Debug/net48/SoldaTro.exe ] || build_all || exit 1
+run=$root/.run/kiosk
+mkdir -p "$run"
+cp -r 001_SoldaTro/bin/Debug/net48/. "$run/"
+[ -f stubs/native/build.sh ] && bash stubs/native/build.sh "$run"
+start_standins "$root/.run"
+trap stop_standins EXIT
+cd "$run"
+run_headless mono SoldaTro.exe

@@ -1,0 +1,50 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The backend stand-in (in this process) and one Kiosk built as Program builds it. The page's side of the
+    /// bridge reads <see cref="Page"/> and writes to <see cref="Output"/>, as the browser stand-in does on the console.
+    /// </summary>
+    public class KioskFixture : IDisposable
+    {
+        public static readonly string Requests = Path.GetFullPath("requests.jsonl");
+        public readonly StringWriter Output = new StringWriter();
+        public readonly SoldaTro.Kiosk Kiosk;
+
+        public KioskFixture()
+        {
+            File.Delete(Requests);
+            new Thread(() => Backend.Program.Main(new[] { "http://127.0.0.1:18080/", "data.json", Requests })) { IsBackground = true }.Start();
+            Thread.Sleep(1000);
+            Console.SetOut(TextWriter.Synchronized(Output));
+            Console.SetIn(new StringReader("TelriRixJSObj.GetEnableOctopusV3()\n"));
+            Kiosk = new SoldaTro.Kiosk();
+        }
+
+        /// <summary>Waits up to the given time for a console line that contains the text.</summary>
+        public bool Saw(string text, int ms = 5000)
+        {
+            for (int i = 0; i < ms / 100 && !Output.ToString().Contains(text); i++) Thread.Sleep(100);
+            return Output.ToString().Contains(text);
+        }
+
+        /// <summary>The backend's recorded requests named so.</summary>
+        public string[] Recorded(string name) =>
+            File.Exists(Requests) ? File.ReadAllLines(Requests).Where(l => l.Contains("\"Name\":\"" + name + "\"")).ToArray() : new string[0];
+
+        public object Call(object target, string name, params object[] args) =>
+            target.GetType().GetMethods(BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static)
+                .First(m => m.Name == name && m.GetParameters().Length == args.Length).Invoke(target, args);
+
+        public void Dispose() => Kiosk.Dispose();
+    }
+
+    [CollectionDefinition("Kiosk")]
+    public class KioskCollection : ICollectionFixture<KioskFixture> { }
+}
