@@ -380,10 +380,9 @@ namespace SoldaTro
             {
                 try
                 {
-                    // Reads IsCancelPayment on the user, while OctopusChargeV3 and CancelPerformV3
-                    // set isCancelPayment. The check happens only once, before the request, so a
+                    // The check happens only once, before the request, so a
                     // cancel arriving later does not stop a charge that has already started.
-                    if (StaffInfo.CurrentUser.IsCancelPayment)
+                    if (isCancelPayment)
                     {
                         isCancelling = false;
                         isCancelPayment = false;

@@ -1939,10 +1939,6 @@ namespace Model
         /// </summary>
         public bool IsInitComm { get; set; }
 
-        /// <summary>
-        /// 是否取消八達通交易
-        /// </summary>
-        public bool IsCancelPayment { get; set; }
 
         /// <summary>
         /// 結算後是否下載結算文件
