@@ -7,6 +7,7 @@ need_packages || exit 1
 build_all || { echo "0 passed, 1 failed"; exit 1; }
 runner=$(ls "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 mkdir -p .run
+bash stubs/native/build.sh tests/bin/Debug/net48 || { echo "0 passed, 1 failed"; exit 1; }
 rm -f .run/results.xml
 ( cd tests/bin/Debug/net48 && run_headless mono "$runner" Tests.dll -noshadow -parallel none -xml ../../../../.run/results.xml )
 rc=$?

@@ -60,7 +60,7 @@ int windowsfont(int x, int y, int height, int rotation, int style, int underline
 /* text is a Mono byte[] of UTF-16LE without a terminator: Mono passes its data, with the length in the word just before. */
 int windowsfontUnicode(int x, int y, int height, int rotation, int style, int underline, const char *face, const char *text)
 {
-    size_t in = ((const size_t *)text)[-1], out = in * 2;
+    size_t in = text ? ((const size_t *)text)[-1] : 0, out = in * 2;
     char buf[4096] = "", *src = (char *)text, *dst = buf;
     iconv_t cd = iconv_open("UTF-8", "UTF-16LE");
     if (out >= sizeof buf) out = sizeof buf - 1;
