@@ -25,7 +25,11 @@ namespace Backend
         public static void Main(string[] args)
         {
             string prefix = args.Length > 0 ? args[0] : "http://127.0.0.1:18080/";
-            data = JObject.Parse(File.ReadAllText(args.Length > 1 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.json")));
+            // data.json and every other *.json beside it (one per area) make the data
+            data = new JObject();
+            string dataFile = args.Length > 1 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.json");
+            foreach (string file in Directory.GetFiles(Path.GetDirectoryName(Path.GetFullPath(dataFile)), "*.json"))
+                data.Merge(JObject.Parse(File.ReadAllText(file)));
             requestFile = args.Length > 2 ? args[2] : "requests.jsonl";
             Register();
             var listener = new HttpListener();
@@ -113,6 +117,9 @@ namespace Backend
 
         static void Register()
         {
+            // each area registers its handlers in a static method named Register<Area>
+            foreach (var m in typeof(Program).GetMethods(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Where(m => m.Name.StartsWith("Register") && m.Name != "Register"))
+                m.Invoke(null, null);
             // The IoT interface: DoType 0 asks for this device's configuration; the others are records.
             soap["DeviceOperation"] = r => Json(r).Value<long?>("DoType") == 0 ? Ok(data["Device"]) : Ok(new { ResultType = 1 });
             soap["DeviceOperationEncrypt"] = r => Ok(new { ResultType = 1 });
