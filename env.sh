@@ -23,6 +23,13 @@ start_standins() {
   mono stubs/Backend/bin/Debug/net48/Backend.exe http://127.0.0.1:18080/ stubs/Backend/bin/Debug/net48/data.json "$dir/requests.jsonl" > "$dir/backend.log" 2>&1 &
   echo $! > "$dir/pids"
   for i in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/18080) 2>/dev/null && break; sleep 0.2; done
+  # KPay: the MQTT broker and the terminal (the customer pays 5 s after a sale, the payment takes 3 s)
+  printf 'listener 1883 127.0.0.1\nallow_anonymous true\n' > "$dir/mosquitto.conf"
+  /usr/sbin/mosquitto -c "$dir/mosquitto.conf" > "$dir/mosquitto.log" 2>&1 &
+  echo $! >> "$dir/pids"
+  mono stubs/KPayTerminal/bin/Debug/net48/KPayTerminal.exe 127.0.0.1 1883 5 3 "$dir/kpay_receipts.txt" > "$dir/kpay.log" 2>&1 &
+  echo $! >> "$dir/pids"
+  for i in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/1883) 2>/dev/null && break; sleep 0.2; done
   STANDIN_DIR=$dir
 }
 stop_standins() {

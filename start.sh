@@ -11,6 +11,7 @@ run=$root/.run/kiosk
 mkdir -p "$run"
 cp -r 001_SoldaTro/bin/Debug/net48/. "$run/"
 [ -f stubs/native/build.sh ] && bash stubs/native/build.sh "$run"
+export OCTOPUS_CARD_STATE=$run/octopus_card.txt # the readers' card, also read by the backend's Octopus API
 start_standins "$root/.run"
 trap stop_standins EXIT
 cd "$run"

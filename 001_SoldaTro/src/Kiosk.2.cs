@@ -205,6 +205,7 @@ namespace SoldaTro
                         if (status != 0)
                         {
                             retOROrder = "八達通機連接異常，請檢查連接線和COM口";
+                            ORisRunning = false;
                             return;
                         }
 
@@ -378,7 +379,7 @@ namespace SoldaTro
                 //獲取LogFile，只取出HasPaySuccessInvoiceByOctopus的信息，再呼叫API去Update
                 string LogFolderPath = Settings.LogFolderPath;
                 string seachPattern = "RequestData*.txt";
-                var FilesList = Directory.EnumerateFiles(LogFolderPath, seachPattern);
+                var FilesList = Directory.EnumerateFiles(LogFolderPath, seachPattern).ToList();
                 List<string> JsonList = new List<string>();
                 if (FilesList != null && FilesList.Count() > 0)
                 {
@@ -399,10 +400,9 @@ namespace SoldaTro
                                 }
                             }
                         }
-                        //讀完後刪除檔案
-                        File.Delete(filePath);
                     }
                 }
+                bool sent = true;
                 if (JsonList != null && JsonList.Count > 0)
                 {
                     foreach (string requestData in JsonList)
@@ -413,9 +413,12 @@ namespace SoldaTro
                         if (string.IsNullOrWhiteSpace(ret))
                         {
                             Log.Instance.SaveLogAtByFtp(Helper.LogType.TransactionDataInterface, requestData);
+                            sent = false;
                         }
                     }
                 }
+                //全部重送成功後才刪除檔案，失敗則保留待下次重送
+                if (sent) FilesList.ForEach(File.Delete);
                 InterfaceisRunning = false;
             }
             catch (Exception ex)

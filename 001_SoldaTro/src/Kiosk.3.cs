@@ -507,7 +507,7 @@ namespace SoldaTro
             try
             {
                 string exePath = Application.StartupPath;
-                string proName = exePath.Substring(exePath.LastIndexOf("\\") + 1);
+                string proName = exePath.Substring(exePath.LastIndexOf(Path.DirectorySeparatorChar) + 1);
                 RegistryKey regKey = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
                 // Set Auto Startup
                 if (flag.Equals("1"))
@@ -516,7 +516,7 @@ namespace SoldaTro
                     {
                         regKey = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run");
                     }
-                    regKey.SetValue(proName, exePath + "\\SoldaTro.exe");
+                    regKey.SetValue(proName, Path.Combine(exePath, "SoldaTro.exe"));
                 }
                 // Cancel Auto Startup
                 else

@@ -29,12 +29,12 @@ namespace SoldaTro
             // 
             // panelTop
             // 
-            this.panelTop.Controls.Add(this.titlelabel);
+            this.panelTop.Size = new System.Drawing.Size(1024, 30);
+            this.panelTop.Dock = System.Windows.Forms.DockStyle.Top;
+            this.panelTop.Controls.Add(this.btnSpeedTest);
             this.panelTop.Controls.Add(this.labRunCount);
             this.panelTop.Controls.Add(this.labEndTime);
-            this.panelTop.Controls.Add(this.btnSpeedTest);
-            this.panelTop.Dock = System.Windows.Forms.DockStyle.Top;
-            this.panelTop.Height = 30;
+            this.panelTop.Controls.Add(this.titlelabel);
             // 
             // titlelabel
             // 

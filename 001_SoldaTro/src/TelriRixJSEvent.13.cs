@@ -509,7 +509,8 @@ namespace SoldaTro
                 String LastWarning = "";
                 String CardData = "";
                 // An empty transaction ID means the reader never started an enquiry. In that case
-                // LastError, if set, is shown instead of the default text.
+                // the reader's errorMessage (LastWarning), if set, is shown instead of the default
+                // text; LastError receives the raw reply.
                 String HostTransID = ORInstance.Enquiry(ref LastError, ref LastWarning);
                 if (!string.IsNullOrWhiteSpace(HostTransID))
                 {
@@ -517,13 +518,13 @@ namespace SoldaTro
                     Int32 NumPollsRequired = 0;
                     Int32 retv = 0;//操作八达通返回值
                     Boolean IsLedOn = false;
-                    // At most 60 PerformAction calls, stopping at the first that returns 1. The
-                    // shown loop has no delay between calls.
+                    // At most 60 PerformAction calls, stopping at the first that returns 1 or -1
+                    // (failed). The shown loop has no delay between calls.
                     for (int i = 0; i < 60; i++)
                     {
                         #region 查询八达通信息
                         retv = ORInstance.PerformAction(HostTransID, ref CardData, ref LastError, ref LastWarning, ref NumPollsRequired, ref IsLedOn);
-                        if (retv == 1)
+                        if (retv != 0)
                         {
                             break;
                         }
@@ -579,7 +580,7 @@ namespace SoldaTro
                     {
                         object[] objArrayC = new object[]
 {
-                                        !string.IsNullOrWhiteSpace(LastError)?LastError:"讀取八達通卡失敗，請重試",
+                                        PublishFunction.FormatErrMsg(LastWarning, "讀取八達通卡失敗，請重試"),
                                         Convert.ToInt32(State.Code.ERROR).ToString()
 };
                         StaffInfo.CurrentUser.WBJSFunctionName = "ShowFailResult";
@@ -590,7 +591,7 @@ namespace SoldaTro
                 {
                     object[] objArrayC = new object[]
                             {
-                                        !string.IsNullOrWhiteSpace(LastError)?LastError:"獲取八達通查詢編號失敗，請檢查電腦與八達通機的連接狀態",
+                                        PublishFunction.FormatErrMsg(LastWarning, "獲取八達通查詢編號失敗，請檢查電腦與八達通機的連接狀態"),
                                         Convert.ToInt32(State.Code.ERROR).ToString()
                             };
                     StaffInfo.CurrentUser.WBJSFunctionName = "ShowFailResult";

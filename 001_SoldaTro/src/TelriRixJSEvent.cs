@@ -99,6 +99,8 @@ namespace SoldaTro
                 string salesId = "";
                 if (chargeParams.Length >= 6) salesId = chargeParams[5];
                 int paymentType = Convert.ToInt32(chargeParams[3]);
+                mqttService.UserId = Convert.ToInt64(chargeParams[0]);
+                mqttService.UserToken = chargeParams[1];
                 var mqttParam = new Model.KPay.BusinessMqRequest
                 {
                     requesterUserId    = Model.StaffInfo.CurrentUser?.DeviceManagementId.ToString(),
@@ -114,7 +116,7 @@ namespace SoldaTro
                         frontCamera    = paymentType == 3,
                         includeReceipt = true,
                         outTradeNo     = outTradeNo,
-                        payAmount      =(amount * 100).ToString().PadLeft(12,'0'),
+                        payAmount      =((long)(amount * 100)).ToString().PadLeft(12,'0'),
                         paymentType    = paymentType,
                         payCurrency    = "344",
                     }
@@ -189,6 +191,8 @@ namespace SoldaTro
                 {
                     salesId = cancelParams[3];
                 }
+                mqttService.UserId = Convert.ToInt64(cancelParams[0]);
+                mqttService.UserToken = cancelParams[1];
                 var mqttParam = new Model.KPay.BusinessMqRequest
                 {
                     requesterUserId = Model.StaffInfo.CurrentUser?.DeviceManagementId.ToString(),
@@ -298,7 +302,7 @@ namespace SoldaTro
                         transactionNo = refNoType == 2 ? transactionNo : "",
                         refNo = refNoType == 1 ? transactionNo : "",
                         commitTime = commitTime, //原交易时间
-                        refundAmount = (amount * 100).ToString().PadLeft(12, '0'),
+                        refundAmount = ((long)(amount * 100)).ToString().PadLeft(12, '0'),
                         includeReceipt = false,
                         managerPassword = password
                     }

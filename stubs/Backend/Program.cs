@@ -62,7 +62,7 @@ namespace Backend
                     type = "text/xml; charset=utf-8";
                     reply = new XElement("Envelope", new XElement("Body", new XElement(name + "Response", new XElement(name + "Result", text)))).ToString(SaveOptions.DisableFormatting);
                 }
-                else if (path.Contains("/api/"))
+                else if (path.Contains("/api/") || path.Contains("/OctopusApi/"))
                 {
                     req = body.TrimStart().StartsWith("{") ? JObject.Parse(body) : new JObject();
                     object result = rest.TryGetValue(name, out var f) ? f(req) : Ok(null);
@@ -112,7 +112,7 @@ namespace Backend
 
         static string Page(string path, System.Collections.Specialized.NameValueCollection query)
         {
-            return "<html><head><title>POS</title></head><body><h1>" + (string)data["StartPageTitle"] + "</h1><p>" + WebUtility.HtmlEncode(path) + "</p></body></html>";
+            return PrintPage(path, query) ?? "<html><head><title>POS</title></head><body><h1>" + (string)data["StartPageTitle"] + "</h1><p>" + WebUtility.HtmlEncode(path) + "</p></body></html>";
         }
 
         static void Register()

@@ -136,9 +136,9 @@ namespace SerialPortRequest
             // The 4096 passed as maxLength must match the buffer length; a larger value would let
             // the native call write past the array.
             int result = cmdExchange(this.stringToUTF8(requestJSON), respBuf, 4096);
-            // Decodes the whole 4096-byte buffer, so the string keeps the NUL padding after the
-            // reply; ResponseData and the logs carry it too.
-            responseJSON = Encoding.UTF8.GetString(respBuf);
+            // The NUL padding after the reply is dropped, so ResponseData and the logs hold the
+            // reply alone.
+            responseJSON = Encoding.UTF8.GetString(respBuf).TrimEnd('\0');
             return result;
         }
 
@@ -535,9 +535,13 @@ namespace SerialPortRequest
             return ret;
         }
 
+        /// <summary>
+        /// Frees the port so that the caller's InitComm opens it afresh; negative once it is free.
+        /// </summary>
         public int OROpenPort(string port)
         {
-            return InitComm(port);
+            closeComPort();
+            return -1;
         }
 
 
