@@ -30,6 +30,17 @@ start_standins() {
   mono stubs/KPayTerminal/bin/Debug/net48/KPayTerminal.exe 127.0.0.1 1883 5 3 "$dir/kpay_receipts.txt" > "$dir/kpay.log" 2>&1 &
   echo $! >> "$dir/pids"
   for i in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/1883) 2>/dev/null && break; sleep 0.2; done
+  # A8: the card terminal on a pty linked where the kiosk (run in $dir/kiosk) opens its A8Port "COM3"
+  mkdir -p "$dir/kiosk"
+  socat pty,raw,echo=0,link="$dir/kiosk/COM3" EXEC:"python3 $root/stubs/Terminal/terminal.py $root/stubs/Terminal/data.json" 2> "$dir/terminal.log" &
+  echo $! >> "$dir/pids"
+  for i in $(seq 50); do [ -e "$dir/kiosk/COM3" ] && break; sleep 0.1; done
+  # Octopus files: the FTP server (upload/, log/, download/ with one reference file to fetch)
+  mkdir -p "$dir/ftp/upload" "$dir/ftp/log" "$dir/ftp/download"
+  [ -e "$dir/ftp/download/ACTIONLIST.DAT" ] || date +"ACTIONLIST %Y%m%d" > "$dir/ftp/download/ACTIONLIST.DAT"
+  /usr/bin/python3 -m pyftpdlib -i 127.0.0.1 -p 2121 -u Octopus001 -P octopus -d "$dir/ftp" -w > "$dir/ftp.log" 2>&1 &
+  echo $! >> "$dir/pids"
+  for i in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/2121) 2>/dev/null && break; sleep 0.2; done
   STANDIN_DIR=$dir
 }
 stop_standins() {

@@ -15,4 +15,4 @@ export OCTOPUS_CARD_STATE=$run/octopus_card.txt # the readers' card, also read b
 start_standins "$root/.run"
 trap stop_standins EXIT
 cd "$run"
-run_headless mono SoldaTro.exe
+run_headless env LD_PRELOAD="$run/ptyshim.so" mono SoldaTro.exe # the shim lets Mono open the A8 pty

@@ -9,7 +9,7 @@ runner=$(ls "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.
 mkdir -p .run
 bash stubs/native/build.sh tests/bin/Debug/net48 || { echo "0 passed, 1 failed"; exit 1; }
 rm -f .run/results.xml
-( cd tests/bin/Debug/net48 && run_headless mono "$runner" Tests.dll -noshadow -parallel none -xml ../../../../.run/results.xml )
+( cd tests/bin/Debug/net48 && run_headless env LD_PRELOAD=$PWD/ptyshim.so mono "$runner" Tests.dll -noshadow -parallel none -xml ../../../../.run/results.xml )
 rc=$?
 python3 - <<'PY'
 import xml.etree.ElementTree as ET

@@ -21,7 +21,8 @@ namespace Tests
         {
             File.Delete(Requests);
             new Thread(() => Backend.Program.Main(new[] { "http://127.0.0.1:18080/", "data.json", Requests })) { IsBackground = true }.Start();
-            Thread.Sleep(1000);
+            for (int i = 0; i < 100; i++, Thread.Sleep(100))
+                try { new System.Net.Sockets.TcpClient("127.0.0.1", 18080).Close(); break; } catch (System.Net.Sockets.SocketException) { }
             Console.SetOut(TextWriter.Synchronized(Output));
             Console.SetIn(new StringReader("TelriRixJSObj.GetEnableOctopusV3()\n"));
             Kiosk = new SoldaTro.Kiosk();

@@ -25,7 +25,7 @@ namespace Tests
         [Fact]
         public void TimerDeliversAQueuedResultToThePageOnce()
         {
-            StaffInfo.CurrentUser.EnableOctopus = false;
+            StaffInfo.CurrentUser.EnableOctopus = StaffInfo.CurrentUser.IsUseA8Pay = StaffInfo.CurrentUser.IsPayment = false;
             StaffInfo.CurrentUser.WBJSFunctionName = "ShowSuccessResult";
             StaffInfo.CurrentUser.objArray = new object[] { "queued", "1001" };
             k.Call(k.Kiosk, "TimeEvent", null, null);

@@ -510,6 +510,7 @@ namespace SoldaTro
                 ArrayList fileList = new ArrayList();
                 string UploadPath = ConfigurationManager.AppSettings.Get("UploadPath");
                 string Old_UploadPath = ConfigurationManager.AppSettings.Get("Old_UploadPath");
+                Directory.CreateDirectory(Old_UploadPath);
                 DirectoryInfo DirInfo = new DirectoryInfo(UploadPath);
 
                 if (DirInfo != null && DirInfo.Exists == true)
@@ -546,6 +547,7 @@ namespace SoldaTro
                 // Upload文件夾的内容
                 string LogFolderPath = ConfigurationManager.AppSettings.Get("LogFolderPath");
                 string Old_LogFolderPath = ConfigurationManager.AppSettings.Get("Old_LogFolderPath");
+                Directory.CreateDirectory(Old_LogFolderPath);
 
                 DirectoryInfo LogDirInfo = new DirectoryInfo(LogFolderPath);
                 if (LogDirInfo != null && LogDirInfo.Exists == true)
@@ -596,6 +598,7 @@ namespace SoldaTro
                 if (fileNameList != null && fileNameList.Count() > 0)
                 {
                     string filePath = Settings.DownloadPath;
+                    Directory.CreateDirectory(filePath);
 
                     // Download文件夹如果有文件，转移到Old_Download文件夹内
                     if (Directory.Exists(filePath))

@@ -116,6 +116,12 @@ namespace SoldaTro
             StartKiller();
             CheckWebBrowser();
             ShowServiceCall();
+            // the V2 reader is opened once at the start (the settlement re-opens it on cPort)
+            if (StaffInfo.CurrentUser.EnableOctopus && !StaffInfo.CurrentUser.EnableOctopusV3)
+            {
+                cPort = (byte)StaffInfo.CurrentUser.OctopusChargesReaderPort;
+                octopusFunction.DoInitComm(cPort, 115200, out Message);
+            }
             StartTask();
             A8StartTask();
             ORStartTask();

@@ -282,7 +282,7 @@ namespace SoldaTro
                 string UploadDirectoryPath = System.Configuration.ConfigurationManager.AppSettings.Get("A8RequestLog");
                 string Old_UploadDirectoryPath = System.Configuration.ConfigurationManager.AppSettings.Get("A8LogFolderPath");
 
-                System.IO.DirectoryInfo dir = new System.IO.DirectoryInfo(UploadDirectoryPath + "\\Error");
+                System.IO.DirectoryInfo dir = new System.IO.DirectoryInfo(UploadDirectoryPath + "/Error");
                 //获取文件列表
                 if (dir != null)
                 {
@@ -304,12 +304,12 @@ namespace SoldaTro
                             {
                                 //移动文件
 
-                                string NewFile = Old_UploadDirectoryPath + "\\Error\\" + DateTime.Now.ToString("yyyyMMddHHmmssfff");
+                                string NewFile = Old_UploadDirectoryPath + "/Error/" + DateTime.Now.ToString("yyyyMMddHHmmssfff");
                                 if (!System.IO.Directory.Exists(NewFile))
                                 {
                                     System.IO.Directory.CreateDirectory(NewFile);
                                 }
-                                System.IO.File.Move(item.FullName, NewFile + "\\" + item.Name);
+                                System.IO.File.Move(item.FullName, NewFile + "/" + item.Name);
 
                             }
                             else
@@ -329,7 +329,7 @@ namespace SoldaTro
                 FolderPath = "A8RequestLog//Response";
                 FTPHelper.MakeDirA8(FolderPath, StaffInfo.CurrentUser.FTPHostname, StaffInfo.CurrentUser.FTPUsername,
                 StaffInfo.CurrentUser.FTPPassword, StaffInfo.CurrentUser.FTPPort, StaffInfo.CurrentUser.FTPEnableSsl);
-                dir = new System.IO.DirectoryInfo(UploadDirectoryPath + "\\Response");
+                dir = new System.IO.DirectoryInfo(UploadDirectoryPath + "/Response");
                 //获取文件列表
                 if (dir != null)
                 {
@@ -347,12 +347,12 @@ namespace SoldaTro
                             {
                                 //移动文件
 
-                                string NewFile = Old_UploadDirectoryPath + "\\Response\\" + DateTime.Now.ToString("yyyyMMddHHmmssfff");
+                                string NewFile = Old_UploadDirectoryPath + "/Response/" + DateTime.Now.ToString("yyyyMMddHHmmssfff");
                                 if (!System.IO.Directory.Exists(NewFile))
                                 {
                                     System.IO.Directory.CreateDirectory(NewFile);
                                 }
-                                System.IO.File.Move(item.FullName, NewFile + "\\" + item.Name);
+                                System.IO.File.Move(item.FullName, NewFile + "/" + item.Name);
                             }
                             else
                             {

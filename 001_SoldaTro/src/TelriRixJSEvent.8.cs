@@ -530,6 +530,10 @@ namespace SoldaTro
                     dic.Add("AddIpAddress", AddIpAddress);
                     dic.Add("AddHostName", AddHostName);
                     dic.Add("AposResponseId", AposResponseId);
+                    // RequestMerchant reads these three: without them it throws and sends nothing
+                    dic.Add("RequestParameters", json);
+                    dic.Add("ResponseData", aposResponse.ResponseContent);
+                    dic.Add("RequestType", RequestName);
                     RequestMerchant("GetAposTransaction", dic);
                 }
                 else if (RequestName == "REFUND")
@@ -546,6 +550,9 @@ namespace SoldaTro
                     dic.Add("AddIpAddress", AddIpAddress);
                     dic.Add("AddHostName", AddHostName);
                     dic.Add("AposResponseId", AposResponseId);
+                    dic.Add("RequestParameters", json);
+                    dic.Add("ResponseData", aposResponse.ResponseContent);
+                    dic.Add("RequestType", RequestName);
                     RequestMerchant("GetAposTransaction", dic);
                 }
                 else if ((RequestName == "GET_TOTAL" || RequestName == "GET_LAST_TOTAL" || RequestName == "SETTLE") &&
@@ -563,8 +570,13 @@ namespace SoldaTro
                     dic.Add("AddIpAddress", AddIpAddress);
                     dic.Add("AddHostName", AddHostName);
                     dic.Add("AposResponseId", AposResponseId);
+                    dic.Add("RequestParameters", json);
+                    dic.Add("ResponseData", aposResponse.ResponseContent);
+                    dic.Add("RequestType", RequestName);
                     RequestMerchant("GetAposSummary", dic);
                 }
+                else if (RequestName == "RETRIEVAL")
+                    A8Status = JsonConvert.DeserializeObject<AposTransaction>(aposResponse.ResponseContent).STATUS;
 
                 request = false;
                 if (A8Status == "Approved")

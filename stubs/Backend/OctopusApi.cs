@@ -57,8 +57,7 @@ namespace Backend
                     if (!octopusTrans.TryGetValue((string)r["TransID"] ?? "", out var tr)) return Ok(null, 1000, "[\"No such transaction\",\"查無此交易\"]");
                     if ((string)tr["TransactionStatus"] == "done") return Ok(tr, 1000, "[\"Transaction completed\",\"交易已完成，無法取消\"]");
                     tr["TransactionStatus"] = "cancelled";
-                    string offer = CardFile + ".trans";
-                    if (File.Exists(offer) && File.ReadAllText(offer).StartsWith(tr["TransID"] + " ")) File.Delete(offer);
+                    WithdrawFromReader(tr);
                     return Ok(tr);
                 }
             };
@@ -69,6 +68,7 @@ namespace Backend
                     if (!octopusTrans.TryGetValue((string)r["TransID"] ?? "", out var tr) || (string)tr["TransactionStatus"] != "processing") return Ok(null, 1000, "[\"No such transaction\",\"查無此交易\"]");
                     int[] card = Card(CardLines());
                     tr["TransactionStatus"] = "done";
+                    WithdrawFromReader(tr);
                     tr["CardId"] = card[0];
                     tr["RemainingValue"] = card[1] / 10m;
                     octopusUnsettled.Add(tr);
@@ -146,5 +146,12 @@ namespace Backend
 
         /// <summary>Offers the charge to the reader (stubs/native/ocrl.c takes it when the kiosk performs its TransID): "id deduct tenths receipt".</summary>
         static void OfferToReader(JObject tr) => File.WriteAllText(CardFile + ".trans", tr["TransID"] + " deduct " + (int)Math.Round((decimal)tr["DeductAmount"] * 10) + " " + tr["TransID"] + "\n");
+
+        /// <summary>Takes back an offer the reader has not taken (a done or cancelled transaction is not performed again).</summary>
+        static void WithdrawFromReader(JObject tr)
+        {
+            string offer = CardFile + ".trans";
+            if (File.Exists(offer) && File.ReadAllText(offer).StartsWith(tr["TransID"] + " ")) File.Delete(offer);
+        }
     }
 }

@@ -25,21 +25,21 @@ namespace Backend
                 c["ResultType"] = 1;
                 c["AccessCredentialsId"] = ids[0];
                 c["AccessCredentialsIdList"] = string.Join(",", ids);
-                c["AccessCredentialsQRCode"] = new JObject(ids.Select(id => new JProperty(id.ToString(), "AC" + id + "-B" + p["BookIdList"] + "-D" + p["DoType"] + "-" + p["StartTime"])));
+                c["AccessCredentialsQRCode"] = new JObject(ids.Select(id => new JProperty(id.ToString(), "AC" + id + "-B" + p["BookIdList"] + "-D" + p["DoType"])));
                 return Ok(c);
             };
         }
 
-        /// <summary>The receipt pages: the invoice (or add value) whose id is DES-encoded in "id"; null for other paths.</summary>
+        /// <summary>The receipt pages: the invoice (or add value) whose id is DES-encoded in "id", every value of its data as a line; null for other paths.</summary>
         static string PrintPage(string path, NameValueCollection query)
         {
-            string kind = path.Contains("/Invoice/PrintInvoice") ? "Invoices" : path.Contains("/OctopusManage/PrintDetails") ? "Recharges" : null;
-            if (kind == null) return null;
+            bool invoice = path.Contains("/Invoice/PrintInvoice");
+            if (!invoice && !path.Contains("/OctopusManage/PrintDetails")) return null;
             string id = Helper.CryptoUtils.DESDecode(query["id"] ?? "", (string)data["MasterSecretCode"]);
-            var item = data[kind]?[id] as JObject;
-            string rows = item == null ? "<p>Not found: " + WebUtility.HtmlEncode(id) + "</p>"
-                : string.Concat(item.Properties().Select(x => "<p>" + x.Name + ": " + WebUtility.HtmlEncode(x.Value.ToString()) + "</p>"));
-            return "<html><head><title>Receipt</title></head><body><h1>" + (kind == "Invoices" ? "Receipt" : "Add Value Receipt") + "</h1><p>Id: " + WebUtility.HtmlEncode(id)
+            var found = (invoice ? new[] { data["Invoices"]?[id], data["OctopusInvoices"]?[id] } : new[] { data["Recharges"]?[id] }).OfType<JContainer>().ToList();
+            string rows = found.Count == 0 ? "<p>No record for " + WebUtility.HtmlEncode(id) + "</p>"
+                : string.Concat(found.SelectMany(t => t.DescendantsAndSelf().OfType<JProperty>()).Where(x => x.Value is JValue).Select(x => "<p>" + x.Name + ": " + WebUtility.HtmlEncode(x.Value.ToString()) + "</p>"));
+            return "<html><head><title>Receipt</title></head><body><h1>" + (invoice ? "Receipt" : "Add Value Receipt") + "</h1><p>Id: " + WebUtility.HtmlEncode(id)
                 + "</p>" + rows + "<p>Language " + query["Language"] + " ClientType " + query["ClientType"] + " PrintType " + query["PrintType"] + "</p></body></html>";
         }
     }

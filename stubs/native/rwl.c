@@ -35,11 +35,28 @@ int Poll(unsigned char SubCom, unsigned char TimeOut, char *buf)
     return c.bal;
 }
 
+/* A card taken away while it is written: while the file "<card state>.tear" holds a count above 0, Deduct and
+   AddValue leave the card as it was, count down and return 100022 (present the same card again). */
+static int torn(void)
+{
+    char p[1100];
+    int n = 0;
+    snprintf(p, sizeof p, "%s.tear", card_path());
+    FILE *f = fopen(p, "r");
+    if (!f) return 0;
+    if (fscanf(f, "%d", &n) != 1) n = 0;
+    fclose(f);
+    if (n <= 1) remove(p);
+    else if ((f = fopen(p, "w"))) { fprintf(f, "%d\n", n - 1); fclose(f); }
+    return n > 0;
+}
+
 /* serviceInfo in the log: the first two AI bytes (the receipt number's last four digits) */
 int Deduct(int V, unsigned char *AI)
 {
     Card c;
     if (!port) return 100001;
+    if (torn()) return 100022;
     card_load(&c);
     return card_apply(&c, -V, 0, AI[0] * 100 + AI[1]);
 }
@@ -48,6 +65,7 @@ int AddValue(int V, unsigned char AVType, unsigned char *AI)
 {
     Card c;
     if (!port) return 100001;
+    if (torn()) return 100022;
     card_load(&c);
     return card_apply(&c, V, AVType, AI[0] * 100 + AI[1]);
 }

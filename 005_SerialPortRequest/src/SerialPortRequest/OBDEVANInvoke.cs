@@ -366,7 +366,7 @@ namespace SerialPortRequest
                 {
                     // Rebuilds the shared fileName each call, so the value set in LogFile is
                     // overwritten at the first log.
-                    LogFile.fileName = LogFile.Serial_Log_Path + "\\Response\\";
+                    LogFile.fileName = LogFile.Serial_Log_Path + "/Response/";
                     if (!System.IO.Directory.Exists(LogFile.fileName)) System.IO.Directory.CreateDirectory(LogFile.fileName);
                     LogFile.fileName += DateTime.Now.ToString("yyyy-MM-dd") + ".txt";
                     // One file per day under Response; errors in logging are swallowed so logging
@@ -403,7 +403,7 @@ namespace SerialPortRequest
 
                     }
                     string SerialWriteStr = string.Format("{0}\r\n{1}\r\n{2}\r\n{3}", ex.Message, ex.Source, ex.StackTrace, exMessage);
-                    LogFile.fileName = LogFile.Serial_Log_Path + "\\Error\\";
+                    LogFile.fileName = LogFile.Serial_Log_Path + "/Error/";
                     if (!System.IO.Directory.Exists(LogFile.fileName)) System.IO.Directory.CreateDirectory(LogFile.fileName);
                     LogFile.fileName += DateTime.Now.ToString("yyyy-MM-dd") + ".txt";
                     System.IO.File.AppendAllText(LogFile.fileName, get_datetime() + SerialWriteStr + "\r\n");

@@ -1,0 +1,160 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Helper;
+using Model;
+using Newtonsoft.Json.Linq;
+using SoldaTro;
+using Xunit;
+
+namespace Tests
+{
+    [Collection("Kiosk")]
+    public class PrintTests
+    {
+        const string Spool = "data/spool/label.tspl";
+        readonly KioskFixture k;
+        readonly StaffInfo u = StaffInfo.CurrentUser;
+
+        public PrintTests(KioskFixture fixture)
+        {
+            k = fixture;
+            // the Kiosk's window on a thread with a message loop, as Application.Run gives it, so its Invoke calls run
+            if (!k.Kiosk.IsHandleCreated)
+            {
+                var ready = new ManualResetEvent(false);
+                new Thread(() => { k.Kiosk.Handle.ToString(); ready.Set(); Application.Run(); }) { IsBackground = true }.Start();
+                ready.WaitOne();
+            }
+            if (File.Exists(Spool)) File.Delete(Spool);
+            u.EnableOctopus = false;
+            u.AppMerchantId = "M0001";
+            u.WBJSFunctionName = "ShowSuccessResult";
+            u.objArray = new object[] { "paid", "1001" };
+        }
+
+        static string[] Pdfs() => Directory.Exists("data/spool") ? Directory.GetFiles("data/spool", "*.pdf") : new string[0];
+        static string Label() => File.Exists(Spool) ? File.ReadAllText(Spool) : "";
+        static JObject Sent(string line) => JObject.Parse((string)JObject.Parse(line)["Request"]["JsonData"]);
+
+        [Fact]
+        public void ReceiptAfterPaymentIsPrintedAsOftenAsAskedAndRecorded()
+        {
+            u.AutoPrint = true;
+            u.PrintInvoiceQuantity = 2;
+            u.IsPayment = true;
+            u.OctopusDoType = 1;
+            u.BookPayList = null;
+            u.txtOctopusReceiptNo = "R0001";
+            u.txtInvoiceId = "5001";
+            u.OctopusParameters = new OctopusParam { OctopusReceiptNo = "R0001", InvoiceIdList = "5001" };
+            var before = Pdfs();
+            k.Call(k.Kiosk, "TimeEvent", null, null);
+            var printed = Pdfs().Except(before).ToArray();
+            Assert.Equal(2, printed.Length);
+            Assert.All(printed, f => Assert.Contains("InvoiceNo: INV-5001", File.ReadAllText(f)));
+            Assert.Equal("R0001", (string)Sent(k.Recorded("AddPrintRecord").Last())["OctopusReceiptNo"]);
+            Assert.False(u.IsPayment);
+        }
+
+        [Fact]
+        public void ReceiptByUrlFromThePageIsPrintedOnTheNextTick()
+        {
+            u.AutoPrint = true;
+            u.PrintInvoiceQuantity = 1;
+            u.IsPayment = false;
+            u.txtOctopusReceiptNo = "";
+            TelriRixJSEvent.Instance.PrintWebUrl("http://127.0.0.1:18080/OctopusManage/PrintDetails/?id=" + CryptoUtils.DESEncode("R000001") + "&Language=2&ClientType=5");
+            var before = Pdfs();
+            k.Call(k.Kiosk, "TimeEvent", null, null);
+            Assert.Contains("RechargeNo: AV-0001", File.ReadAllText(Pdfs().Except(before).Single()));
+            Assert.Equal("", u.PrintWebUrl);
+        }
+
+        [Fact]
+        public void WristbandsAfterPaymentForFlaggedBookingsWithTheLockerLineOnlyWhenBothNamesAreThere()
+        {
+            u.AutoPrint = false;
+            u.CanPrintWristband = true;
+            u.IsPayment = true;
+            u.OctopusDoType = 1;
+            u.BookPayList = new List<BookPay>
+            {
+                new BookPay { IsPrintHandBelt = true, AccessCredentialsId = 9101, HandBeltImage = "1", Title = "兒童 Child", Remarks = "2024-06-01", LockerGroupLiftName = "Lift A", LockerGroupLockerName = "L12", AccessCredentialsQRCode = new Dictionary<long, string> { { 9101, "QR-9101" } } },
+                new BookPay { IsPrintHandBelt = true, AccessCredentialsId = 9102, HandBeltImage = "0", Title = "Adult", Remarks = "2024-06-01", LockerGroupLiftName = "Lift A" },
+                new BookPay { IsPrintHandBelt = false, AccessCredentialsId = 9103, Title = "No band" },
+            };
+            int operations = k.Recorded("DeviceOperation").Length;
+            k.Call(k.Kiosk, "TimeEvent", null, null);
+            string label = Label();
+            Assert.Equal(2, label.Split('\n').Count(l => l.StartsWith("PRINT 1,1")));
+            Assert.Contains("QRCODE 35,944,Q,5,A,0,M2,S7,\"QR-9101\"", label);
+            Assert.Contains("WINDOWSFONT 37,1724,16,90,2,0,\"黑體\",\"兒童 Child\"", label);
+            Assert.Contains("PUTPCX 42,1163,\"Child.PCX\"", label);
+            Assert.Contains("PUTPCX 42,1163,\"Adult.PCX\"", label);
+            Assert.Single(label.Split('\n'), l => l.StartsWith("WINDOWSFONT 53,1724,24,90,2,0,\"黑體\",\"Lift A(L12)\""));
+            Assert.DoesNotContain("No band", label);
+            Assert.True(k.Recorded("DeviceOperation").Length >= operations + 2);
+        }
+
+        [Fact]
+        public void WristbandsAfterPaymentUseTheOlderRoutineForItsMerchant()
+        {
+            u.AppMerchantId = "BA0E9620C0B2FA2B";
+            u.AutoPrint = false;
+            u.CanPrintWristband = true;
+            u.IsPayment = true;
+            u.OctopusDoType = 1;
+            u.BookPayList = new List<BookPay> { new BookPay { IsPrintHandBelt = true, AccessCredentialsId = 9201, HandBeltImage = "0", Title = "Adult Pass", Remarks = "Today" } };
+            k.Call(k.Kiosk, "TimeEvent", null, null);
+            u.AppMerchantId = "M0001";
+            string label = Label();
+            Assert.Contains("QRCODE 35,944,Q,5,A,0,M2,S7,\"" + CryptoUtils.Encrypt("M003||9201", "QR_ENCRYPTION_KEY_PLACEHOLDER") + "\"", label);
+            Assert.Contains("WINDOWSFONT 37,1724,16,90,2,0,\"Arial\",\"Adult Pass\"", label);
+            Assert.Contains("PUTPCX 26,1188,\"Adult.PCX\"", label);
+        }
+
+        [Fact]
+        public void WristbandsByReceiptFromThePageAskTheBackendForCredentials()
+        {
+            TelriRixJSEvent.Instance.PrintWristband("2#101#1#2024-06-01");
+            var sent = Sent(k.Recorded("CreateAccessCredentials").Last());
+            Assert.Equal("101", (string)sent["BookIdList"]);
+            Assert.Equal(2, (long)sent["DoType"]);
+            // booking 101 is for two persons: one band per QR code, each with the lift and locker
+            string[] lines = Label().Split('\n');
+            Assert.Equal(2, lines.Count(l => l.StartsWith("PRINT 1,1")));
+            Assert.Equal(2, lines.Count(l => l.StartsWith("QRCODE 35,944,Q,5,A,0,M2,S7,\"AC") && l.EndsWith("-B101-D2\"\r")));
+            Assert.Equal(2, lines.Count(l => l.Contains(",24,90,2,0,\"黑體\",\"Lift A(L12)\"")));
+        }
+
+        [Fact]
+        public void TestPrintFormDownloadsAndPlacesTheArtwork()
+        {
+            var form = new TSCTDP225();
+            ((CheckBox)typeof(TSCTDP225).GetField("cbImg", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).Checked = true;
+            k.Call(form, "button1_Click", null, EventArgs.Empty);
+            string label = Label();
+            Assert.Contains("DOWNLOAD \"Children.PCX\"," + new FileInfo("Children.PCX").Length + ",", label);
+            Assert.Contains("PUTPCX 26,1188,\"Children.PCX\"", label);
+            Assert.Contains("QRCODE 35,944,Q,4,A,0,M2,S7,", label);
+            Assert.EndsWith("PRINT 1,1\r\n", label);
+        }
+
+        [Fact]
+        public void QrPayloadsOver32CharactersGetTheSmallQrCode()
+        {
+            // isUsePrintWristBandWidth is 0 here: up to 32 characters keep size 5 at 35, longer ones get 3 at 58
+            TSCLIB_Print.PrintWristbandByAccessCredentialsV3("E1", "2", "9301", "T", "R", new KeyValuePair<long, string>(9301, new string('S', 32)));
+            TSCLIB_Print.PrintWristbandByAccessCredentialsV3("E1", "3", "9302", "T", "R", new KeyValuePair<long, string>(9302, new string('L', 33)));
+            string label = Label();
+            Assert.Contains("QRCODE 35,944,Q,5,A,0,M2,S7,\"" + new string('S', 32) + "\"", label);
+            Assert.Contains("QRCODE 58,944,Q,3,A,0,M2,S7,\"" + new string('L', 33) + "\"", label);
+            Assert.Contains("PUTPCX 42,1163,\"Visitor.PCX\"", label);
+        }
+    }
+}
