@@ -35,8 +35,8 @@ start_standins() {
   socat pty,raw,echo=0,link="$dir/kiosk/COM3" EXEC:"python3 $root/stubs/Terminal/terminal.py $root/stubs/Terminal/data.json" 2> "$dir/terminal.log" &
   echo $! >> "$dir/pids"
   for i in $(seq 50); do [ -e "$dir/kiosk/COM3" ] && break; sleep 0.1; done
-  # Octopus files: the FTP server (upload/, log/, download/ with one reference file to fetch)
-  mkdir -p "$dir/ftp/upload" "$dir/ftp/log" "$dir/ftp/download"
+  # Octopus files: the FTP server (upload/, log/, download/ with one reference file to fetch; A8RequestLog/ for the A8 logs)
+  mkdir -p "$dir/ftp/upload" "$dir/ftp/log" "$dir/ftp/download" "$dir/ftp/A8RequestLog"
   [ -e "$dir/ftp/download/ACTIONLIST.DAT" ] || date +"ACTIONLIST %Y%m%d" > "$dir/ftp/download/ACTIONLIST.DAT"
   /usr/bin/python3 -m pyftpdlib -i 127.0.0.1 -p 2121 -u Octopus001 -P octopus -d "$dir/ftp" -w > "$dir/ftp.log" 2>&1 &
   echo $! >> "$dir/pids"

@@ -50,8 +50,6 @@ namespace Tests
             kpay = standIns;
             if (Mqtt == null) Task.Run(() => k.Call(k.Kiosk, "KPayStartTask"));
             // connected and the reply topic subscribed
-            Until(() => Mqtt?.service?._mqttClient.IsConnected == true);
-            if (Mqtt?.service?._mqttClient.IsConnected != true) throw new Exception("DIAG mqtt=" + (Mqtt != null) + " service=" + (Mqtt?.service != null) + " host=" + StaffInfo.CurrentUser.MQTTHost + ":" + StaffInfo.CurrentUser.MQTTPort + " kpay=" + Settings.EnableKPay + "\n" + k.Output.ToString().Substring(Math.Max(0, k.Output.ToString().Length - 3000)));
             Assert.True(Until(() => Mqtt?.service?._mqttClient.IsConnected == true && typeof(MqttService).GetField("topics", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Mqtt) != null));
         }
 

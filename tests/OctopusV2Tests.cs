@@ -99,9 +99,9 @@ namespace Tests
 
         void SetKiosk(string field, object value)
         {
-            object member = typeof(Kiosk).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(k.Kiosk);
-            if (member is TextBox box) box.Text = (string)value;
-            else typeof(Kiosk).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(k.Kiosk, value);
+            FieldInfo f = typeof(Kiosk).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance);
+            if (f.GetValue(k.Kiosk) is TextBox box) box.Text = (string)value;
+            else f.SetValue(k.Kiosk, value);
         }
 
         /// <summary>Today's cutoff has passed and nothing is settled or uploaded yet.</summary>

@@ -127,6 +127,15 @@ namespace Tests
         }
 
         [Fact]
+        public void Dbg() //DBG
+        {
+            var o = SerialPortRequest.OctopusReaderInvoke.ORInstance;
+            string port = "COM" + StaffInfo.CurrentUser.OctopusChargesReaderPort.ToString();
+            int a = o.InitComm(port), b = o.OROpenPort(port), c = o.InitComm(port);
+            File.WriteAllText("/tmp/v3/dbg.txt", port + " " + a + " " + b + " " + c);
+        }
+
+        [Fact]
         public void SchemeEnquiryAndTheQueuedReaderInstructions()
         {
             js.SchemeEnquiryPerform("7#tok-scheme");

@@ -428,7 +428,7 @@ namespace SoldaTro
             // Only one slash after the port here, unlike the upload URIs.
             string _often = "FTP://" + hostname + ":" + Port + "/" + FtpDir + "/" + FtpFile;
             string GuidName = Guid.NewGuid().ToString();
-            string _localfile = localDir + "\\" + GuidName;
+            string _localfile = localDir + "/" + GuidName;
 
             var request = GetRequest(_often, username, password, FTPEnableSsl);
             try
@@ -496,8 +496,8 @@ namespace SoldaTro
             // File.Delete does not throw when the file is absent.
             try
             {
-                File.Delete(localDir + "\\" + FtpFile);
-                File.Move(_localfile, localDir + "\\" + FtpFile);
+                File.Delete(localDir + "/" + FtpFile);
+                File.Move(_localfile, localDir + "/" + FtpFile);
             }
             catch (Exception ex)
             {

@@ -525,7 +525,7 @@ namespace SoldaTro
 
                             if (ret == 1)
                             {
-                                string filePath = Old_UploadPath + "\\" + f.Name;
+                                string filePath = Old_UploadPath + "/" + f.Name;
                                 File.Move(f.FullName, filePath);
                             }
                             else
@@ -562,7 +562,7 @@ namespace SoldaTro
 
                             if (ret == 1)
                             {
-                                string filePath = Old_LogFolderPath + "\\" + f.Name;
+                                string filePath = Old_LogFolderPath + "/" + f.Name;
                                 File.Move(f.FullName, filePath);
                             }
                             else
@@ -609,7 +609,7 @@ namespace SoldaTro
                             foreach (string f in fName)
                             {
                                 FileInfo fileInfo = new FileInfo(f);
-                                string timeNow = DateTime.Now.ToString("yyyyMMddHHmm") + @"\";
+                                string timeNow = DateTime.Now.ToString("yyyyMMddHHmm") + "/";
                                 string NewPath_time = Settings.Old_DownloadPath + timeNow;
                                 if (!Directory.Exists(NewPath_time)) Directory.CreateDirectory(NewPath_time);
 

@@ -215,12 +215,12 @@ namespace SoldaTro
         #endregion
 
         /// <summary>
-        /// 錯誤信息：JSON 字串數組以 " / " 連接，其他文字原樣返回；為空時返回 fallback
+        /// 錯誤信息：JSON 字串數組以 " / " 連接，其他文字原樣返回；為空時以 fallback 代之
         /// </summary>
         public static string FormatErrMsg(string errorMessage, string fallback = "")
         {
             if (string.IsNullOrEmpty(errorMessage))
-                return fallback;
+                return string.IsNullOrEmpty(fallback) ? fallback : FormatErrMsg(fallback);
             try
             {
                 string[] msgarray = Newtonsoft.Json.JsonConvert.DeserializeObject<string[]>(errorMessage);
