@@ -55,13 +55,13 @@ namespace Tests
         public async Task DeductEndsWhenTheCardIsTapped()
         {
             File.Delete(Card);
-            await js.KioskHasPaySuccessInvoiceByOctopus("501", 12.3m, 7, "tok-deduct");
+            await js.KioskHasPaySuccessInvoiceByOctopus("106", 12.3m, 7, "tok-deduct");
             Assert.Equal("ShowSuccessResult", StaffInfo.CurrentUser.WBJSFunctionName);
             string id = (string)StaffInfo.CurrentUser.objArray[2];
-            js.PerformStatus("501#7#tok-deduct#" + id + "#Deduct");
+            js.PerformStatus("106#7#tok-deduct#" + id + "#Deduct");
             Assert.True(k.Saw("page <- ShowWaitResult(\"Please tap card / 請拍卡\", 0)"));
             File.WriteAllText(Card, "12345678 1000\n");
-            js.PerformStatus("501#7#tok-deduct#" + id + "#Deduct");
+            js.PerformStatus("106#7#tok-deduct#" + id + "#Deduct");
             Deliver();
             Assert.True(k.Saw("<p>扣除金額：$12.3</p><p>餘額：$87.7</p>\", \"1001\", \"87.7\")"));
             Assert.StartsWith("12345678 877", File.ReadAllText(Card));

@@ -39,7 +39,7 @@ namespace Backend
         }
 
         static JObject Reply(int code, JToken resultData) =>
-            new JObject { ["Code"] = code, ["Message"] = code == 1001 ? "成功" : "簽名錯誤", ["ResultData"] = resultData };
+            new JObject { ["Code"] = code, ["Message"] = code == 1001 ? "成功" : "簽名錯誤", ["sign"] = "", ["ResultData"] = resultData };
 
         /// <summary>
         /// Checks "sign" against the other fields signed as the kiosk signs them (sorted "key=value" joined by '&amp;',
