@@ -81,7 +81,8 @@ namespace Tests
 
         public void Dispose()
         {
-            u.IsPayment = u.IsManualSettlement = false;
+            // no payment, settlement or upload left for the other tests' timer ticks
+            u.IsPayment = u.IsManualSettlement = u.EnableOctopus = false;
             u.BookPayList = null;
         }
 
