@@ -25,6 +25,13 @@ namespace Tests
         public OctopusV3Tests(KioskFixture fixture)
         {
             k = fixture;
+            // the Kiosk's window on a thread with a message loop, as Application.Run gives it, so its Invoke calls run
+            if (!k.Kiosk.IsHandleCreated)
+            {
+                var ready = new ManualResetEvent(false);
+                new Thread(() => { k.Kiosk.Handle.ToString(); ready.Set(); Application.Run(); }) { IsBackground = true }.Start();
+                ready.WaitOne();
+            }
             StaffInfo.CurrentUser.EnableOctopus = true;
             StaffInfo.CurrentUser.EnableOctopusV3 = true;
             StaffInfo.CurrentUser.IsInitComm = false;
@@ -158,7 +165,7 @@ namespace Tests
             var page = new Thread(() => js.PerformStatus("503#7#tok-retry#" + id + "#Deduct"));
             page.Start();
             Form box = null;
-            for (int i = 0; i < 100 && (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "OctopusPayRetry")) == null; i++) Thread.Sleep(100);
+            for (int i = 0; i < 100 && (box = Application.OpenForms.Cast<Form>().ToArray().FirstOrDefault(f => f.Text == "OctopusPayRetry")) == null; i++) Thread.Sleep(100);
             Assert.NotNull(box);
             box.Invoke(new Action(() => box.DialogResult = DialogResult.Retry));
             Assert.True(page.Join(5000));
