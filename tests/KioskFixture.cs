@@ -14,7 +14,7 @@ namespace Tests
     public class KioskFixture : IDisposable
     {
         public static readonly string Requests = Path.GetFullPath("requests.jsonl");
-        public readonly StringWriter Output = new StringWriter();
+        public readonly StringWriter Output = new ConsoleCapture();
         public readonly SoldaTro.Kiosk Kiosk;
 
         public KioskFixture()
@@ -44,6 +44,15 @@ namespace Tests
                 .First(m => m.Name == name && m.GetParameters().Length == args.Length).Invoke(target, args);
 
         public void Dispose() => Kiosk.Dispose();
+    }
+
+    /// <summary>The console as text, readable while other threads write to it.</summary>
+    public class ConsoleCapture : StringWriter
+    {
+        public override void Write(char value) { lock (this) base.Write(value); }
+        public override void Write(string value) { lock (this) base.Write(value); }
+        public override void Write(char[] buffer, int index, int count) { lock (this) base.Write(buffer, index, count); }
+        public override string ToString() { lock (this) return base.ToString(); }
     }
 
     [CollectionDefinition("Kiosk")]
