@@ -16,7 +16,7 @@ namespace Tests
 {
     /// <summary>The Octopus V3 reader (ocrl stand-in) driven as the page and the Kiosk timers drive it.</summary>
     [Collection("Kiosk")]
-    public class OctopusV3Tests : IDisposable /*DBG*/
+    public class OctopusV3Tests
     {
         const string Card = "octopus_card.txt";
         readonly KioskFixture k;
@@ -38,8 +38,6 @@ namespace Tests
             StaffInfo.CurrentUser.CutoffTime = DateTime.Today.AddHours(23).AddMinutes(59);
             File.WriteAllText(Card, "12345678 1000\n");
         }
-
-        public void Dispose() { File.WriteAllText("/tmp/v3/out.txt", k.Output.ToString() + "\nMAILBOX " + StaffInfo.CurrentUser.WBJSFunctionName + " " + Newtonsoft.Json.JsonConvert.SerializeObject(StaffInfo.CurrentUser.objArray)); } //DBG
 
         /// <summary>The Kiosk timer's tick: delivers the queued page call.</summary>
         void Deliver() => k.Call(k.Kiosk, "TimeEvent", null, null);
@@ -131,15 +129,6 @@ namespace Tests
             Deliver();
             Assert.True(page.Join(10000));
             Assert.Equal(2, k.Recorded("ORRequestData").Count(l => l.Contains("\"RequestType\":\"AutoSettle\"") && l.Contains("XF12AB34_")));
-        }
-
-        [Fact]
-        public void Dbg() //DBG
-        {
-            var o = SerialPortRequest.OctopusReaderInvoke.ORInstance;
-            string port = "COM" + StaffInfo.CurrentUser.OctopusChargesReaderPort.ToString();
-            int a = o.InitComm(port), b = o.OROpenPort(port), c = o.InitComm(port);
-            File.WriteAllText("/tmp/v3/dbg.txt", port + " " + a + " " + b + " " + c);
         }
 
         [Fact]
