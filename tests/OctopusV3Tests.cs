@@ -35,6 +35,7 @@ namespace Tests
             StaffInfo.CurrentUser.EnableOctopus = true;
             StaffInfo.CurrentUser.EnableOctopusV3 = true;
             StaffInfo.CurrentUser.IsInitComm = false;
+            StaffInfo.CurrentUser.OctopusChargesReaderPort = 1;
             StaffInfo.CurrentUser.CutoffTime = DateTime.Today.AddHours(23).AddMinutes(59);
             File.WriteAllText(Card, "12345678 1000\n");
         }

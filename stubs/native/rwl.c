@@ -1,5 +1,6 @@
 /* Stands in for rwl.dll, the Octopus V2 reader library (OctopusFunction.cs), over the card in card.h. */
 #include "card.h"
+#include <unistd.h>
 
 static int port; /* the open port, 0 while closed */
 
@@ -94,12 +95,18 @@ int GetSysInfo(AC_SysInfo *info)
     return 0;
 }
 
+/* The settlement file is named by the second it is made in, so the reader settles at most once a second. */
 int XFile(char *name)
 {
+    static time_t last;
     Card c;
+    int r;
     if (!port) return 100001;
+    while (time(0) <= last) usleep(100000);
     card_load(&c);
-    return card_settle(&c, name, 1024);
+    r = card_settle(&c, name, 1024);
+    last = time(0);
+    return r;
 }
 
 int HouseKeeping(void) { return port ? 0 : 100001; }
