@@ -26,6 +26,10 @@ namespace Tests
             Console.SetOut(TextWriter.Synchronized(Output));
             Console.SetIn(new StringReader("TelriRixJSObj.GetEnableOctopusV3()\n"));
             Kiosk = new SoldaTro.Kiosk();
+            // the Kiosk's window on a thread with a message loop, as Application.Run gives it, so its Invoke calls run
+            var ready = new ManualResetEvent(false);
+            new Thread(() => { Kiosk.Handle.ToString(); ready.Set(); System.Windows.Forms.Application.Run(); }) { IsBackground = true }.Start();
+            ready.WaitOne();
         }
 
         /// <summary>Waits up to the given time for a console line that contains the text.</summary>

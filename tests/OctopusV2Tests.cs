@@ -58,13 +58,6 @@ namespace Tests
         {
             k = fixture;
             this.ftp = ftp;
-            // the Kiosk's window on a thread with a message loop, as Application.Run gives it, so its Invoke calls run
-            if (!k.Kiosk.IsHandleCreated)
-            {
-                var ready = new ManualResetEvent(false);
-                new Thread(() => { k.Kiosk.Handle.ToString(); ready.Set(); Application.Run(); }) { IsBackground = true }.Start();
-                ready.WaitOne();
-            }
             u.EnableOctopus = true;
             u.EnableOctopusV3 = false;
             u.IsUseA8Pay = false;

@@ -25,13 +25,6 @@ namespace Tests
         public OctopusV3Tests(KioskFixture fixture)
         {
             k = fixture;
-            // the Kiosk's window on a thread with a message loop, as Application.Run gives it, so its Invoke calls run
-            if (!k.Kiosk.IsHandleCreated)
-            {
-                var ready = new ManualResetEvent(false);
-                new Thread(() => { k.Kiosk.Handle.ToString(); ready.Set(); Application.Run(); }) { IsBackground = true }.Start();
-                ready.WaitOne();
-            }
             StaffInfo.CurrentUser.EnableOctopus = true;
             StaffInfo.CurrentUser.EnableOctopusV3 = true;
             StaffInfo.CurrentUser.IsInitComm = false;

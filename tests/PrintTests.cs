@@ -23,13 +23,6 @@ namespace Tests
         public PrintTests(KioskFixture fixture)
         {
             k = fixture;
-            // the Kiosk's window on a thread with a message loop, as Application.Run gives it, so its Invoke calls run
-            if (!k.Kiosk.IsHandleCreated)
-            {
-                var ready = new ManualResetEvent(false);
-                new Thread(() => { k.Kiosk.Handle.ToString(); ready.Set(); Application.Run(); }) { IsBackground = true }.Start();
-                ready.WaitOne();
-            }
             if (File.Exists(Spool)) File.Delete(Spool);
             u.EnableOctopus = false;
             u.AppMerchantId = "M0001";
