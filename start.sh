@@ -8,7 +8,7 @@ source ./env.sh
 need_packages || exit 1
 [ -f 001_SoldaTro/bin/Debug/net48/SoldaTro.exe ] || build_all || exit 1
 run=$root/.run/kiosk
-mkdir -p "$run"
+mkdir -p "$run"/data/{log,old_log,upload,old_upload,download,old_download} # the installed kiosk's data folders (App.config)
 cp -r 001_SoldaTro/bin/Debug/net48/. "$run/"
 [ -f stubs/native/build.sh ] && bash stubs/native/build.sh "$run"
 export OCTOPUS_CARD_STATE=$run/octopus_card.txt # the readers' card, also read by the backend's Octopus API

@@ -2,11 +2,9 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
-using System.Threading.Tasks;
 using Helper;
 using Model;
 using Newtonsoft.Json.Linq;
@@ -15,49 +13,21 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Debian's mosquitto on 127.0.0.1:1883 and the KPay terminal (the customer pays 1.5 s after a sale; the payment takes 2.5 s).</summary>
-    public class KPayStandIns : IDisposable
-    {
-        public Process Broker;
-
-        public KPayStandIns()
-        {
-            File.WriteAllText("mosquitto.conf", "listener 1883 127.0.0.1\nallow_anonymous true\nlog_dest none\n");
-            File.Delete("kpay_receipts.txt");
-            StartBroker();
-            new Thread(() => KPayTerminal.Program.Main(new[] { "127.0.0.1", "1883", "1.5", "2.5", "kpay_receipts.txt" })) { IsBackground = true }.Start();
-        }
-
-        public void StartBroker()
-        {
-            Broker = Process.Start(new ProcessStartInfo("/usr/sbin/mosquitto", "-c mosquitto.conf") { UseShellExecute = false });
-            KPayTests.Until(() => { try { new TcpClient("127.0.0.1", 1883).Close(); return true; } catch (SocketException) { return false; } });
-        }
-
-        public void Dispose() => Broker.Kill();
-    }
-
+    /// <summary>KPay over the broker with the terminal stand-in (<see cref="KioskFixture"/>), as the Kiosk's start connects it.</summary>
     [Collection("Kiosk")]
-    public class KPayTests : IClassFixture<KPayStandIns>
+    public class KPayTests
     {
         readonly KioskFixture k;
-        readonly KPayStandIns kpay;
         static MqttService Mqtt => TelriRixJSEvent.Instance.mqttService;
 
-        public KPayTests(KioskFixture fixture, KPayStandIns standIns)
+        public KPayTests(KioskFixture fixture)
         {
             k = fixture;
-            kpay = standIns;
-            if (Mqtt == null) Task.Run(() => k.Call(k.Kiosk, "KPayStartTask"));
             // connected and the reply topic subscribed
             Assert.True(Until(() => Mqtt?.service?._mqttClient.IsConnected == true && typeof(MqttService).GetField("topics", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Mqtt) != null));
         }
 
-        public static bool Until(Func<bool> done, int ms = 10000)
-        {
-            for (int i = 0; i < ms / 100 && !done(); i++) Thread.Sleep(100);
-            return done();
-        }
+        static bool Until(Func<bool> done, int ms = 10000) => KioskFixture.Until(done, ms);
 
         int Count(string text) => Regex.Matches(k.Output.ToString(), Regex.Escape(text)).Count;
 
@@ -178,12 +148,12 @@ namespace Tests
         [Fact]
         public void ReconnectsAfterTheBrokerRestartsAndSendsTheHeartbeat()
         {
-            kpay.Broker.Kill();
-            kpay.Broker.WaitForExit();
+            k.Broker.Kill();
+            k.Broker.WaitForExit();
             Assert.True(Until(() => !Mqtt.service._mqttClient.IsConnected));
             TelriRixJSEvent.Instance.KPayPortCheck("");
             Assert.Equal(new object[] { "MQTT斷連，無法正常發起綫下支付終端操作", "1000" }, StaffInfo.CurrentUser.objArray);
-            kpay.StartBroker();
+            k.StartBroker();
             Assert.True(Until(() => Mqtt.service._mqttClient.IsConnected, 20000));
             var sub = Process.Start(new ProcessStartInfo("mosquitto_sub", "-h 127.0.0.1 -t business/device/+/UpdateStatus -C 1 -W 10 -v") { UseShellExecute = false, RedirectStandardOutput = true });
             Thread.Sleep(500);

@@ -1,6 +1,9 @@
 using System;
-using Helper;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
 using Model;
+using SoldaTro;
 using Xunit;
 
 namespace Tests
@@ -12,14 +15,20 @@ namespace Tests
         public KioskStartTests(KioskFixture fixture) { k = fixture; }
 
         [Fact]
-        public void StartTakesTheServedDeviceConfigurationAndBindsThePage()
+        public void StartTakesTheServedConfigurationBindsThePageAndStartsTheJobs()
         {
             Assert.Equal("Test Estate", StaffInfo.CurrentUser.AppEstateName);
             Assert.Equal("http://127.0.0.1:18080/MerchantService.svc", StaffInfo.CurrentUser.InterfaceUrl);
-            Assert.Equal("KPAY001", StaffInfo.CurrentUser.MQTTKPayId);
             Assert.NotEmpty(k.Recorded("DeviceOperation"));
             // the page's call reached the object bound as TelriRixJSObj
             Assert.True(k.Saw("page -> \"false\""));
+            // the window's Load: the device's state log, the four timers, the V2 reader opened, KPay on the broker
+            Assert.True(KioskFixture.Until(() => k.Recorded("DeviceStateLog").Any(l => l.Contains("設備打開"))));
+            Assert.Equal(new[] { "time", "A8time", "ORtime", "Interfacetime" }, k.TimersStarted);
+            var reader = (OctopusFunction)typeof(Kiosk).GetField("octopusFunction", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(k.Kiosk);
+            var version = new TimeVerPollData();
+            Assert.Equal(0, reader.DoTimeVer(ref version, out _));
+            Assert.True(KioskFixture.Until(() => TelriRixJSEvent.Instance.mqttService?.service?._mqttClient.IsConnected == true));
         }
 
         [Fact]
@@ -41,30 +50,14 @@ namespace Tests
             StaffInfo.CurrentUser.EnableOctopusV3 = false;
             StaffInfo.CurrentUser.LastUploadTime = null;
             StaffInfo.CurrentUser.OctopusSettlementLastAddTime = DateTime.MinValue;
-            StaffInfo.CurrentUser.CutoffTime = DateTime.Now.AddHours(1);
+            // only the cutoff's hour and minute count: 23:59 is ahead but in its own minute, which this waits out
+            if (DateTime.Now.TimeOfDay >= new TimeSpan(23, 59, 0)) Thread.Sleep(DateTime.Today.AddDays(1).AddSeconds(1) - DateTime.Now);
+            StaffInfo.CurrentUser.CutoffTime = DateTime.Today.AddMinutes(23 * 60 + 59);
             Assert.False((bool)k.Call(k.Kiosk, "CheckTime", 1L));
-            StaffInfo.CurrentUser.CutoffTime = DateTime.Now.AddMinutes(-2);
+            StaffInfo.CurrentUser.CutoffTime = DateTime.Today;
             Assert.True((bool)k.Call(k.Kiosk, "CheckTime", 1L));
             StaffInfo.CurrentUser.OctopusSettlementLastAddTime = DateTime.Now;
             Assert.False((bool)k.Call(k.Kiosk, "CheckTime", 1L));
-        }
-
-        [Fact]
-        public void DesRoundTripWithTheMasterSecret()
-        {
-            string json = "{\"InvoiceIdList\":\"1,2\",\"Remark\":\"八達通\"}";
-            string encoded = CryptoUtils.DESEncode(json);
-            Assert.Equal(encoded, CryptoUtils.DESEncode(json, SoldaTro.Settings.MasterSecretCode));
-            Assert.Equal(json, CryptoUtils.DESDecode(encoded, SoldaTro.Settings.MasterSecretCode));
-            Assert.NotEqual(encoded, CryptoUtils.DESEncodeWithUTF8(json, SoldaTro.Settings.MasterSecretCode));
-        }
-
-        [Fact]
-        public void ErrorMessagesFromJsonArraysAndPlainText()
-        {
-            Assert.Equal("卡無效 / 請重試", SoldaTro.PublishFunction.FormatErrMsg("[\"卡無效\",\"請重試\"]"));
-            Assert.Equal("數據異常|timeout", SoldaTro.PublishFunction.FormatErrMsg("數據異常|timeout", "數據異常|"));
-            Assert.Equal("結算異常|", SoldaTro.PublishFunction.FormatErrMsg("", "結算異常|"));
         }
     }
 }

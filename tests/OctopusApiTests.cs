@@ -41,6 +41,8 @@ namespace Tests
         [Fact]
         public void ChargeWaitsForTheCardThenItsStatusIsDone()
         {
+            // the server's transaction on the V3 reader: its status is asked of the server, not of the reader
+            StaffInfo.CurrentUser.EnableOctopusV3 = true;
             File.Delete(Card);
             js.OctopusChargeV3("INV-A1#1.5#7#tok");
             string page = Result();

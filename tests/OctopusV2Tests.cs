@@ -66,10 +66,10 @@ namespace Tests
             u.OctopusAccessReaderPort = 2;
             u.FTPHostname = "127.0.0.1";
             u.CutoffTime = DateTime.Now.AddHours(12); // far from the payment pause around the cutoff
+            u.OctopusSettlementLastAddTime = DateTime.Now; // and settled, should it have passed today
             u.WBJSFunctionName = "";
             File.WriteAllText(Card, "12345678 1000\n");
             File.Delete(Card + ".tear");
-            new OctopusFunction().DoInitComm(1, 115200, out _); // the reader as Kiosk_Load opens it
         }
 
         public void Dispose()
@@ -169,8 +169,15 @@ namespace Tests
             Assert.Equal("150.0", Queued("ShowSuccessResult")[1]);
             Assert.StartsWith("12345678 1500\n", File.ReadAllText(Card));
             Assert.Equal(recharges + 1, k.Recorded("OctopusRecharge").Length);
-            Assert.StartsWith("R", u.OctopusRechargeId);
             Assert.Equal(2, u.OctopusDoType);
+            // the add-value receipt, printed on the next tick, shows the recharge the backend took
+            string id = u.OctopusRechargeId;
+            u.AutoPrint = true;
+            var before = Directory.GetFiles("data/spool", "*.pdf");
+            Tick();
+            string receipt = File.ReadAllText(Directory.GetFiles("data/spool", "*.pdf").Except(before).Single());
+            Assert.Contains("RechargeNo: " + id, receipt);
+            Assert.Contains("Amount: HKD 50.00", receipt);
         }
 
         [Fact]
@@ -276,7 +283,7 @@ namespace Tests
         [Fact]
         public void NoChargeInThePauseAroundTheCutoff()
         {
-            u.CutoffTime = DateTime.Now.AddSeconds(20);
+            u.CutoffTime = DateTime.Now; // its minute: from 30 s before to 60 s after it, whatever the hour
             int checks = k.Recorded("CheckInvoiceByOctopus").Length;
             js.OctopusCharge("105#10#7#tok-pause");
             Assert.StartsWith("非常抱歉，當前處於上數中", (string)Queued("ShowFailResult")[0]);

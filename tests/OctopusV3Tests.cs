@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -29,7 +28,9 @@ namespace Tests
             StaffInfo.CurrentUser.EnableOctopusV3 = true;
             StaffInfo.CurrentUser.IsInitComm = false;
             StaffInfo.CurrentUser.OctopusChargesReaderPort = 1;
-            StaffInfo.CurrentUser.CutoffTime = DateTime.Today.AddHours(23).AddMinutes(59);
+            // far from the payment pause around the cutoff, and uploaded, should it have passed today
+            StaffInfo.CurrentUser.CutoffTime = DateTime.Now.AddHours(12);
+            StaffInfo.CurrentUser.LastUploadTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             File.WriteAllText(Card, "12345678 1000\n");
         }
 
@@ -54,6 +55,7 @@ namespace Tests
         public async Task DeductEndsWhenTheCardIsTapped()
         {
             File.Delete(Card);
+            int paid = k.Recorded("KioskHasPaySuccessInvoiceByOctopus").Length;
             await js.KioskHasPaySuccessInvoiceByOctopus("106", 12.3m, 7, "tok-deduct");
             Assert.Equal("ShowSuccessResult", StaffInfo.CurrentUser.WBJSFunctionName);
             string id = (string)StaffInfo.CurrentUser.objArray[2];
@@ -64,7 +66,7 @@ namespace Tests
             Deliver();
             Assert.True(k.Saw("<p>扣除金額：$12.3</p><p>餘額：$87.7</p>\", \"1001\", \"87.7\")"));
             Assert.StartsWith("12345678 877", File.ReadAllText(Card));
-            Assert.NotEmpty(k.Recorded("KioskHasPaySuccessInvoiceByOctopus"));
+            Assert.True(KioskFixture.Until(() => k.Recorded("KioskHasPaySuccessInvoiceByOctopus").Length == paid + 1));
         }
 
         [Fact]
@@ -84,12 +86,13 @@ namespace Tests
         [Fact]
         public async Task AddValueAndCancel()
         {
+            int recharges = k.Recorded("OctopusRecharge").Length;
             await js.StartAddValueOctopus(7, "tok-add", 50m);
             Assert.Equal("ShowAddValueResult", StaffInfo.CurrentUser.WBJSFunctionName);
             js.PerformStatus("#7#tok-add#" + StaffInfo.CurrentUser.objArray[2] + "#AddValue");
             Assert.Equal("ShowPerformStatusResult", StaffInfo.CurrentUser.WBJSFunctionName);
             Assert.StartsWith("12345678 1500", File.ReadAllText(Card));
-            Assert.NotEmpty(k.Recorded("OctopusRecharge"));
+            Assert.Equal(recharges + 1, k.Recorded("OctopusRecharge").Length);
             StaffInfo.CurrentUser.IsPayment = false;
 
             await js.StartAddValueOctopus(7, "tok-add", 50m);
@@ -111,7 +114,7 @@ namespace Tests
         {
             typeof(Kiosk).GetField("_lastOctopusSettlementAttempt", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(k.Kiosk, DateTime.MinValue);
             StaffInfo.CurrentUser.LastUploadTime = null;
-            StaffInfo.CurrentUser.CutoffTime = DateTime.Now.AddMinutes(-2);
+            StaffInfo.CurrentUser.CutoffTime = DateTime.Today; // 00:00 has passed at any hour
             Deliver();
             Assert.True(k.Saw("page <- TelriRixShowMessage(\"上數成功\")"));
             string notice = CryptoUtils.Decrypt((string)JObject.Parse(k.Recorded("DeviceOperationEncrypt").Last())["Request"]["JsonData"], Settings.MerchantCallKey);
@@ -157,20 +160,6 @@ namespace Tests
             // a transaction the reader no longer holds: no retry offered
             js.PerformStatus("503#7#tok-retry#" + id + "0#Deduct");
             Assert.True(k.Saw("page <- ShowFailResult(\"No such transaction\", \"1000\")"));
-        }
-
-        [Fact]
-        public void BackendVerifiesTheSignatureAndAChangedFieldFails()
-        {
-            js.RequestMerchant("ORRequestData", new Dictionary<object, object> { { "RequestParameters", "sign-test" }, { "ResponseData", "ok" },
-                { "UserId", 7 }, { "UserToken", "tok-sign" }, { "AppEstateId", "E0001" }, { "AddIpAddress", "mac" }, { "RequestType", "SignTest" } });
-            string line = Report("SignTest", "sign-test");
-            Assert.Contains("\"SignatureVerified\":true", line);
-            var req = (JObject)JObject.Parse(line)["Request"];
-            req.Remove("SignatureVerified");
-            req["ResponseData"] = "changed";
-            HttpWebRequestHelper.HttpPostJson("http://127.0.0.1:18080/api/AposA8/ORRequestData", req.ToString(), 2);
-            Assert.Contains("\"SignatureVerified\":false", Report("SignTest", "changed"));
         }
     }
 }

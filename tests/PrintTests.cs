@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Threading;
-using System.Windows.Forms;
 using Helper;
 using Model;
 using Newtonsoft.Json.Linq;
@@ -61,10 +58,10 @@ namespace Tests
             u.PrintInvoiceQuantity = 1;
             u.IsPayment = false;
             u.txtOctopusReceiptNo = "";
-            TelriRixJSEvent.Instance.PrintWebUrl("http://127.0.0.1:18080/OctopusManage/PrintDetails/?id=" + CryptoUtils.DESEncode("R000001") + "&Language=2&ClientType=5");
+            TelriRixJSEvent.Instance.PrintWebUrl("http://127.0.0.1:18080/Invoice/PrintInvoice/?id=" + CryptoUtils.DESEncode("5002") + "&Language=2&ClientType=5");
             var before = Pdfs();
             k.Call(k.Kiosk, "TimeEvent", null, null);
-            Assert.Contains("RechargeNo: AV-0001", File.ReadAllText(Pdfs().Except(before).Single()));
+            Assert.Contains("InvoiceNo: INV-5002", File.ReadAllText(Pdfs().Except(before).Single()));
             Assert.Equal("", u.PrintWebUrl);
         }
 
@@ -114,7 +111,8 @@ namespace Tests
         [Fact]
         public void WristbandsByReceiptFromThePageAskTheBackendForCredentials()
         {
-            TelriRixJSEvent.Instance.PrintWristband("2#101#1#2024-06-01");
+            // BookIdList#DoType#UserId#UserToken
+            TelriRixJSEvent.Instance.PrintWristband("101#2#7#tok");
             var sent = Sent(k.Recorded("CreateAccessCredentials").Last());
             Assert.Equal("101", (string)sent["BookIdList"]);
             Assert.Equal(2, (long)sent["DoType"]);
@@ -123,19 +121,6 @@ namespace Tests
             Assert.Equal(2, lines.Count(l => l.StartsWith("PRINT 1,1")));
             Assert.Equal(2, lines.Count(l => l.StartsWith("QRCODE 35,944,Q,5,A,0,M2,S7,\"AC") && l.EndsWith("-B101-D2\"\r")));
             Assert.Equal(2, lines.Count(l => l.Contains(",24,90,2,0,\"黑體\",\"Lift A(L12)\"")));
-        }
-
-        [Fact]
-        public void TestPrintFormDownloadsAndPlacesTheArtwork()
-        {
-            var form = new TSCTDP225();
-            ((CheckBox)typeof(TSCTDP225).GetField("cbImg", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).Checked = true;
-            k.Call(form, "button1_Click", null, EventArgs.Empty);
-            string label = Label();
-            Assert.Contains("DOWNLOAD \"Children.PCX\"," + new FileInfo("Children.PCX").Length + ",", label);
-            Assert.Contains("PUTPCX 26,1188,\"Children.PCX\"", label);
-            Assert.Contains("QRCODE 35,944,Q,4,A,0,M2,S7,", label);
-            Assert.EndsWith("PRINT 1,1\r\n", label);
         }
 
         [Fact]

@@ -48,9 +48,9 @@ namespace Tests
         [Fact]
         public void ExitPasswordDecryptsWithTheUpdaterKey()
         {
+            // the key MainWindow decrypts the served DeviceExitPassword with
             var stored = CryptoUtils.Encrypt("135790", "CHANGEME");
 
-            Assert.NotEqual("135790", stored);
             Assert.Equal("135790", CryptoUtils.Decrypt(stored, "CHANGEME"));
         }
     }

@@ -379,7 +379,7 @@ namespace SoldaTro
                 //獲取LogFile，只取出HasPaySuccessInvoiceByOctopus的信息，再呼叫API去Update
                 string LogFolderPath = Settings.LogFolderPath;
                 string seachPattern = "RequestData*.txt";
-                var FilesList = Directory.EnumerateFiles(LogFolderPath, seachPattern).ToList();
+                var FilesList = Directory.EnumerateFiles(LogFolderPath, seachPattern);
                 List<string> JsonList = new List<string>();
                 if (FilesList != null && FilesList.Count() > 0)
                 {
@@ -400,9 +400,10 @@ namespace SoldaTro
                                 }
                             }
                         }
+                        //讀完後刪除檔案
+                        File.Delete(filePath);
                     }
                 }
-                bool sent = true;
                 if (JsonList != null && JsonList.Count > 0)
                 {
                     foreach (string requestData in JsonList)
@@ -413,12 +414,9 @@ namespace SoldaTro
                         if (string.IsNullOrWhiteSpace(ret))
                         {
                             Log.Instance.SaveLogAtByFtp(Helper.LogType.TransactionDataInterface, requestData);
-                            sent = false;
                         }
                     }
                 }
-                //全部重送成功後才刪除檔案，失敗則保留待下次重送
-                if (sent) FilesList.ForEach(File.Delete);
                 InterfaceisRunning = false;
             }
             catch (Exception ex)
@@ -510,7 +508,6 @@ namespace SoldaTro
                 ArrayList fileList = new ArrayList();
                 string UploadPath = ConfigurationManager.AppSettings.Get("UploadPath");
                 string Old_UploadPath = ConfigurationManager.AppSettings.Get("Old_UploadPath");
-                Directory.CreateDirectory(Old_UploadPath);
                 DirectoryInfo DirInfo = new DirectoryInfo(UploadPath);
 
                 if (DirInfo != null && DirInfo.Exists == true)
@@ -547,7 +544,6 @@ namespace SoldaTro
                 // Upload文件夾的内容
                 string LogFolderPath = ConfigurationManager.AppSettings.Get("LogFolderPath");
                 string Old_LogFolderPath = ConfigurationManager.AppSettings.Get("Old_LogFolderPath");
-                Directory.CreateDirectory(Old_LogFolderPath);
 
                 DirectoryInfo LogDirInfo = new DirectoryInfo(LogFolderPath);
                 if (LogDirInfo != null && LogDirInfo.Exists == true)
@@ -598,7 +594,6 @@ namespace SoldaTro
                 if (fileNameList != null && fileNameList.Count() > 0)
                 {
                     string filePath = Settings.DownloadPath;
-                    Directory.CreateDirectory(filePath);
 
                     // Download文件夹如果有文件，转移到Old_Download文件夹内
                     if (Directory.Exists(filePath))

@@ -518,13 +518,13 @@ namespace SoldaTro
                     Int32 NumPollsRequired = 0;
                     Int32 retv = 0;//操作八达通返回值
                     Boolean IsLedOn = false;
-                    // At most 60 PerformAction calls, stopping at the first that returns 1 or -1
-                    // (failed). The shown loop has no delay between calls.
+                    // At most 60 PerformAction calls, stopping at the first that returns 1. The
+                    // shown loop has no delay between calls.
                     for (int i = 0; i < 60; i++)
                     {
                         #region 查询八达通信息
                         retv = ORInstance.PerformAction(HostTransID, ref CardData, ref LastError, ref LastWarning, ref NumPollsRequired, ref IsLedOn);
-                        if (retv != 0)
+                        if (retv == 1)
                         {
                             break;
                         }
@@ -580,7 +580,7 @@ namespace SoldaTro
                     {
                         object[] objArrayC = new object[]
 {
-                                        PublishFunction.FormatErrMsg(LastWarning, "讀取八達通卡失敗，請重試"),
+                                        !string.IsNullOrWhiteSpace(LastWarning)?LastWarning:"讀取八達通卡失敗，請重試",
                                         Convert.ToInt32(State.Code.ERROR).ToString()
 };
                         StaffInfo.CurrentUser.WBJSFunctionName = "ShowFailResult";
@@ -591,7 +591,7 @@ namespace SoldaTro
                 {
                     object[] objArrayC = new object[]
                             {
-                                        PublishFunction.FormatErrMsg(LastWarning, "獲取八達通查詢編號失敗，請檢查電腦與八達通機的連接狀態"),
+                                        !string.IsNullOrWhiteSpace(LastWarning)?LastWarning:"獲取八達通查詢編號失敗，請檢查電腦與八達通機的連接狀態",
                                         Convert.ToInt32(State.Code.ERROR).ToString()
                             };
                     StaffInfo.CurrentUser.WBJSFunctionName = "ShowFailResult";

@@ -28,6 +28,10 @@ namespace SoldaTro
         /// </summary>
         private string PerformAction, HInvoiceIdList, TransID, UserToken, ChargeType;
         private long UserId;
+        /// <summary>
+        /// 伺服器（HandheldSameTransaction）發起的交易號，其狀態由伺服器 API 查詢
+        /// </summary>
+        private readonly HashSet<string> ServerTransIDs = new HashSet<string>();
         private TelriRixJSEvent sb => this;
 
         /// <summary>

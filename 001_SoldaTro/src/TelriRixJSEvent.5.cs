@@ -489,7 +489,7 @@ namespace SoldaTro
             long receiptDetail = Convert.ToInt64(PrintCode.Split('#')[1]);
             long qty = Convert.ToInt64(PrintCode.Split('#')[2]);
             string nowDate = PrintCode.Split('#')[3];
-            TaskPrintWristband(Convert.ToInt64(printType), qty, nowDate, receiptDetail.ToString());
+            TaskPrintWristband(receiptDetail, qty, nowDate, printType);
             #endregion
         }
         #endregion

@@ -426,6 +426,7 @@ namespace SoldaTro
                     // A null or non-JSON ApiData, or an empty StateList, throws here and is
                     // reported as "數據異常".
                     PaymentRequestResult PaymentRequestResult = JsonConvert.DeserializeObject<PaymentRequestResult>(ApiData);
+                    ServerTransIDs.Add(PaymentRequestResult.ResultData?.TransID);
 
                     // 1001 means the server accepted the payment and the reader step runs. 1130
                     // returns the raw data to the page with the Error code. Any other code shows a
@@ -549,8 +550,8 @@ namespace SoldaTro
                     }
                 }
 
-                // 本地 V3 八達通機：以本次參數輪詢機器；否則查詢伺服器 API
-                if (StaffInfo.CurrentUser.EnableOctopusV3)
+                // 本地 V3 八達通機發起的交易：以本次參數輪詢機器；伺服器發起的交易（OctopusChargeV3）或未用 V3：查詢伺服器 API
+                if (StaffInfo.CurrentUser.EnableOctopusV3 && !ServerTransIDs.Contains(TransID))
                 {
                     this.PerformAction = TransType; this.UserId = UserId; this.UserToken = UserToken;
                     this.HInvoiceIdList = InvoiceIdList; this.TransID = TransID; this.ChargeType = ChargeType;

@@ -38,9 +38,6 @@ namespace Updater
 
                 string zipPath = Path.Combine(sourcePath, "temp.zip");
                 string unZipPath = Path.Combine(targetPath, "temp");
-                string backupPath = Path.Combine(sourcePath, "backup");
-                if (Directory.Exists(backupPath)) Directory.Delete(backupPath, true);
-                Directory.CreateDirectory(backupPath);
 
                 zip.UnpackAll(zipPath, unZipPath, (double num) => { pBar.Dispatcher.Invoke(() => { pBar.Value = num; }); });
 

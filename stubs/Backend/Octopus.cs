@@ -1,5 +1,5 @@
 // Stand-in for the merchant interface's Octopus V2 calls (TelriRixJSEvent.2-.5): invoice check, receipt
-// sequence numbers, paid invoices and recharges; invoices come from data.octopus.json, paid ones are kept in memory.
+// sequence numbers, paid invoices and recharges; invoices come from data.octopus.json, paid ones and recharges are kept in memory.
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
@@ -11,6 +11,7 @@ namespace Backend
     {
         static int octopusSequence, octopusRecharge;
         static readonly HashSet<string> paidInvoices = new HashSet<string>();
+        static readonly JObject recharges = new JObject();
 
         /// <summary>JsonData as the kiosk DES-encodes it with its MasterSecretCode.</summary>
         static JObject Decoded(JObject req) => JObject.Parse(Helper.CryptoUtils.DESDecode((string)req["JsonData"], (string)data["OctopusSecretCode"]));
@@ -41,7 +42,13 @@ namespace Backend
             soap["OctopusRecharge"] = r =>
             {
                 JObject p = Decoded(r);
-                lock (paidInvoices) return Ok(new { ResultType = 1, ChargeTime = p["AddTime"], OctopusSequenceNo = p["OctopusReceiptNo"], OctopusRechargeId = "R" + (++octopusRecharge).ToString("D6") });
+                lock (paidInvoices)
+                {
+                    string id = "R" + (++octopusRecharge).ToString("D6");
+                    // kept for the add-value receipt (PrintDetails); the amount is in tenths of a dollar
+                    recharges[id] = new JObject { ["RechargeNo"] = id, ["Amount"] = "HKD " + (((int?)p["AmountOfRecharge"] ?? 0) / 10m).ToString("0.00"), ["Time"] = p["AddTime"], ["ReceiptNo"] = p["OctopusReceiptNo"] };
+                    return Ok(new { ResultType = 1, ChargeTime = p["AddTime"], OctopusSequenceNo = p["OctopusReceiptNo"], OctopusRechargeId = id });
+                }
             };
         }
     }

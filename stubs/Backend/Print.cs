@@ -36,7 +36,7 @@ namespace Backend
             bool invoice = path.Contains("/Invoice/PrintInvoice");
             if (!invoice && !path.Contains("/OctopusManage/PrintDetails")) return null;
             string id = Helper.CryptoUtils.DESDecode(query["id"] ?? "", (string)data["MasterSecretCode"]);
-            var found = (invoice ? new[] { data["Invoices"]?[id], data["OctopusInvoices"]?[id] } : new[] { data["Recharges"]?[id] }).OfType<JContainer>().ToList();
+            var found = (invoice ? new[] { data["Invoices"]?[id], data["OctopusInvoices"]?[id] } : new[] { recharges[id] }).OfType<JContainer>().ToList();
             string rows = found.Count == 0 ? "<p>No record for " + WebUtility.HtmlEncode(id) + "</p>"
                 : string.Concat(found.SelectMany(t => t.DescendantsAndSelf().OfType<JProperty>()).Where(x => x.Value is JValue).Select(x => "<p>" + x.Name + ": " + WebUtility.HtmlEncode(x.Value.ToString()) + "</p>"));
             return "<html><head><title>Receipt</title></head><body><h1>" + (invoice ? "Receipt" : "Add Value Receipt") + "</h1><p>Id: " + WebUtility.HtmlEncode(id)

@@ -43,6 +43,12 @@ namespace CefSharp.WinForms
                 {
                     using (var web = new WebClient { Encoding = Encoding.UTF8 }) page = web.DownloadString(url);
                 }
+                catch (WebException ex) when (ex.Response != null)
+                {
+                    // as Chromium, an HTTP error response is shown as the page it sent
+                    using (var body = new StreamReader(ex.Response.GetResponseStream(), Encoding.UTF8)) page = body.ReadToEnd();
+                    Console.WriteLine("page load failed: " + url + ": " + ex.Message);
+                }
                 catch (Exception ex)
                 {
                     page = ex.Message;
