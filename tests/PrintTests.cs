@@ -21,7 +21,7 @@ namespace Tests
         {
             k = fixture;
             if (File.Exists(Spool)) File.Delete(Spool);
-            u.EnableOctopus = false;
+            u.EnableOctopus = u.IsUseA8Pay = false; // no settlement on the ticks
             u.AppMerchantId = "M0001";
             u.WBJSFunctionName = "ShowSuccessResult";
             u.objArray = new object[] { "paid", "1001" };
