@@ -283,7 +283,7 @@ namespace Tests
         [Fact]
         public void NoChargeInThePauseAroundTheCutoff()
         {
-            u.CutoffTime = DateTime.Now; // its minute: from 30 s before to 60 s after it, whatever the hour
+            u.CutoffTime = DateTime.Now; // now is 0-60 s past the cutoff minute, inside its pause (30 s before to 60 s after)
             int checks = k.Recorded("CheckInvoiceByOctopus").Length;
             js.OctopusCharge("105#10#7#tok-pause");
             Assert.StartsWith("非常抱歉，當前處於上數中", (string)Queued("ShowFailResult")[0]);
