@@ -74,6 +74,9 @@ namespace Tests
         /// <summary>Waits up to the given time for a console line that contains the text.</summary>
         public bool Saw(string text, int ms = 5000) => Until(() => Output.ToString().Contains(text), ms);
 
+        /// <summary>The PDFs the printer stand-in has spooled.</summary>
+        public static string[] Pdfs() => Directory.GetFiles("data/spool", "*.pdf");
+
         /// <summary>The backend's recorded requests named so.</summary>
         public string[] Recorded(string name) =>
             File.Exists(Requests) ? File.ReadAllLines(Requests).Where(l => l.Contains("\"Name\":\"" + name + "\"")).ToArray() : new string[0];

@@ -173,9 +173,9 @@ namespace Tests
             // the add-value receipt, printed on the next tick, shows the recharge the backend took
             string id = u.OctopusRechargeId;
             u.AutoPrint = true;
-            var before = Directory.GetFiles("data/spool", "*.pdf");
+            var before = KioskFixture.Pdfs();
             Tick();
-            string receipt = File.ReadAllText(Directory.GetFiles("data/spool", "*.pdf").Except(before).Single());
+            string receipt = File.ReadAllText(KioskFixture.Pdfs().Except(before).Single());
             Assert.Contains("RechargeNo: " + id, receipt);
             Assert.Contains("Amount: HKD 50.00", receipt);
         }

@@ -27,7 +27,6 @@ namespace Tests
             u.objArray = new object[] { "paid", "1001" };
         }
 
-        static string[] Pdfs() => Directory.Exists("data/spool") ? Directory.GetFiles("data/spool", "*.pdf") : new string[0];
         static string Label() => File.Exists(Spool) ? File.ReadAllText(Spool) : "";
         static JObject Sent(string line) => JObject.Parse((string)JObject.Parse(line)["Request"]["JsonData"]);
 
@@ -42,9 +41,9 @@ namespace Tests
             u.txtOctopusReceiptNo = "R0001";
             u.txtInvoiceId = "5001";
             u.OctopusParameters = new OctopusParam { OctopusReceiptNo = "R0001", InvoiceIdList = "5001" };
-            var before = Pdfs();
+            var before = KioskFixture.Pdfs();
             k.Call(k.Kiosk, "TimeEvent", null, null);
-            var printed = Pdfs().Except(before).ToArray();
+            var printed = KioskFixture.Pdfs().Except(before).ToArray();
             Assert.Equal(2, printed.Length);
             Assert.All(printed, f => Assert.Contains("InvoiceNo: INV-5001", File.ReadAllText(f)));
             Assert.Equal("R0001", (string)Sent(k.Recorded("AddPrintRecord").Last())["OctopusReceiptNo"]);
@@ -59,9 +58,9 @@ namespace Tests
             u.IsPayment = false;
             u.txtOctopusReceiptNo = "";
             TelriRixJSEvent.Instance.PrintWebUrl("http://127.0.0.1:18080/Invoice/PrintInvoice/?id=" + CryptoUtils.DESEncode("5002") + "&Language=2&ClientType=5");
-            var before = Pdfs();
+            var before = KioskFixture.Pdfs();
             k.Call(k.Kiosk, "TimeEvent", null, null);
-            Assert.Contains("InvoiceNo: INV-5002", File.ReadAllText(Pdfs().Except(before).Single()));
+            Assert.Contains("InvoiceNo: INV-5002", File.ReadAllText(KioskFixture.Pdfs().Except(before).Single()));
             Assert.Equal("", u.PrintWebUrl);
         }
 
