@@ -8,11 +8,12 @@ using Xunit;
 
 namespace Tests
 {
-    // The A8 terminal's EFT-ECR reply check (002), a frame after leftover bytes included.
+    // The A8 terminal's EFT-ECR reply check (002), a frame after leftover bytes included; its log's
+    // time stamps.
     public class LibraryFramingTests
     {
         static object Call(Type type, object target, string name, params object[] args) =>
-            type.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance,
+            type.GetMethod(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance,
                 null, args.Select(a => a.GetType()).ToArray(), null).Invoke(target, args);
 
         static string A8Frame(string payload) =>
@@ -31,6 +32,15 @@ namespace Tests
             Assert.Null(check(json));                          // no '@' at all
             // the tail of an earlier cut-off frame still in the buffer before the resent frame
             Assert.Equal(json, check("5,\"MSG\":\"x\"}" + frame));
+        }
+
+        [Fact]
+        public void A8LogStampsAMessageOfLineBreaksOnly()
+        {
+            var debug = typeof(ComPortController).Assembly.GetType("EFTECRCOMDLL.Debug");
+
+            Assert.EndsWith("] : ", (string)Call(debug, null, "TimeStamp", "\r\n"));
+            Assert.EndsWith("] : <<  >>", (string)Call(debug, null, "TimeStampTitle", "\n"));
         }
     }
 }

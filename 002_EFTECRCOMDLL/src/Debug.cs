@@ -114,12 +114,13 @@ namespace EFTECRCOMDLL
         }
 
         /// <summary>
-        /// Throws on an empty string, because message[0] is read before any length check.
+        /// Leading line breaks are written on their own; a message made only of them leaves an
+        /// empty stamped line.
         /// </summary>
         public static string TimeStamp(string message)
         {
             //Strip any leading CrLf to start on a new line, and report they were removed
-            while (message[0]=='\r' || message[0]=='\n')
+            while (message.Length > 0 && (message[0]=='\r' || message[0]=='\n'))
             {
                 Write(message[0].ToString());
                 message = message.Substring(1, message.Length - 1);
@@ -134,7 +135,7 @@ namespace EFTECRCOMDLL
         public static string TimeStampTitle(string title)
         {
             //Strip any leading CrLf to start on a new line, and report they were removed
-            while (title[0] == '\r' || title[0] == '\n')
+            while (title.Length > 0 && (title[0] == '\r' || title[0] == '\n'))
             {
                 Write(title[0].ToString());
                 title = title.Substring(1, title.Length - 1);
