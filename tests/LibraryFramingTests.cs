@@ -1,15 +1,18 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using EFTECRCOMDLL;
+using Helper;
 using Xunit;
 
 namespace Tests
 {
     // The A8 terminal's EFT-ECR reply check (002), a frame after leftover bytes included; its log's
-    // time stamps.
+    // time stamps; the protocols the SOAP helper (003) leaves enabled.
     public class LibraryFramingTests
     {
         static object Call(Type type, object target, string name, params object[] args) =>
@@ -41,6 +44,15 @@ namespace Tests
 
             Assert.EndsWith("] : ", (string)Call(debug, null, "TimeStamp", "\r\n"));
             Assert.EndsWith("] : <<  >>", (string)Call(debug, null, "TimeStampTitle", "\n"));
+        }
+
+        [Fact]
+        public void SoapCallLeavesSsl3Disabled()
+        {
+            HttpWebRequestHelper.CreateHttpResponse("http://127.0.0.1:1/IoTService.svc", "IIoTService",
+                new Dictionary<object, object> { { "JsonData", "{}" } }, "DeviceOperation", 2000);
+
+            Assert.Equal((SecurityProtocolType)0, ServicePointManager.SecurityProtocol & SecurityProtocolType.Ssl3);
         }
     }
 }

@@ -68,7 +68,7 @@ namespace Helper
                 pars = pars + "--parameters:" + interParameters;
 
                 //发送请求
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                 ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback((sender, certificate, chain, sslPolicyErrors) => { return sslPolicyErrors == SslPolicyErrors.None; });
                 ServicePointManager.CheckCertificateRevocationList = false;
                 ServicePointManager.DefaultConnectionLimit = 512;
@@ -185,7 +185,7 @@ namespace Helper
                 webRequest.Timeout = 10000;
                 webRequest.GetRequestStream().Write(buf, 0, buf.Length);
 
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                 ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback((sender, certificate, chain, sslPolicyErrors) => { return sslPolicyErrors == SslPolicyErrors.None; });
                 ServicePointManager.CheckCertificateRevocationList = false;
                 ServicePointManager.DefaultConnectionLimit = 512;
