@@ -53,5 +53,13 @@ namespace Tests
 
             Assert.Equal("135790", CryptoUtils.Decrypt(stored, "CHANGEME"));
         }
+
+        [Fact]
+        public void ExitPasswordThatDoesNotDecryptGivesNoPassword()
+        {
+            // served unencrypted, or encrypted with another key
+            Assert.Null(CryptoUtils.Decrypt("135790", "CHANGEME"));
+            Assert.Null(CryptoUtils.Decrypt(CryptoUtils.Encrypt("135790", "OTHERKEY"), "CHANGEME"));
+        }
     }
 }

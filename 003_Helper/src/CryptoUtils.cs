@@ -35,7 +35,7 @@ namespace Helper
             }
             catch (System.Exception e)
             {
-                return e.Message;
+                throw;
             }
         }
 
@@ -67,7 +67,7 @@ namespace Helper
             }
             catch (System.Exception e)
             {
-                return e.Message;
+                return null;
             }
         }
 
