@@ -80,7 +80,7 @@ namespace Helper
 
         public void SaveLogAt(Exception ex, LogType logType, string Parameter)
         {
-            string innerMessage = "ssss";
+            string innerMessage = string.Empty;
 
             if (ex.InnerException != null)
             {
@@ -95,7 +95,7 @@ namespace Helper
                 innerMessage += ex.InnerException.Message;
             }
 
-            string message = string.Format("{0}\r\n{1}\r\n{2}\r\n{3}", ex.Message, ex.Source, ex.StackTrace, innerMessage);
+            string message = string.Format("{0}\r\n{1}\r\n{2}\r\n{3}\r\n{4}", Parameter, ex.Message, ex.Source, ex.StackTrace, innerMessage);
 
             SaveLog(message, logType, ConfigBasePath);
         }
@@ -113,7 +113,7 @@ namespace Helper
 
         public void SaveLog(Exception ex, string basePath)
         {
-            string innerMessage = "ssss";
+            string innerMessage = string.Empty;
 
             if (ex.InnerException != null)
             {
@@ -135,7 +135,7 @@ namespace Helper
 
         public void SaveLog(Exception ex, string errMessage, string basePath)
         {
-            string innerMessage = "ssss";
+            string innerMessage = string.Empty;
 
             if (ex.InnerException != null)
             {
@@ -150,14 +150,14 @@ namespace Helper
                 innerMessage += ex.InnerException.Message;
             }
 
-            string message = string.Format("{0}\r\n{1}\r\n{2}\r\n{3}", ex.Message, ex.Source, ex.StackTrace, innerMessage);
+            string message = string.Format("{0}\r\n{1}\r\n{2}\r\n{3}\r\n{4}", errMessage, ex.Message, ex.Source, ex.StackTrace, innerMessage);
 
             SaveLog(message, LogType.GrossError, basePath);
         }
 
         public void SaveLog(Exception ex, LogType logType, string basePath)
         {
-            string innerMessage = "ssss";
+            string innerMessage = string.Empty;
 
             if (ex.InnerException != null)
             {
