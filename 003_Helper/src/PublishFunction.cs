@@ -16,8 +16,8 @@ namespace Helper
             Byte dec = 0;
             Byte v1, v0;
             int temp = 0;
-            v1 = System.Text.Encoding.ASCII.GetBytes(v.Substring(0, 1))[0];
-            v0 = System.Text.Encoding.ASCII.GetBytes(v.Substring(1, 1))[0];
+            v1 = System.Text.Encoding.ASCII.GetBytes(v.ToUpper().Substring(0, 1))[0];
+            v0 = System.Text.Encoding.ASCII.GetBytes(v.ToUpper().Substring(1, 1))[0];
 
             temp = (v1 >= System.Text.Encoding.ASCII.GetBytes("A")[0]) ? (v1 - System.Text.Encoding.ASCII.GetBytes("A")[0] + 10) : (v1 - System.Text.Encoding.ASCII.GetBytes("0")[0]);
             temp = temp * 16 + ((v0 >= System.Text.Encoding.ASCII.GetBytes("A")[0]) ? (v0 - System.Text.Encoding.ASCII.GetBytes("A")[0] + 10) : (v0 - System.Text.Encoding.ASCII.GetBytes("0")[0]));

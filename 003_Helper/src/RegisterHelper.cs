@@ -50,6 +50,8 @@ namespace Helper
         {
             string[] SubKeyNames;
             RegistryKey htmlRoot = root.OpenSubKey(subKey, true);
+            if (htmlRoot == null)
+                return;
             SubKeyNames = htmlRoot.GetSubKeyNames();
             foreach (string name in SubKeyNames)
             {
