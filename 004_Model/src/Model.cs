@@ -2282,7 +2282,7 @@ namespace Model
         /// <summary>
         /// ID或参数为空
         /// </summary>
-        public const int EmptyDetailError = 1004;
+        public const int EmptyDetailError = 2002;
 
         /// <summary>
         /// SQL执行查询后结果为空
@@ -2292,6 +2292,6 @@ namespace Model
         /// <summary>
         /// SQL执行查询后结果为空
         /// </summary>
-        public const int EmptyListError = 1005;
+        public const int EmptyListError = 2003;
     }
 }
