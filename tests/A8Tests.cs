@@ -373,5 +373,36 @@ namespace Tests
                 OBDEVANInvoke.ClosePort();
             }
         }
+
+        [Fact]
+        public void SposRequestLengthCountsTheUtf8BytesOfANonAsciiName()
+        {
+            using (new Pty("A8SPOS", otherLink: "A8SPOS.term"))
+            using (var terminal = Open("A8SPOS.term"))
+            {
+                Assert.True(OBDEVANInvoke.OpenPort("A8SPOS"));
+                string request = "{\"name\":\"spos.pin\",\"payload\":{\"username\":\"收銀員\",\"password\":\"1234\"}}", reply = "{\"name\":\"spos.pin\",\"result\":200}";
+                byte[] sentBody = Encoding.UTF8.GetBytes(request), body = Encoding.UTF8.GetBytes(reply);
+                var sent = Task.Run(() => OBDEVANInvoke.SendData(request, 300));
+                Assert.Equal(new byte[] { 0xCA, 0x00, (byte)sentBody.Length }.Concat(sentBody).Concat(new byte[] { 0xFE }), Take(terminal, sentBody.Length + 4));
+                var frame = new byte[] { 0xCA, 0x00, (byte)body.Length }.Concat(body).ToArray();
+                terminal.Write(frame, 0, frame.Length);
+                Assert.Equal(reply, sent.Result);
+                OBDEVANInvoke.ClosePort();
+            }
+        }
+
+        [Fact]
+        public void SposOpeningThePortAgainReleasesTheOneOpenedBefore()
+        {
+            using (new Pty("A8SPOS", otherLink: "A8SPOS.term"))
+            {
+                Assert.True(OBDEVANInvoke.OpenPort("A8SPOS"));
+                var first = OBDEVANInvoke.serialport;
+                Assert.True(OBDEVANInvoke.OpenPort("A8SPOS"));
+                OBDEVANInvoke.ClosePort();
+                Assert.False(first.IsOpen);
+            }
+        }
     }
 }

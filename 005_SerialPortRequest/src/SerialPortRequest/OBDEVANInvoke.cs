@@ -28,6 +28,9 @@ namespace SerialPortRequest
         {
             try
             {
+                // A port still open from an earlier call is closed before the field is replaced,
+                // so it is not left held.
+                serialport?.Close();
                 serialport = new SerialPort();
                 serialport.PortName = PortName;//串口
                 serialport.BaudRate = 9600;//波特率
@@ -134,7 +137,7 @@ namespace SerialPortRequest
                     {
 
                         Serial_Log_Write("Request=>" + content);
-                        int ContentLen = content.Length;
+                        int ContentLen = System.Text.Encoding.UTF8.GetByteCount(content);
                         byte[] WriteContent = strToHexByte(StringToHexString(content, System.Text.Encoding.UTF8, ContentLen));
 
 
@@ -296,9 +299,8 @@ namespace SerialPortRequest
             try
             {
                 int minus = Minus;
-                // Length prefix is the character count split into a high and low byte, e.g. 300
-                // chars gives iA 1 and iB 44, framed as "CA 01 2C ...". It counts chars, not UTF-8
-                // bytes, so non-ASCII text gives a prefix smaller than the payload.
+                // Length prefix is the payload's UTF-8 byte count split into a high and low byte,
+                // e.g. 300 bytes gives iA 1 and iB 44, framed as "CA 01 2C ...".
                 int iA = minus / 256;
                 int iB = minus % 256;
 
