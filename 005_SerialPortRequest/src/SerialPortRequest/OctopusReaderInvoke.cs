@@ -511,7 +511,7 @@ namespace SerialPortRequest
 
 
         /// <summary>
-        /// Exceptions from loading or calling the native library are logged here, and 0 is still
+        /// Exceptions from loading or calling the native library are logged here, and -1 is
         /// returned for them.
         /// </summary>
         public int InitComm(string port)
@@ -523,6 +523,7 @@ namespace SerialPortRequest
             }
             catch (Exception ex)
             {
+                ret = -1;
                 Helper.Log.Instance.OctopusSaveLog(get_datetime() + ex.ToString(), DateTime.Now);
             }
             finally
@@ -662,15 +663,13 @@ namespace SerialPortRequest
                         dictObj.TryGetValue("result", out objResult);
                         if (objResult.ToString() == "fail")
                         {
-                            // result is set before "retry" is read. If "retry" is missing, the
-                            // unboxing cast throws and the catch leaves result at -1, but retry
-                            // and errorMsg are not updated.
+                            // A missing "retry" reads as false, and errorMsg is still read.
                             result = -1;
                             object objretry = false;
                             dictObj.TryGetValue("retry", out objretry);
                             // The cast only succeeds when the reply holds a JSON boolean; a string
                             // such as "true" throws here.
-                            retry = (bool)objretry;
+                            retry = objretry != null && (bool)objretry;
                             object objErrMsg = "";
                             dictObj.TryGetValue("errorMessage", out objErrMsg);
                             logMsg += string.Format("Response JSON errorMessage:${0}\r\n", objErrMsg);
