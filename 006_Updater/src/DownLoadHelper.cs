@@ -109,6 +109,7 @@ namespace Updater
             }
             catch(Exception ex)
             {
+                NLogger.Exception.Info(ex);
                 return 0;
             }
         }

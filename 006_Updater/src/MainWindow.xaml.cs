@@ -284,7 +284,9 @@ namespace Updater
             {
                 vm.Status = $"已下載:{zipCompleteSize} { zipUnit}/ {zipTotalSize} { zipUnit}";
                 vm.SpeedStr = "下載速度:" + speed.ToString("F2") + $"{zipUnit}/S";
-                vm.RemainStr = "剩餘時間:" + hour.ToString().PadLeft(2, '0') + ":" + minute.ToString().PadLeft(2, '0') + ":" + sec.ToString().PadLeft(2, '0');
+                // No measured progress (speed 0, or below 0 after a retried download) keeps the last estimate.
+                if (speed > 0)
+                    vm.RemainStr = "剩餘時間:" + hour.ToString().PadLeft(2, '0') + ":" + minute.ToString().PadLeft(2, '0') + ":" + sec.ToString().PadLeft(2, '0');
             });           
         }
 
@@ -310,6 +312,9 @@ namespace Updater
             }
             catch(Exception ex)
             {
+                NLogger.Exception.Info(ex);
+                vm.Status = "啟動POS程式失敗，如需協助，請聯絡職員。";
+                lb_Status.Foreground = new SolidColorBrush(Colors.Red);
                 return false;
             }
 
