@@ -360,34 +360,19 @@ namespace Tests
             using (var terminal = Open("A8SPOS.term"))
             {
                 Assert.True(OBDEVANInvoke.OpenPort("A8SPOS"));
-                string request = "{\"name\":\"spos.cancel\",\"token\":\"t\"}", reply = "{\"name\":\"spos.cancel\",\"result\":200,\"payload\":{\"msg\":\"成功\"}}";
+                string reply = "{\"name\":\"spos.cancel\",\"result\":200,\"payload\":{\"msg\":\"成功\"}}";
                 byte[] body = Encoding.UTF8.GetBytes(reply), ack = { 0xCA, 0x00, 0x01, 0x48 };
+                // the second request carries a cashier name typed in Chinese: its length counts UTF-8 bytes, not characters
+                foreach (var request in new[] { "{\"name\":\"spos.cancel\",\"token\":\"t\"}", "{\"name\":\"spos.pin\",\"payload\":{\"username\":\"收銀員\",\"password\":\"1234\"}}" })
                 foreach (var head in new[] { ack, ack.Concat(ack).ToArray(), new byte[0] })
                 {
+                    byte[] sentBody = Encoding.UTF8.GetBytes(request);
                     var sent = Task.Run(() => OBDEVANInvoke.SendData(request, 300));
-                    Assert.Equal(new byte[] { 0xCA, 0x00, (byte)request.Length }.Concat(Encoding.UTF8.GetBytes(request)).Concat(new byte[] { 0xFE }), Take(terminal, request.Length + 4));
+                    Assert.Equal(new byte[] { 0xCA, 0x00, (byte)sentBody.Length }.Concat(sentBody).Concat(new byte[] { 0xFE }), Take(terminal, sentBody.Length + 4));
                     var frame = head.Concat(new byte[] { 0xCA, 0x00, (byte)body.Length }).Concat(body).ToArray();
                     terminal.Write(frame, 0, frame.Length);
                     Assert.Equal(reply, sent.Result);
                 }
-                OBDEVANInvoke.ClosePort();
-            }
-        }
-
-        [Fact]
-        public void SposRequestLengthCountsTheUtf8BytesOfANonAsciiName()
-        {
-            using (new Pty("A8SPOS", otherLink: "A8SPOS.term"))
-            using (var terminal = Open("A8SPOS.term"))
-            {
-                Assert.True(OBDEVANInvoke.OpenPort("A8SPOS"));
-                string request = "{\"name\":\"spos.pin\",\"payload\":{\"username\":\"收銀員\",\"password\":\"1234\"}}", reply = "{\"name\":\"spos.pin\",\"result\":200}";
-                byte[] sentBody = Encoding.UTF8.GetBytes(request), body = Encoding.UTF8.GetBytes(reply);
-                var sent = Task.Run(() => OBDEVANInvoke.SendData(request, 300));
-                Assert.Equal(new byte[] { 0xCA, 0x00, (byte)sentBody.Length }.Concat(sentBody).Concat(new byte[] { 0xFE }), Take(terminal, sentBody.Length + 4));
-                var frame = new byte[] { 0xCA, 0x00, (byte)body.Length }.Concat(body).ToArray();
-                terminal.Write(frame, 0, frame.Length);
-                Assert.Equal(reply, sent.Result);
                 OBDEVANInvoke.ClosePort();
             }
         }
