@@ -61,7 +61,7 @@ namespace SoldaTro
         [DllImport(@"rwl.dll", EntryPoint = "_FirmUpg@4")]
         static extern int FirmUpg(string filename);
         [DllImport(@"rwl.dll", EntryPoint = "_DeferDeduct@12")]
-        static extern int DeferDeduct(byte State, long i, string AI);
+        static extern int DeferDeduct(byte State, int i, string AI);
         [DllImport(@"rwl.dll", EntryPoint = "_SendBlack@4")]
         static extern int SendBlack(string filename);
         [DllImport(@"rwl.dll", EntryPoint = "_GetExtraInfo@12")]
@@ -786,7 +786,7 @@ namespace SoldaTro
         /// <summary>
         /// Pass-through with no message or call log. -1 means a managed exception was caught.
         /// </summary>
-        public long DoDeferDeduct(byte State, long i, string AI)
+        public long DoDeferDeduct(byte State, int i, string AI)
         {
             try
             {
