@@ -555,12 +555,12 @@ namespace SoldaTro
                     {
                         bufPtr = Marshal.AllocHGlobal(1024);
                         string ShowMessageDoGetExtraInfo = "";
-                        DoGetExtraInfo(0, 1, bufPtr, out ShowMessageDoGetExtraInfo);
-                        // GetExtraInfo's result code is not checked, so the buffer is parsed
-                        // whatever it returned. The string is expected to be
-                        // "date,type,deviceID,...", for example "a,b,c" gives date "a", type "b"
-                        // and device ID "c".
-                        string xString = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(bufPtr);
+                        int ResultIdDoGetExtraInfo = DoGetExtraInfo(0, 1, bufPtr, out ShowMessageDoGetExtraInfo);
+                        // The buffer is read only when GetExtraInfo returned 0; after an error it
+                        // was not written, so "" is parsed and the catch below blanks the outputs.
+                        // The string is expected to be "date,type,deviceID,...", for example
+                        // "a,b,c" gives date "a", type "b" and device ID "c".
+                        string xString = ResultIdDoGetExtraInfo == 0 ? System.Runtime.InteropServices.Marshal.PtrToStringAnsi(bufPtr) : "";
                         LastAddValueDate = xString.Split(',')[0];
                         LastAddValueType = xString.Split(',')[1];
                         LastAddValueDeviceID = xString.Split(',')[2];
@@ -728,19 +728,27 @@ namespace SoldaTro
                         Helper.Log.Instance.OctopusSaveLog(DataRecord, DateTime.Now);
                     }
 
-                    // There is no inner catch here. A parse failure of the extra-info string
-                    // reaches the outer handler, so the method returns -1 and blank outputs even
-                    // though AddValue had already returned a value. The buffer is still freed by
-                    // the finally block.
+                    // As in DoDeduct, the buffer is read only when GetExtraInfo returned 0, and a
+                    // parse failure of the extra-info string only blanks the three outputs: the
+                    // value AddValue returned is still passed back. The buffer is freed by the
+                    // finally block.
                     IntPtr bufPtr = Marshal.AllocHGlobal(1024);
                     try
                     {
                         string ShowMessageDoGetExtraInfo = "";
-                        DoGetExtraInfo(0, 1, bufPtr, out ShowMessageDoGetExtraInfo);
-                        string xString = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(bufPtr);
+                        int ResultIdDoGetExtraInfo = DoGetExtraInfo(0, 1, bufPtr, out ShowMessageDoGetExtraInfo);
+                        string xString = ResultIdDoGetExtraInfo == 0 ? System.Runtime.InteropServices.Marshal.PtrToStringAnsi(bufPtr) : "";
                         LastAddValueDate = xString.Split(',')[0];
                         LastAddValueType = xString.Split(',')[1];
                         LastAddValueDeviceID = xString.Split(',')[2];
+                    }
+                    catch (Exception err)
+                    {
+                        Helper.Log.Instance.OctopusSaveLog(err.ToString(), DateTime.Now);
+                        ShowMessage = "";
+                        LastAddValueDate = "";
+                        LastAddValueType = "";
+                        LastAddValueDeviceID = "";
                     }
                     finally
                     {
