@@ -90,9 +90,10 @@ namespace SoldaTro
 
             TimeVerPollData mPollData = new TimeVerPollData();
 
-            // The return code and reply text are not checked; the polled values are used as filled
-            // in.
+            // A failed poll leaves the values unfilled (the time would read 2000-01-01), so it
+            // throws with the reader's message instead.
             int mIntData = octopusObj.DoTimeVer(ref mPollData, out mRtnData);
+            if (mIntData != 0) throw new InvalidOperationException("TimeVer " + mIntData + ": " + mRtnData);
 
             return StampToDateTime(mPollData.DevTime.ToString());
         }
@@ -105,6 +106,7 @@ namespace SoldaTro
             TimeVerPollData mPollData = new TimeVerPollData();
 
             int mIntData = octopusObj.DoTimeVer(ref mPollData, out mRtnData);
+            if (mIntData != 0) throw new InvalidOperationException("TimeVer " + mIntData + ": " + mRtnData);
 
             // The device id is returned in hex, for example 4660 becomes "1234".
             return StrToHex(mPollData.DevID.ToString());
