@@ -1354,8 +1354,7 @@ namespace SoldaTro
                         // attempts.
                         int timeoutTime = upgradeStr == "firmware" ? 120 : 600;
                         string ErrorResponseData = "";
-                        // Unlike AutoSettlePerform, a zero GetConfig result does not set flag
-                        // here.
+                        // As in AutoSettlePerform, a zero GetConfig result sets flag at once.
                         if (SerialPortRequest.OctopusReaderInvoke.ORInstance.GetConfig(ref ErrorResponseData) != 0)
                         {
                             int InitCommResult;
@@ -1370,6 +1369,14 @@ namespace SoldaTro
                                 System.Threading.Thread.Sleep(1000);
                             }
                         }
+                        else
+                        {
+                            flag = true;
+                        }
+                    }
+                    else
+                    {
+                        flag = true;
                     }
                     // Logged as a successful upgrade whenever the call returned 1, whatever flag
                     // ends up as.
