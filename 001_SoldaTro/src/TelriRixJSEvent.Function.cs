@@ -60,6 +60,7 @@ namespace SoldaTro
                         // stored on CurrentUser for the caller to invoke.
                         StaffInfo.CurrentUser.WBJSFunctionName = "ShowFailResult";
                         StaffInfo.CurrentUser.objArray = parameter;
+                        Data.RequestParameters = JsonConvert.SerializeObject(Parameters);
                         return;
                     }
                     else
@@ -123,6 +124,7 @@ namespace SoldaTro
                         object[] parameter = new[] { "非常抱歉，當前處於上數中，請閣下耐心等待" + TimeMsg + "（為保證上數文件中的記錄不丟失，在到達上數時間前後90秒內將暫時無法繳費）", Convert.ToInt32(Model.State.Code._1000).ToString() };
                         StaffInfo.CurrentUser.WBJSFunctionName = "ShowFailResult";
                         StaffInfo.CurrentUser.objArray = parameter;
+                        Data.RequestParameters = JsonConvert.SerializeObject(Parameters);
                         return;
                     }
                     else
@@ -198,8 +200,8 @@ namespace SoldaTro
                 DataM.Add("AddIpAddress", Data.Location);
                 DataM.Add("RequestType", "Deduct");
                 // The finally block runs on every exit, including the early returns after the
-                // failed port init and during the upload window. On those paths RequestParameters
-                // has not been set yet, so it is logged as null.
+                // failed port init and during the upload window, which set RequestParameters
+                // before they leave.
                 this.RequestMerchant("ORRequestData", DataM);
             }
         }

@@ -24,8 +24,8 @@ namespace SoldaTro
             Dictionary<string, object> pd = new Dictionary<string, object>();
             try
             {
-                // Serialized while pd is still empty, so the TransID added later is not part of
-                // RequestParameters.
+                // Serialized while pd is still empty; it is serialized again once the TransID is
+                // added.
                 op.RequestParameters = JsonConvert.SerializeObject(pd);
 
                 op.MasterSecret = Settings.MasterSecretCode;
@@ -90,9 +90,10 @@ namespace SoldaTro
                 string transID = OctopusReaderInvoke.ORInstance.Enquiry(ref responseData, ref note);
                 if (!string.IsNullOrWhiteSpace(transID))
                 {
-                    // The TransID is recorded in pd only after RequestParameters was serialized,
-                    // so it reaches the page through objArray but not the server report.
+                    // The TransID reaches the page through objArray and the server report through
+                    // RequestParameters.
                     pd.Add("TransID", transID);
+                    op.RequestParameters = JsonConvert.SerializeObject(pd);
 
                     StaffInfo.CurrentUser.WBJSFunctionName = "ShowEnquiryResult";
                     // The page's ShowEnquiryResult receives the prompt, the success code and the
@@ -219,6 +220,7 @@ namespace SoldaTro
                 if (!string.IsNullOrWhiteSpace(transID))
                 {
                     pd.Add("TransID", transID);
+                    op.RequestParameters = JsonConvert.SerializeObject(pd);
 
                     StaffInfo.CurrentUser.WBJSFunctionName = "ShowEnquiryResult";
                     StaffInfo.CurrentUser.objArray = new object[]
@@ -541,7 +543,7 @@ namespace SoldaTro
                         if (!string.IsNullOrWhiteSpace(transID))
                         {
                             pd.Add("TransID", transID);
-                            // Unlike the enquiry methods, RequestParameters is serialized after
+                            // As in the enquiry methods, RequestParameters is serialized after
                             // the TransID is added, so the server report includes it. On failure
                             // RequestParameters stays unset.
                             op.RequestParameters = JsonConvert.SerializeObject(pd);
