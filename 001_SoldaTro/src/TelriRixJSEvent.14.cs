@@ -89,12 +89,14 @@ namespace SoldaTro
                     {
                         if ((PerformAction == "Deduct") && sb.isCancelPayment)
                         {
+                            // Outside the try: a call arriving while a cancel runs leaves its flags
+                            // to that cancel's finally.
+                            if (sb.isCancelling)
+                            {
+                                return;
+                            }
                             try
                             {
-                                if (sb.isCancelling)
-                                {
-                                    return;
-                                }
                                 sb.isCancelling = true;
                                 var cancelFlg = OctopusReaderInvoke.ORInstance.CancelAction(TransID, ref OctopusReturnData, ref OctopusErrData);
                                 if (cancelFlg)
@@ -570,7 +572,7 @@ namespace SoldaTro
 
 
                                 var resultInfo = JsonConvert.DeserializeObject<BookInfoResult>(OctopusRetrunData);
-                                if (resultInfo.StateList[0].StateCode == 1001)
+                                if (resultInfo != null && resultInfo.StateList[0].StateCode == 1001)
                                 {
                                     string OctopusReply1 = "Value added success 增值成功 \r\n";
                                     OctopusReply1 += "Add value amount: $" + (Convert.ToDecimal(model.transactionValue) / 10).ToString("0.0") + "\r\n";
