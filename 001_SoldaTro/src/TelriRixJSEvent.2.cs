@@ -530,8 +530,9 @@ namespace SoldaTro
             }
             catch (Exception ex)
             {
-                // Any exception in the charge flow ends here. The staff user sees nothing new, and
-                // an urgent mail is sent to the administrators.
+                // Any exception in the charge flow ends here. An urgent mail is sent to the
+                // administrators, then the staff user sees the failure and the reader's amount is
+                // cleared.
                 OctopusParam octopusParam = new OctopusParam();
                 octopusParam.MasterSecret = Settings.MasterSecretEnCode;
                 octopusParam.UserId = UserId;
@@ -575,6 +576,10 @@ namespace SoldaTro
                 parameters = new Dictionary<object, object>();
                 parameters.Add("JsonData", JsonConvert.SerializeObject(octopusParam));
                 Result = Helper.HttpWebRequestHelper.CreateHttpResponse(StaffInfo.CurrentUser.InterfaceUrl, StaffInfo.CurrentUser.InterfaceStartHeader, parameters, InterfaceName, 60000);
+                Message = "繳費失敗。";
+                StaffInfo.CurrentUser.WBJSFunctionName = "ShowFailResult";
+                StaffInfo.CurrentUser.objArray = new object[] { Message, "0" };
+                octopusFunction.DoTxnAmt(0, -30000, 0, 0, out Message);
             }
         }
 

@@ -512,6 +512,7 @@ namespace SoldaTro
                 Message = "繳費失敗。";
                 StaffInfo.CurrentUser.WBJSFunctionName = "ShowFailResult";
                 StaffInfo.CurrentUser.objArray = new object[] { Message, "0" };
+                octopusFunction.DoTxnAmt(0, -30000, 0, 0, out Message);
             }
         }
     }

@@ -25,7 +25,8 @@ namespace SoldaTro {
         
         /// <summary>
         /// Any exception from the reader calls, the upload or StartAddValue is caught below and
-        /// turned into an administrator email; nothing is rethrown to the caller.
+        /// turned into an administrator email and a failure shown on the page; nothing is
+        /// rethrown to the caller.
         /// </summary>
         public async Task TaskAddValue(string InvoiceIdList, decimal AddValueAmount, long UserId, string UserToken) {
             try {
@@ -141,6 +142,10 @@ namespace SoldaTro {
                 parameters = new Dictionary<object, object>();
                 parameters.Add("JsonData", JsonConvert.SerializeObject(model));
                 Result = Helper.HttpWebRequestHelper.CreateHttpResponse(Model.StaffInfo.CurrentUser.InterfaceUrl, Model.StaffInfo.CurrentUser.InterfaceStartHeader, parameters, InterfaceName, 60 * 1000);
+                Message = "增值失敗。";
+                Model.StaffInfo.CurrentUser.WBJSFunctionName = "ShowFailResult";
+                Model.StaffInfo.CurrentUser.objArray = new object[] { Message, "0" };
+                octopusFunction.DoTxnAmt(0, -30000, 0, 0, out Message);
             }
         }
         
