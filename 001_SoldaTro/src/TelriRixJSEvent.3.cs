@@ -94,6 +94,7 @@ namespace SoldaTro
                         string strSeconds = "";
                         if (CheckTime(ref strSeconds))
                         {
+                            Marshal.FreeHGlobal(DeductPollData);
                             StaffInfo.CurrentUser.WBJSFunctionName = "ShowFailResult";
                             StaffInfo.CurrentUser.objArray = new object[] {"非常抱歉，當前處於上數中，請閣下耐心等待" + strSeconds + "（為保證上數文件中的記錄不丟失，在到達上數時間前後90秒內將暫時無法繳費）", "0" };
                             return;
@@ -290,6 +291,7 @@ namespace SoldaTro
                                                             StaffInfo.CurrentUser.BookPayList = FormResult.ResultData;
                                                             StaffInfo.CurrentUser.OctopusParameters = Param;
                                                             StaffInfo.CurrentUser.OctopusDoType = 1;
+                                                            StaffInfo.CurrentUser.CanPrintWristband = true;
                                                             StaffInfo.CurrentUser.WBJSFunctionName = "ShowSuccessResult";
                                                             StaffInfo.CurrentUser.objArray = new object[] { ShowResult, (Convert.ToDecimal(ResultDoDeduct) / 10).ToString("0.0") };
                                                             //通知收費系統
@@ -421,8 +423,10 @@ namespace SoldaTro
                                     }
                                     EndTime = System.DateTime.Now;
                                 }
-                                StaffInfo.CurrentUser.txtOctopusReceiptNo = "";
-                                if (TempIsDoTxnAmt)
+                                // A success in the loop (IsPayment) keeps its receipt number for the
+                                // receipt print and has already reset the reader.
+                                if (!StaffInfo.CurrentUser.IsPayment) StaffInfo.CurrentUser.txtOctopusReceiptNo = "";
+                                if (TempIsDoTxnAmt && !StaffInfo.CurrentUser.IsPayment)
                                 {
                                     octopusFunction.DoTxnAmt(0, -30000, 0, 0, out Message);//PM新增需求：1.1.5會計對賬需求-不使用八達通交易量功能交易_先找出先前被扣除的叁万八搵佢加返上.
                                 }
@@ -452,6 +456,7 @@ namespace SoldaTro
                                 }
                                 
                             }
+                            Marshal.FreeHGlobal(DeductPollData);
                         }
                     }
                     else

@@ -351,8 +351,10 @@ namespace SoldaTro
                                 }
                                 EndTime = DateTime.Now;
                             }
-                            StaffInfo.CurrentUser.txtOctopusReceiptNo = "";
-                            if (TempIsDoTxnAmt)
+                            // A success in the loop (IsPayment) keeps its receipt number for the
+                            // receipt print and has already reset the reader.
+                            if (!StaffInfo.CurrentUser.IsPayment) StaffInfo.CurrentUser.txtOctopusReceiptNo = "";
+                            if (TempIsDoTxnAmt && !StaffInfo.CurrentUser.IsPayment)
                             {
                                 octopusFunction.DoTxnAmt(0, -30000, 0, 0, out Message);
                             }
@@ -383,6 +385,7 @@ namespace SoldaTro
                                 octopusFunction.DoTxnAmt(0, -30000, 0, 0, out Message);
                             }
                         }
+                        Marshal.FreeHGlobal(DeductPollData);
                     }
                 }
                 else
