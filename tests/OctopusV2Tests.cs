@@ -278,6 +278,39 @@ namespace Tests
             Assert.StartsWith("12345678 800\n", File.ReadAllText(Card));
             Assert.False(File.Exists(Card + ".tear"));
             Assert.Equal(paid + 1, k.Recorded("KioskHasPaySuccessInvoiceByOctopus").Length);
+            // the retried charge keeps its receipt number: the next tick prints its receipt
+            u.AutoPrint = true;
+            var before = KioskFixture.Pdfs();
+            Tick();
+            Assert.Contains(KioskFixture.Pdfs().Except(before), f => File.ReadAllText(f).Contains("Squash Court 1"));
+        }
+
+        [Fact]
+        public void IncompleteAddValueIsRetriedAndItsReceiptPrinted()
+        {
+            File.WriteAllText(Card + ".tear", "1");
+            js.OctopusAddValue("103#30#7#tok-add-retry");
+            Assert.Equal("130.0", Queued("ShowSuccessResult")[1]);
+            Assert.StartsWith("12345678 1300\n", File.ReadAllText(Card));
+            string id = u.OctopusRechargeId;
+            u.AutoPrint = true;
+            var before = KioskFixture.Pdfs();
+            Tick();
+            Assert.Contains(KioskFixture.Pdfs().Except(before), f => File.ReadAllText(f).Contains("RechargeNo: " + id));
+        }
+
+        [Fact]
+        public void AddValueWithTheBackendDownShowsItFailed()
+        {
+            string url = u.InterfaceUrl;
+            u.InterfaceUrl = "http://127.0.0.1:1/MerchantService.svc"; // nothing listens: no receipt number
+            try
+            {
+                js.OctopusAddValue("103#30#7#tok-add-down");
+                Assert.Equal(new object[] { "增值失敗。", "0" }, Queued("ShowFailResult"));
+            }
+            finally { u.InterfaceUrl = url; }
+            Assert.StartsWith("12345678 1000\n", File.ReadAllText(Card));
         }
 
         [Fact]

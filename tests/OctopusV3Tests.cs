@@ -110,6 +110,19 @@ namespace Tests
         }
 
         [Fact]
+        public async Task AddValueTheBackendDidNotRecordShowsItFailed()
+        {
+            await js.StartAddValueOctopus(7, "tok-add-down", 50m);
+            string url = StaffInfo.CurrentUser.InterfaceUrl;
+            StaffInfo.CurrentUser.InterfaceUrl = "http://127.0.0.1:1/MerchantService.svc"; // the recharge gets no reply
+            try { js.PerformStatus("#7#tok-add-down#" + StaffInfo.CurrentUser.objArray[2] + "#AddValue"); }
+            finally { StaffInfo.CurrentUser.InterfaceUrl = url; }
+            Assert.StartsWith("12345678 1500", File.ReadAllText(Card));
+            Assert.Equal("ShowFailResult", StaffInfo.CurrentUser.WBJSFunctionName);
+            Assert.Equal("增值失敗。", StaffInfo.CurrentUser.objArray[0]);
+        }
+
+        [Fact]
         public void SettlementAfterTheCutoffAndByHand()
         {
             typeof(Kiosk).GetField("_lastOctopusSettlementAttempt", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(k.Kiosk, DateTime.MinValue);
