@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Helper;
 using Model;
 using Newtonsoft.Json.Linq;
@@ -62,6 +63,22 @@ namespace Tests
             k.Call(k.Kiosk, "TimeEvent", null, null);
             Assert.Contains("InvoiceNo: INV-5002", File.ReadAllText(KioskFixture.Pdfs().Except(before).Single()));
             Assert.Equal("", u.PrintWebUrl);
+        }
+
+        [Fact]
+        public void ReceiptPageWithAFrameIsPrintedOnce()
+        {
+            u.AutoPrint = true;
+            u.PrintInvoiceQuantity = 1;
+            u.IsPayment = false;
+            u.txtOctopusReceiptNo = "";
+            File.WriteAllText("receipt-notice.html", "<html><body><p>Opening hours</p></body></html>");
+            File.WriteAllText("receipt-framed.html", "<html><body><p>InvoiceNo: INV-FRAMED</p><iframe src=\"receipt-notice.html\"></iframe></body></html>");
+            TelriRixJSEvent.Instance.PrintWebUrl(new Uri(Path.GetFullPath("receipt-framed.html")).AbsoluteUri);
+            var before = KioskFixture.Pdfs();
+            k.Call(k.Kiosk, "TimeEvent", null, null);
+            Thread.Sleep(3000); // time for a second print of the same page
+            Assert.Contains("InvoiceNo: INV-FRAMED", File.ReadAllText(KioskFixture.Pdfs().Except(before).Single()));
         }
 
         [Fact]

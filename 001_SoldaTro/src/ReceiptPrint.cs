@@ -132,13 +132,13 @@ namespace SoldaTro
         }
 
         /// <summary>
-        /// FrameLoadEnd fires for every frame, so a page with subframes can start several PDF
-        /// prints.
+        /// FrameLoadEnd fires for every frame; only the main frame's load starts the PDF print.
         /// </summary>
         private void ChromeBrowser_FrameLoadEnd(object sender, FrameLoadEndEventArgs e)
         {
             try
             {
+                if (!e.Frame.IsMain) return;
                 var script = "(function() { var body = document.body; return  body.clientHeight; })();";
                 var jsTask = e.Frame.EvaluateScriptAsync(script);
 
@@ -155,8 +155,8 @@ namespace SoldaTro
                         if (!response.Success) x = response.Message; else x = response.Result ?? "null";
                         var msg = x;
 
-                        // A failed script puts its error message here, so the parse throws inside
-                        // the continuation and nothing is logged.
+                        // A failed script puts its error message here, so the parse throws; the
+                        // fault is logged below and the form closes.
                         height = int.Parse(msg.ToString());
 
                         var path = Settings.ReceiptFolderPath;
@@ -177,7 +177,11 @@ namespace SoldaTro
                         aw.OnCompleted(() => { this.Invoke(new Action(() => { if (aw.GetResult()) { PrintReceipt(); } })); });
 
                     }
-                });
+                }).Unwrap().ContinueWith(t =>
+                {
+                    Log.Instance.SaveLog(t.Exception);
+                    this.Invoke(new Action(this.Close));
+                }, TaskContinuationOptions.OnlyOnFaulted);
             }
             catch (Exception ex)
             {

@@ -32,6 +32,8 @@ namespace CefSharp.WinForms
 
         bool IBrowser.IsLoading => loading;
 
+        bool IFrame.IsMain => true;
+
         /// <summary>As in Chromium, loading starts once the control has a window.</summary>
         protected override void OnHandleCreated(EventArgs e)
         {
@@ -60,6 +62,9 @@ namespace CefSharp.WinForms
                     loading = false;
                     if (IsHandleCreated) BeginInvoke(new Action(Invalidate));
                 }
+                // as in Chromium, each iframe ends its load before the page that holds it (its own page is not fetched here)
+                foreach (Match frame in Regex.Matches(page, @"<iframe\b[^>]*\bsrc\s*=", RegexOptions.IgnoreCase))
+                    FrameLoadEnd?.Invoke(this, new FrameLoadEndEventArgs { Frame = new SubFrame() });
                 FrameLoadEnd?.Invoke(this, new FrameLoadEndEventArgs { Frame = this });
             });
         }
@@ -104,6 +109,14 @@ namespace CefSharp.WinForms
                 return false;
             }
         });
+
+        /// <summary>An iframe of the page: its page is not fetched, so its body is empty.</summary>
+        class SubFrame : IFrame
+        {
+            public bool IsMain => false;
+
+            public Task<JavascriptResponse> EvaluateScriptAsync(string script) => Task.FromResult(new JavascriptResponse { Success = true, Result = 0 });
+        }
 
         /// <summary>The page's text: head, scripts and styles dropped, line-breaking tags as new lines, other tags stripped, entities decoded.</summary>
         string[] Lines()

@@ -11,6 +11,9 @@ namespace CefSharp
 
     public interface IFrame
     {
+        /// <summary>True for the page's own frame, false for an iframe in it.</summary>
+        bool IsMain { get; }
+
         Task<JavascriptResponse> EvaluateScriptAsync(string script);
     }
 
