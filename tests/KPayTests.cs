@@ -146,6 +146,25 @@ namespace Tests
         }
 
         [Fact]
+        public void ARequestTheStalledBrokerNeverTakesIsReportedAsFailed()
+        {
+            string failed = "page <- ShowQueryFail(\"系統異常\", \"1000\")";
+            int fails = Count(failed);
+            Process.Start("kill", "-STOP " + k.Broker.Id).WaitForExit();
+            try
+            {
+                // the kiosk still counts as connected until its keep-alive goes unanswered
+                TelriRixJSEvent.Instance.KPayQueryCharge("7#token7#KP-STALLED");
+                Assert.True(SawMore(failed, fails, 45000));
+            }
+            finally
+            {
+                Process.Start("kill", "-CONT " + k.Broker.Id).WaitForExit();
+            }
+            Assert.True(Until(() => Mqtt.service._mqttClient.IsConnected, 20000));
+        }
+
+        [Fact]
         public void ReconnectsAfterTheBrokerRestartsAndSendsTheHeartbeat()
         {
             k.Broker.Kill();

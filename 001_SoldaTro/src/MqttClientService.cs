@@ -152,7 +152,7 @@ namespace SoldaTro
             if (_mqttClient.IsConnected)
             {
 
-                _mqttClient.PublishAsync(message);
+                _mqttClient.PublishAsync(message).Wait();
             }
         }
 

@@ -58,14 +58,14 @@ namespace SoldaTro
             mqttTimer.Start();
         }
 
-        public void Subscribe(string[] topics1)
+        public async Task Subscribe(string[] topics1)
         {
             topics = topics1;
             if (service != null)
             {
                 foreach (var topic in topics)
                 {
-                    service.Subscribe(topic);
+                    await service.Subscribe(topic);
                 }
             }
         }
