@@ -96,6 +96,7 @@ namespace SoldaTro
         /// </summary>
         public static void PrintWristbandByAccessCredentialsV3(string AppEstateId,string Type, string AccessCredentialsIdList, string Title, string Remarks, KeyValuePair<long, string>? accessCredentialsIdQRCode = null,string LockerGroupName="")
         {
+            bool portOpen = false;
             try
             {
                 int WBWidth = Settings.isUsePrintWristBandWidth;
@@ -158,6 +159,7 @@ namespace SoldaTro
                 }
                 // 局部打印
                 TSCLIB_DLL.openport("TSC TDP-225");
+                portOpen = true;
                 TSCLIB_DLL.setup("26", "279", "4", "8", "1", "2", "0");
                 TSCLIB_DLL.clearbuffer();
                 TSCLIB_DLL.sendcommand("SET TEAR ON\n");
@@ -217,6 +219,7 @@ namespace SoldaTro
 
                 TSCLIB_DLL.printlabel("1", "1");
                 TSCLIB_DLL.closeport();
+                portOpen = false;
 
                 OctopusParam oplog = new OctopusParam();
                 oplog.MasterSecret = "<master-secret>";
@@ -239,6 +242,7 @@ namespace SoldaTro
             catch (Exception ex)
             {
                 Log.Instance.SaveLog(ex);
+                if (portOpen) TSCLIB_DLL.closeport();
             }
         }
     }

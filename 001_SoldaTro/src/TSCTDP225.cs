@@ -35,7 +35,7 @@ namespace SoldaTro
                       1724, 16, 90, 2, 0, "Arial", "游泳池節票 Per Session Pass");
 
             TSCLIB_DLL.windowsfont(160,
-                       1724, 16, 90, 2, 0, "Arial", "有效期：2018/11/20 12:00-13:00（僅當節有效） Valid for 2018-11-26 12:00-13:00 ONLY");
+                       1724, 16, 90, 2, 0, "Arial", "有效期：2018/11/20 12:00-13:00（僅當節有效） Valid for 2018-11-20 12:00-13:00 ONLY");
             // Only when the checkbox is ticked does it download the child artwork to the printer
             // before placing it; the txtH and txtL boxes are not read.
             if (cbImg.Checked)
