@@ -428,7 +428,7 @@ namespace SoldaTro
                     octopusParameters.Pgwno = data.batchNo + "|" + data.traceNo;
                     octopusParameters.commitTime = data.commitTime;
 
-                    var payAmt = Convert.ToInt32(data.payAmount.TrimStart('0'));
+                    var payAmt = Convert.ToInt32(data.payAmount.TrimStart('0').PadLeft(1, '0'));
                     octopusParameters.AmountOfRecharge = payAmt;
                     octopusParameters.Message = "status=0,msg=" + data.description;
                     if (payAmt > 0)
@@ -455,6 +455,7 @@ namespace SoldaTro
                     catch (Exception err)
                     {
                         Log.Instance.SaveLogAt(LogType.Normal, "[PayInvoiceByA8] " + err.Message);
+                        retObj = null;
                     }
 
                     if (retObj != null)
@@ -489,7 +490,16 @@ namespace SoldaTro
                             content = content != null ? content : "";
                             content = content + "MAC：" + PublishFunction.GetMacAddr_Local() + "<br/>";
                             content = content + "IP：" + PublishFunction.GetIpAddress() + "<br/>";
+                            // The master secret and token are blanked only while the parameters are written
+                            // into the mail body. They are restored afterwards so the SendMail request itself
+                            // still carries them.
+                            var savedMasterSecret = octopusParameters.MasterSecret;
+                            var savedUserToken = octopusParameters.UserToken;
+                            octopusParameters.MasterSecret = null;
+                            octopusParameters.UserToken = null;
                             string contentParameter = "OctopusParam：" + JsonConvert.SerializeObject(octopusParameters) + "<br/>";
+                            octopusParameters.MasterSecret = savedMasterSecret;
+                            octopusParameters.UserToken = savedUserToken;
                             contentParameter = contentParameter + "ReturnData：" + jsonStr + "<br/>";
                             octopusParameters.EmaiList = "N/A";
                             octopusParameters.Title = mailTitle;
@@ -531,6 +541,10 @@ namespace SoldaTro
             catch (Exception error)
             {
                 Log.Instance.SaveLog(error);
+                paras[0] = "扣費成功，上傳雲端狀態失敗";
+                paras[1] = Convert.ToInt32((int)State.Code.HttpFail).ToString();
+                paras[2] = "0";
+                js = "ShowPollStatusFail";
             }
             finally
             {
