@@ -52,6 +52,29 @@ namespace Tests
         }
 
         [Fact]
+        public void KPayReceiptShowsTheTimeOfTheSaleInTheKiosksZone()
+        {
+            // a kiosk in Hong Kong (UTC+8 all year): the card payment of 12:00 UTC was made at 20:00 there
+            Assert.True(KioskFixture.Until(() => TelriRixJSEvent.Instance.mqttService?.service?._mqttClient.IsConnected == true));
+            string zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Asia/Hong_Kong");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                k.Call(k.Kiosk, "MqttService_UpdateAfterReceive", new MQMessageEventArgs("business/device/x/ThirdUpdateStatus",
+                    "{\"apiMethod\":\"Monitor4KPayCallbackUrl\",\"mqttUUId\":\"paid-at-noon\",\"body\":{\"transactionType\":1,\"payResult\":2,\"payMethod\":1," +
+                    "\"outTradeNO\":\"KP-NOON\",\"kpayOutTradeNo\":\"T0000001KPNOON\",\"payAmount\":\"000000001250\",\"commitTime\":1717243200000}}"));
+                Assert.True(KioskFixture.Until(() => File.Exists("kpay_receipts.txt") && File.ReadAllText("kpay_receipts.txt").Contains("[barcode T0000001KPNOON]")));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
+            Assert.Contains("Txn time:  " + new DateTime(2024, 6, 1, 20, 0, 0).ToString("dd/MM/yyyy HH:mm:ss"), File.ReadAllText("kpay_receipts.txt"));
+        }
+
+        [Fact]
         public void ReceiptByUrlFromThePageIsPrintedOnTheNextTick()
         {
             u.AutoPrint = true;

@@ -80,16 +80,15 @@ namespace SoldaTro
                     list.Add(new PrintItem { printType = "LR_TEXT", leftTextContent = "TXN NO:", rightTextContent = data.transactionNo, textSize = "M" });
                     list.Add(new PrintItem { printType = "LR_TEXT", leftTextContent = "Batch:" + data.batchNo, rightTextContent = "Trace:" + data.traceNo, textSize = "M" });
                     // commitTime is epoch milliseconds. FromUnixTimeMilliseconds gives a zero
-                    // offset, so .DateTime holds the UTC clock time, not the kiosk's local time.
-                    list.Add(new PrintItem { printType = "LR_TEXT", leftTextContent = "Txn time:", rightTextContent = DateTimeOffset.FromUnixTimeMilliseconds(data.commitTime).DateTime.ToString("dd/MM/yyyy HH:mm:ss"), textSize = "M" });
+                    // offset, so .LocalDateTime turns it into the kiosk's local time.
+                    list.Add(new PrintItem { printType = "LR_TEXT", leftTextContent = "Txn time:", rightTextContent = DateTimeOffset.FromUnixTimeMilliseconds(data.commitTime).LocalDateTime.ToString("dd/MM/yyyy HH:mm:ss"), textSize = "M" });
                     list.Add(new PrintItem { printType = "TEXT", alignment = "CENTER", textContent = "------------------------------------------------------", textSize = "M" });
 
                     // payAmount is a string of cents that may carry leading zeros. For example,
                     // "000000001250" trims to "1250", which gives 1250, formats as "12.50" and
-                    // becomes 12.50m. A string made only of zeros trims to "", and Convert.ToInt32
-                    // throws FormatException on "". A value above int.MaxValue throws
-                    // OverflowException.
-                    var amt = Convert.ToInt32(data.payAmount.TrimStart('0'));
+                    // becomes 12.50m. A string made only of zeros trims to "", which is padded back
+                    // to "0". A value above int.MaxValue throws OverflowException.
+                    var amt = Convert.ToInt32(data.payAmount.TrimStart('0').PadLeft(1, '0'));
                     // The "{1:00}" format pads the cents to two digits, so 1205 becomes "12.05"
                     // and not "12.5". The text is then parsed with Convert.ToDecimal under the
                     // current culture.
@@ -183,11 +182,11 @@ namespace SoldaTro
                     // comes from the data.
                     list.Add(new PrintItem { printType = "LR_TEXT", leftTextContent = "Expiry:XX/XX", rightTextContent = "ACode:" + data.authCode, textSize = "M" });
                     list.Add(new PrintItem { printType = "LR_TEXT", leftTextContent = "Batch:" + data.batchNo, rightTextContent = "Trace:" + data.traceNo, textSize = "M" });
-                    list.Add(new PrintItem { printType = "LR_TEXT", leftTextContent = "Txn time:", rightTextContent = DateTimeOffset.FromUnixTimeMilliseconds(data.commitTime).DateTime.ToString("dd/MM/yyyy HH:mm:ss"), textSize = "M" });
+                    list.Add(new PrintItem { printType = "LR_TEXT", leftTextContent = "Txn time:", rightTextContent = DateTimeOffset.FromUnixTimeMilliseconds(data.commitTime).LocalDateTime.ToString("dd/MM/yyyy HH:mm:ss"), textSize = "M" });
                     list.Add(new PrintItem { printType = "TEXT", alignment = "CENTER", textContent = "------------------------------------------------------", textSize = "M" });
                     // Same cents-to-dollars conversion as the QR receipt. For example,
                     // "0000000100" gives 100, which becomes "1.00" and prints as HKD 1.00.
-                    var amt = Convert.ToInt32(data.payAmount.TrimStart('0'));
+                    var amt = Convert.ToInt32(data.payAmount.TrimStart('0').PadLeft(1, '0'));
                     decimal realAmount = Math.Round(Convert.ToDecimal(
                         string.Format("{0}.{1:00}", amt / 100, amt % 100)), 2
                     );
@@ -236,11 +235,10 @@ namespace SoldaTro
                     list.Add(new PrintItem { printType = "LR_TEXT", leftTextContent = "Receipt no:", rightTextContent = data.transactionNo, textSize = "M" });
                     list.Add(new PrintItem { printType = "LR_TEXT", leftTextContent = "Octopus Ref no:", rightTextContent = data.oemRefNo, textSize = "M" });
                     list.Add(new PrintItem { printType = "LR_TEXT", leftTextContent = "Batch:" + data.batchNo, rightTextContent = "Trace:" + data.traceNo, textSize = "M" });
-                    list.Add(new PrintItem { printType = "LR_TEXT", leftTextContent = "Date/Time:", rightTextContent = DateTimeOffset.FromUnixTimeMilliseconds(data.commitTime).DateTime.ToString("dd/MM/yyyy HH:mm:ss"), textSize = "M" });
+                    list.Add(new PrintItem { printType = "LR_TEXT", leftTextContent = "Date/Time:", rightTextContent = DateTimeOffset.FromUnixTimeMilliseconds(data.commitTime).LocalDateTime.ToString("dd/MM/yyyy HH:mm:ss"), textSize = "M" });
                     list.Add(new PrintItem { printType = "TEXT", alignment = "CENTER", textContent = "------------------------------------------------------", textSize = "M" });
-                    // Same cents-to-dollars conversion as the QR and card receipts, with the same
-                    // exception on an all-zero or empty amount.
-                    int amt = Convert.ToInt32(data.payAmount.TrimStart('0'));
+                    // Same cents-to-dollars conversion as the QR and card receipts.
+                    int amt = Convert.ToInt32(data.payAmount.TrimStart('0').PadLeft(1, '0'));
                     decimal realAmount = Math.Round(Convert.ToDecimal(
                            string.Format("{0}.{1:00}", amt / 100, amt % 100)), 2
                        );
