@@ -96,15 +96,16 @@ namespace SoldaTro
                 request = GetRequest(_often, username, password, FTPEnableSsl);
                 request.Method = "RENAME";
                 // The target is a bare name, so the file stays in targetDir. Example: settle.dat
-                // becomes settle.dat followed by 14 digits of local time. The rename also runs
-                // after a failed write; if it then succeeds, the result stays 3.
+                // becomes settle.dat followed by 14 digits of local time. After a failed write the
+                // rename is skipped, so the partial file keeps its GUID name and the result stays 3.
                 request.RenameTo = fileinfo.Name + DateTime.Now.ToString("yyyyMMddHHmmss");
                 try
                 {
 
                     //獲取FTP服務器的響應
 
-                    request.GetResponse();
+                    if (ResultType != 3)
+                        request.GetResponse();
                 }
                 catch (Exception ex)
                 {
@@ -285,13 +286,14 @@ namespace SoldaTro
                     request.RenameTo = fileinfo.Name;
                 }
                 
-                //並將名字修改為文件上傳時的名字
+                //並將名字修改為文件上傳時的名字（寫入失敗時不改名）
                 try
                 {
 
                     //獲取FTP服務器的響應
 
-                    request.GetResponse();
+                    if (ResultType != 3)
+                        request.GetResponse();
                 }
                 catch (Exception ex)
                 {
@@ -492,11 +494,13 @@ namespace SoldaTro
                 Helper.Log.Instance.SaveLog(ex.ToString() + "\r\n URI:" + _often + "\r\n FtpFile：" + FtpFile);
             }
 
-            // File.Move will not overwrite an existing file, so any old copy is deleted first.
+            // File.Move will not overwrite an existing file, so any old copy is deleted first,
+            // but only after a complete download; otherwise the move fails and the old copy stays.
             // File.Delete does not throw when the file is absent.
             try
             {
-                File.Delete(localDir + "/" + FtpFile);
+                if (ResultType == 1)
+                    File.Delete(localDir + "/" + FtpFile);
                 File.Move(_localfile, localDir + "/" + FtpFile);
             }
             catch (Exception ex)

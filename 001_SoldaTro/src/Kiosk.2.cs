@@ -379,7 +379,7 @@ namespace SoldaTro
                 //獲取LogFile，只取出HasPaySuccessInvoiceByOctopus的信息，再呼叫API去Update
                 string LogFolderPath = Settings.LogFolderPath;
                 string seachPattern = "RequestData*.txt";
-                var FilesList = Directory.EnumerateFiles(LogFolderPath, seachPattern);
+                var FilesList = Directory.EnumerateFiles(LogFolderPath, seachPattern).ToList();
                 List<string> JsonList = new List<string>();
                 if (FilesList != null && FilesList.Count() > 0)
                 {
@@ -400,8 +400,6 @@ namespace SoldaTro
                                 }
                             }
                         }
-                        //讀完後刪除檔案
-                        File.Delete(filePath);
                     }
                 }
                 if (JsonList != null && JsonList.Count > 0)
@@ -417,6 +415,8 @@ namespace SoldaTro
                         }
                     }
                 }
+                //重送完（失敗的已記入日誌）後才刪除檔案
+                FilesList.ForEach(File.Delete);
                 InterfaceisRunning = false;
             }
             catch (Exception ex)
@@ -576,6 +576,7 @@ namespace SoldaTro
             catch (Exception ex)
             {
                 Log.Instance.SaveLog(ex);
+                status = false;
             }
 
             return status;

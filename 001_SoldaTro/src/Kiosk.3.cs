@@ -244,11 +244,11 @@ namespace SoldaTro
                         {
                             Directory.CreateDirectory(fileName2);
                         }
-                        FileStream fs = new FileStream(fileName, FileMode.Create);  //新建FileStream對象
-                        stream.WriteTo(fs);
+                        using (FileStream fs = new FileStream(fileName, FileMode.Create))  //新建FileStream對象
+                            stream.WriteTo(fs);
                         //關閉流
                         stream.Close();
-                        fs.Close(); fs = null; stream = null;
+                        stream = null;
                     }
                 }
                 else
@@ -296,11 +296,11 @@ namespace SoldaTro
                             {
                                 Directory.CreateDirectory(fileName2);
                             }
-                            FileStream fs = new FileStream(fileName, FileMode.Create);  //新建FileStream對象
-                            stream.WriteTo(fs);
+                            using (FileStream fs = new FileStream(fileName, FileMode.Create))  //新建FileStream對象
+                                stream.WriteTo(fs);
                             //關閉流
                             stream.Close();
-                            fs.Close(); fs = null; stream = null;
+                            stream = null;
                         }
                     }
                 }
