@@ -677,7 +677,7 @@ namespace SoldaTro
                                         }
 
                                         // This 1024-byte unmanaged buffer is passed to each
-                                        // DoXFile call for its log output.
+                                        // DoXFile call for its log output and freed after the last.
                                         LogArr = Marshal.AllocHGlobal(1024);
                                         String sHex = "";
 
@@ -733,6 +733,7 @@ namespace SoldaTro
                                             }
 
                                         }
+                                        Marshal.FreeHGlobal(LogArr);
                                         //結數成功
                                         if (ResultIdDoXFile == 0)
                                         {

@@ -84,7 +84,7 @@ namespace SoldaTro
             WriteCrashLog("TaskScheduler.UnobservedTaskException", e.Exception);
             Log.Instance.SaveLog("TaskScheduler_UnobservedTaskException:" + e.Exception.Message);
             Log.Instance.SaveLog(e.Exception);
-            // Result stays Cancel if the dialog itself throws; it is not read afterwards here.
+            // Result stays Cancel if the dialog itself throws; Abort exits the program below.
             DialogResult result = DialogResult.Cancel;
             try
             {
@@ -106,6 +106,10 @@ namespace SoldaTro
                     Application.Exit();
                 }
             }
+
+            // Exits the program when the user clicks Abort.
+            if (result == DialogResult.Abort)
+                Application.Exit();
         }
 
         /// <summary>
@@ -147,8 +151,8 @@ namespace SoldaTro
                 Log.Instance.SaveLog(exc.Message);
                 try
                 {
-                    MessageBox.Show("Fatal Non-UI Error", "Fatal Non-UI Error. Could not write the error to the event log. Reason: "
-                        + exc.Message, MessageBoxButtons.OK, MessageBoxIcon.Stop);
+                    MessageBox.Show("Fatal Non-UI Error. Could not write the error to the event log. Reason: "
+                        + exc.Message, "Fatal Non-UI Error", MessageBoxButtons.OK, MessageBoxIcon.Stop);
                 }
                 finally
                 {
