@@ -749,7 +749,7 @@ namespace SoldaTro
                 TelriRixJSEvent.Instance.mqttService = mqttService;
                 mqttService.UpdateAfterReceive += MqttService_UpdateAfterReceive;
                 await mqttService.Start();
-                mqttService.Subscribe(new List<string>() { $"business/device/" + mqttService.service.serviceId + "/ThirdUpdateStatus" }.ToArray());
+                await mqttService.Subscribe(new List<string>() { $"business/device/" + mqttService.service.serviceId + "/ThirdUpdateStatus" }.ToArray());
             }
         }
     }

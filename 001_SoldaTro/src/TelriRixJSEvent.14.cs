@@ -276,7 +276,14 @@ namespace SoldaTro
                                         Content += "IP：" + PublishFunction.GetIpAddress() + "<br/>";
 
 
+                                        // The master secret and token stay out of the mail body; the SendMail request itself carries them.
+                                        var SavedMasterSecret = octopusParameters.MasterSecret;
+                                        var SavedUserToken = octopusParameters.UserToken;
+                                        octopusParameters.MasterSecret = null;
+                                        octopusParameters.UserToken = null;
                                         string Content1 = "OctopusParam：" + JsonConvert.SerializeObject(octopusParameters) + "<br/>";
+                                        octopusParameters.MasterSecret = SavedMasterSecret;
+                                        octopusParameters.UserToken = SavedUserToken;
                                         Content1 += "ReturnData：" + OctopusRetrunData + "<br/>";
 
 
@@ -316,7 +323,14 @@ namespace SoldaTro
                                     Content += "IP：" + PublishFunction.GetIpAddress() + "<br/>";
 
 
+                                    // The master secret and token stay out of the mail body; the SendMail request itself carries them.
+                                    var SavedMasterSecret = octopusParameters.MasterSecret;
+                                    var SavedUserToken = octopusParameters.UserToken;
+                                    octopusParameters.MasterSecret = null;
+                                    octopusParameters.UserToken = null;
                                     string Content1 = "OctopusParam：" + JsonConvert.SerializeObject(octopusParameters) + "<br/>";
+                                    octopusParameters.MasterSecret = SavedMasterSecret;
+                                    octopusParameters.UserToken = SavedUserToken;
                                     Content1 += "ReturnData：" + OctopusRetrunData + "<br/>";
 
 
@@ -611,7 +625,14 @@ namespace SoldaTro
                                     Content += "IP：" + PublishFunction.GetIpAddress() + "<br/>";
 
 
+                                    // The master secret and token stay out of the mail body; the SendMail request itself carries them.
+                                    var SavedMasterSecret = octopusParameters.MasterSecret;
+                                    var SavedUserToken = octopusParameters.UserToken;
+                                    octopusParameters.MasterSecret = null;
+                                    octopusParameters.UserToken = null;
                                     string Content1 = "OctopusParam：" + JsonConvert.SerializeObject(octopusParameters) + "<br/>";
+                                    octopusParameters.MasterSecret = SavedMasterSecret;
+                                    octopusParameters.UserToken = SavedUserToken;
                                     Content1 += "ReturnData：" + OctopusRetrunData + "<br/>";
 
 

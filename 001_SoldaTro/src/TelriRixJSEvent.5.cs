@@ -148,7 +148,14 @@ namespace SoldaTro
                             Content += "MAC：" + PublishFunction.GetMacAddr_Local() + "<br/>";
                             Content += "IP：" + PublishFunction.GetIpAddress() + "<br/>";
 
+                            // The master secret and token stay out of the mail body; the SendMail request itself carries them.
+                            var SavedMasterSecret = octopusParam.MasterSecret;
+                            var SavedUserToken = octopusParam.UserToken;
+                            octopusParam.MasterSecret = null;
+                            octopusParam.UserToken = null;
                             string SecondContent = "OctopusParam：" + JsonConvert.SerializeObject(octopusParam) + "<br/>";
+                            octopusParam.MasterSecret = SavedMasterSecret;
+                            octopusParam.UserToken = SavedUserToken;
                             SecondContent += "ReturnData：" + ReturnData + "<br/>";
 
                             octopusParam.EmaiList = "N/A";
@@ -263,7 +270,14 @@ namespace SoldaTro
                                                     Content += "MAC：" + PublishFunction.GetMacAddr_Local() + "<br/>";
                                                     Content += "IP：" + PublishFunction.GetIpAddress() + "<br/>";
 
+                                                    // The master secret and token stay out of the mail body; the SendMail request itself carries them.
+                                                    var SavedMasterSecret = octopusParam.MasterSecret;
+                                                    var SavedUserToken = octopusParam.UserToken;
+                                                    octopusParam.MasterSecret = null;
+                                                    octopusParam.UserToken = null;
                                                     string SecondContent = "OctopusParam：" + JsonConvert.SerializeObject(octopusParam) + "<br/>";
+                                                    octopusParam.MasterSecret = SavedMasterSecret;
+                                                    octopusParam.UserToken = SavedUserToken;
                                                     SecondContent += "ReturnData：" + ReturnData + "<br/>";
 
                                                     octopusParam.EmaiList = "N/A";
