@@ -97,7 +97,7 @@ namespace SoldaTro
                                 }
                                 if (commonReturn.result != 200)
                                 {
-                                    text = text + "簽到失敗，" + TelriRixJSEvent.ErrorMessage(pinReturn.result);
+                                    text = text + "簽到失敗，" + TelriRixJSEvent.ErrorMessage(commonReturn.result);
                                     Log.Instance.SaveLog("[SettleTaskCharge] " + text);
                                 }
                                 else

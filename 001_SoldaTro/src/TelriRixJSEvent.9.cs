@@ -398,7 +398,7 @@ namespace SoldaTro
                     // Only a sign-in result of 200 counts as success.
                     if (signinReturn.result != 200)
                     {
-                        Message = "簽到失敗，" + ErrorMessage(PinReturn.result);
+                        Message = "簽到失敗，" + ErrorMessage(signinReturn.result);
                         object[] objArray = new object[3];
                         objArray[0] = Message;
                         objArray[1] = Convert.ToInt32(State.Code.Error).ToString();
