@@ -426,7 +426,9 @@ namespace SoldaTro
                 string temp = "";
                 string Msg = "";
                 int Index = 0;
-                while (true)
+                // Polls again while the terminal answers state.accept, at most 60 times (about
+                // three minutes); a sale still unpaid then is shown as failed.
+                while (Index < 60)
                 {
                     try
                     {
