@@ -611,15 +611,21 @@ namespace SoldaTro
             sales.name = "spos.refund";
             sales.token = Model.StaffInfo.CurrentUser.A8Token;
             sales.payload.misid = Misid;
-            // This method has no try block. A terminal or JSON failure propagates into the Task,
-            // and since A8RefundCharge does not await it, the page is never told about the
-            // failure.
+            // A8RefundCharge does not await this Task, so a reply that cannot be parsed is caught
+            // here and shown as a failed refund, as in a void.
             string temp = OBDEVANInvoker.AsyncCall(Model.StaffInfo.CurrentUser.A8Port, Newtonsoft.Json.JsonConvert.SerializeObject(sales), true);
 
             //取得A8回應
             Model.CommonReturn salesRs = null;
-            if (!string.IsNullOrWhiteSpace(temp))
-                salesRs = Newtonsoft.Json.JsonConvert.DeserializeObject<Model.CommonReturn>(temp);
+            try
+            {
+                if (!string.IsNullOrWhiteSpace(temp))
+                    salesRs = Newtonsoft.Json.JsonConvert.DeserializeObject<Model.CommonReturn>(temp);
+            }
+            catch (Exception ex)
+            {
+                Helper.Log.Instance.SaveLogAt(Helper.LogType.Sys, "[RefundTaskCharge] " + ex.Message);
+            }
 
             if (salesRs == null)
             {
