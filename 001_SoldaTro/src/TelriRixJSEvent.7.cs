@@ -316,10 +316,10 @@ namespace SoldaTro
                 string UserToken = ChargeCode.Split('#')[1];
 
                 Log.Instance.OctopusSaveLog("發起查詢八達通優惠方案", DateTime.Now);
-                // Not awaited, and the task has no await inside, so it runs synchronously on this
-                // thread and its outcome is left in WBJSFunctionName and objArray rather than
-                // returned.
-                SchemeEnquiryPerformTask(UserId, UserToken);
+                // The task has no await inside, so it runs synchronously on this thread and its
+                // outcome is left in WBJSFunctionName and objArray rather than returned. Waiting
+                // on it brings an exception inside it to the catch below.
+                SchemeEnquiryPerformTask(UserId, UserToken).Wait();
             }
             catch (Exception ex)
             {
@@ -593,9 +593,9 @@ namespace SoldaTro
             string AddHostName = ChargeCode.Split('#')[5];
             string AppMerchantId = ChargeCode.Split('#')[6];
             string AppEstateId = ChargeCode.Split('#')[7];
-            // Not awaited; runs synchronously and reports through the page fields and the server
-            // post.
-            InitiatePayment(PayType, PayAmount, UserId, UserToken, AddIpAddress, AddHostName, AppMerchantId, AppEstateId);
+            // Runs synchronously and reports through the page fields and the server post; a
+            // failure inside it is shown as ShowFailResult.
+            WaitOrShowFail(InitiatePayment(PayType, PayAmount, UserId, UserToken, AddIpAddress, AddHostName, AppMerchantId, AppEstateId));
         }
 
         /// <summary>
@@ -744,7 +744,7 @@ namespace SoldaTro
             string AddHostName = ChargeCode.Split('#')[5];
             string AppMerchantId = ChargeCode.Split('#')[6];
             string AppEstateId = ChargeCode.Split('#')[7];
-            Refund(PayType, PayAmount, UserId, UserToken, AddIpAddress, AddHostName, AppMerchantId, AppEstateId);
+            WaitOrShowFail(Refund(PayType, PayAmount, UserId, UserToken, AddIpAddress, AddHostName, AppMerchantId, AppEstateId));
         }
 
 
@@ -873,6 +873,24 @@ namespace SoldaTro
 
         #endregion
         #endregion
+
+        /// <summary>
+        /// Waits for a terminal job's task, so that an exception inside it (such as a terminal
+        /// reply that cannot be read) reaches the page as a failure instead of staying in the task.
+        /// </summary>
+        private static void WaitOrShowFail(Task task)
+        {
+            try
+            {
+                task.Wait();
+            }
+            catch (Exception ex)
+            {
+                StaffInfo.CurrentUser.WBJSFunctionName = "ShowFailResult";
+                StaffInfo.CurrentUser.objArray = new object[] { "數據異常", Convert.ToInt32(State.Code.DefaultFail).ToString() };
+                Log.Instance.SaveLog("[WaitOrShowFail] " + ex.GetBaseException().Message);
+            }
+        }
 
         /// <summary>
         /// 八達通機回覆是否成功（"result":"ok"）

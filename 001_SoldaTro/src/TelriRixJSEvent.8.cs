@@ -42,8 +42,8 @@ namespace SoldaTro
             string AppEstateId = ChargeCode.Split(new char[] { '#' })[8];
 
             //调用A8交易订单方法
-            TransactionOrder(PayType, TransactionNumber, Print, UserId, UserToken,
-                             AddIpAddress, AddHostName, AppMerchantId, AppEstateId);
+            WaitOrShowFail(TransactionOrder(PayType, TransactionNumber, Print, UserId, UserToken,
+                             AddIpAddress, AddHostName, AppMerchantId, AppEstateId));
         }
 
         /// <summary>
@@ -177,7 +177,7 @@ namespace SoldaTro
             string AppEstateId = ChargeCode.Split(new char[] { '#' })[7];
 
             //调用A8结算方法
-            Settlement(PayType, Skipsettle, UserId, UserToken, AddIpAddress, AddHostName, AppMerchantId, AppEstateId);
+            WaitOrShowFail(Settlement(PayType, Skipsettle, UserId, UserToken, AddIpAddress, AddHostName, AppMerchantId, AppEstateId));
         }
 
         public async Task Settlement(string Acqname, string Skipsettle, long UserId, string UserToken,
@@ -302,7 +302,7 @@ namespace SoldaTro
             string AppEstateId = ChargeCode.Split(new char[] { '#' })[6];
 
             //调用A8交易匯總
-            GetTotal(PayType, UserId, UserToken, AddIpAddress, AddHostName, AppMerchantId, AppEstateId);
+            WaitOrShowFail(GetTotal(PayType, UserId, UserToken, AddIpAddress, AddHostName, AppMerchantId, AppEstateId));
         }
 
         /// <summary>
