@@ -443,13 +443,13 @@ namespace SoldaTro
                 sql = "insert into AposResponse(AposRequestId,RequestTime,State,RequestName,RequestCondition,ResponseContent,ResponseTime,UserId,UserToken,ActiveStatus,AddIpAddress,AddClientType,AddHostName)";
                 sql += string.Format("values(N'{0}',cast(N'{1}' as datetime),{2},N'{3}',N'{4}',N'{5}',cast(N'{6}' as datetime),{7},N'{8}',{9},N'{10}',{11},N'{12}')",
                         EscapeSqlText(aposResponse.AposRequestId), aposResponse.RequestTime.ToString("yyyy-MM-dd HH:mm:ss"), aposResponse.State ? 1 : 0, EscapeSqlText(aposResponse.RequestName),
-                        EscapeSqlText(aposResponse.RequestCondition), EscapeSqlText(aposResponse.ResponseContent), aposResponse.ResponseTime, aposResponse.UserId, EscapeSqlText(aposResponse.UserToken),
+                        EscapeSqlText(aposResponse.RequestCondition), EscapeSqlText(aposResponse.ResponseContent), aposResponse.ResponseTime.ToString("yyyy-MM-dd HH:mm:ss"), aposResponse.UserId, EscapeSqlText(aposResponse.UserToken),
                         1, EscapeSqlText(aposResponse.AddIpAddress), 4, EscapeSqlText(aposResponse.AddHostName));
             }
             else
             {
                 sql = string.Format(@"update AposResponse set ResponseContent=N'{0}',ResponseTime=cast(N'{1}' as datetime) where 
-                                      AposRequestId=N'{2}'", EscapeSqlText(aposResponse.ResponseContent), aposResponse.ResponseTime, EscapeSqlText(aposResponse.AposRequestId));
+                                      AposRequestId=N'{2}'", EscapeSqlText(aposResponse.ResponseContent), aposResponse.ResponseTime.ToString("yyyy-MM-dd HH:mm:ss"), EscapeSqlText(aposResponse.AposRequestId));
                 AposResponseId = Convert.ToInt32(tb.Rows[0]["AposResponseId"]);
             }
 
