@@ -544,8 +544,8 @@ namespace SoldaTro
             finally
             {
                 // Unlike the sale, the void logs once in the outer finally. When the token check
-                // returns early, this block runs as well, so two records are sent with empty
-                // request and response data.
+                // returns early, it has posted its own record and RequestParameters is unset, so
+                // nothing is posted here.
                 Dictionary<object, object> param1 = new Dictionary<object, object>();
                 param1.Add("RequestParameters", octopusParam.RequestParameters);
                 param1.Add("ResponseData", octopusParam.ResponseData);
@@ -554,7 +554,8 @@ namespace SoldaTro
                 param1.Add("AppEstateId", octopusParam.AppEstateId);
                 param1.Add("AddIpAddress", octopusParam.Location);
                 param1.Add("RequestType", "Void");
-                RequestMerchant("A8RequestData", param1);
+                if (octopusParam.RequestParameters != null)
+                    RequestMerchant("A8RequestData", param1);
             }
         }
 

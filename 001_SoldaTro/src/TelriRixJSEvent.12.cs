@@ -348,7 +348,9 @@ namespace SoldaTro
                 dictionary2.Add("AppEstateId", octopusParam.AppEstateId);
                 dictionary2.Add("AddIpAddress", octopusParam.Location);
                 dictionary2.Add("RequestType", "Cancel");
-                RequestMerchant("A8RequestData", dictionary2);
+                // Unset only on the not-logged-in path, which has posted its own record.
+                if (octopusParam.RequestParameters != null)
+                    RequestMerchant("A8RequestData", dictionary2);
             }
         }
 
@@ -702,7 +704,9 @@ namespace SoldaTro
                 dictionary3.Add("AppEstateId", octopusParam.AppEstateId);
                 dictionary3.Add("AddIpAddress", octopusParam.Location);
                 dictionary3.Add("RequestType", "Poll");
-                RequestMerchant("A8RequestData", dictionary3);
+                // Unset only on the not-logged-in path, which has posted its own record.
+                if (octopusParam.RequestParameters != null)
+                    RequestMerchant("A8RequestData", dictionary3);
             }
         }
 

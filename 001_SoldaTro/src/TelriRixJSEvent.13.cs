@@ -72,8 +72,8 @@ namespace SoldaTro
                     // RequestParameters and ResponseData are not set on oParam yet.
                     RequestMerchant("A8RequestData", param);
                     #endregion
-                    // The finally block still runs after this return and posts its own record as
-                    // well.
+                    // The finally block still runs after this return, but posts no second record
+                    // while RequestParameters is unset.
                     return;
                 }
 
@@ -174,7 +174,9 @@ namespace SoldaTro
                 param.Add("AppEstateId", oParam.AppEstateId);
                 param.Add("AddIpAddress", oParam.Location);
                 param.Add("RequestType", "Reprint");
-                RequestMerchant("A8RequestData", param);
+                // Unset only on the not-logged-in path, which has posted its own record.
+                if (oParam.RequestParameters != null)
+                    RequestMerchant("A8RequestData", param);
                 #endregion
             }
         }
