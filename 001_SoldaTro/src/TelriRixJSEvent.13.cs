@@ -540,7 +540,7 @@ namespace SoldaTro
                             object[] objArrayC = new object[]
 {
                                         "讀取八達通卡失敗",
-                                        Convert.ToInt32(State.Code.OK).ToString()
+                                        Convert.ToInt32(State.Code.ERROR).ToString()
 };
                             StaffInfo.CurrentUser.WBJSFunctionName = "ShowFailResult";
                             StaffInfo.CurrentUser.objArray = objArrayC;
