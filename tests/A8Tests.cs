@@ -309,6 +309,106 @@ namespace Tests
             request.Credentials = new NetworkCredential("Octopus001", "octopus");
             return request.GetResponse();
         }
+
+        // --- the terminal played by the test on its own pty, for answers the stand-in does not give ---
+
+        /// <summary>Runs the call with the kiosk's A8Port on a pty where <c>answer</c> plays the terminal: it gets each request's bytes and writes to the port.</summary>
+        static void OnScriptedTerminal(Action<byte[], SerialPort> answer, Action call)
+        {
+            using (new Pty("A8SCRIPT", otherLink: "A8SCRIPT.term"))
+            using (var terminal = new SerialPort("A8SCRIPT.term", 9600))
+            {
+                terminal.Open();
+                StaffInfo.CurrentUser.A8Port = "A8SCRIPT";
+                bool stop = false;
+                var player = Task.Run(() =>
+                {
+                    while (!stop)
+                    {
+                        if (terminal.BytesToRead == 0) { Thread.Sleep(20); continue; }
+                        Thread.Sleep(100);
+                        var request = new byte[terminal.BytesToRead];
+                        terminal.Read(request, 0, request.Length);
+                        answer(request, terminal);
+                    }
+                });
+                try { call(); }
+                finally { stop = true; player.Wait(); StaffInfo.CurrentUser.A8Port = "COM3"; }
+            }
+        }
+
+        /// <summary>The spos terminal's "H" acknowledgement and its reply frame.</summary>
+        static byte[] Spos(string json)
+        {
+            byte[] body = Encoding.UTF8.GetBytes(json);
+            return new byte[] { 0xCA, 0x00, 0x01, 0x48, 0xCA, (byte)(body.Length >> 8), (byte)body.Length }.Concat(body).ToArray();
+        }
+
+        static string SposName(byte[] request) => (string)JObject.Parse(Encoding.UTF8.GetString(request, 3, request.Length - 4))["name"];
+
+        static void Write(SerialPort port, byte[] bytes) => port.Write(bytes, 0, bytes.Length);
+
+        [Fact]
+        public void SignInRefusedShowsTheSignInsError()
+        {
+            string result = null;
+            OnScriptedTerminal((request, terminal) => Write(terminal, Spos(SposName(request) == "spos.pin"
+                ? "{\"name\":\"spos.pin\",\"result\":200,\"payload\":{\"token\":\"T-1\"}}" : "{\"name\":\"spos.signin\",\"result\":207}")),
+                () => result = Page(() => js.A8LoginCharge(Who + "a8kiosk#pw")));
+            Assert.StartsWith("ShowLoginFail(簽到失敗，", result);
+            Assert.Contains("(207)", result);
+        }
+
+        [Fact]
+        public void PollGivesUpWhenTheTerminalKeepsWaitingForTheCustomer()
+        {
+            string token = StaffInfo.CurrentUser.A8Token, result = null;
+            StaffInfo.CurrentUser.A8Token = "T-1";
+            try
+            {
+                OnScriptedTerminal((request, terminal) => Write(terminal, Spos("{\"name\":\"state.accept\",\"result\":200,\"payload\":{\"processname\":\"spos.sales\",\"amount\":100,\"status\":2,\"msg\":\"\"}}")),
+                    () => Assert.True(Task.Run(() => result = Page(() => js.A8PollStatusCharge(Who + "Alipay(線下支付終端)#5001#M5100"))).Wait(TimeSpan.FromMinutes(5))));
+                Assert.StartsWith("ShowPollStatusFail(交易失敗，請重新發起支付", result);
+            }
+            finally { StaffInfo.CurrentUser.A8Token = token; }
+        }
+
+        [Fact]
+        public void RefundWhoseReplyComesInTooLateToReadIsShownAsFailed()
+        {
+            string token = StaffInfo.CurrentUser.A8Token, result = null;
+            StaffInfo.CurrentUser.A8Token = "T-1";
+            try
+            {
+                // the terminal is slow to finish its reply: the kiosk reads only its start
+                OnScriptedTerminal((request, terminal) =>
+                {
+                    byte[] reply = Spos("{\"name\":\"spos.refund\",\"result\":200}");
+                    terminal.Write(reply, 0, 17);
+                    Thread.Sleep(2500);
+                    terminal.Write(reply, 17, reply.Length - 17);
+                }, () => result = Page(() => js.A8RefundCharge(Who + "M5001")));
+                Assert.StartsWith("ShowRefundFail(退款失敗，", result);
+            }
+            finally { StaffInfo.CurrentUser.A8Token = token; }
+        }
+
+        [Fact]
+        public void SaleWhoseReplyCannotBeReadIsShownAsFailed()
+        {
+            var ecr = (ComPortController)typeof(TelriRixJSEvent).GetField("NewObject", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(js);
+            string result = null;
+            ecr.portClose();
+            try
+            {
+                // a sale the terminal timed out, answered with no amount
+                string reply = "{\"CMD\":\"SALE\",\"AMT\":\"\",\"TYPE\":\"EDC\",\"STATUS\":\"Timeout\"}";
+                OnScriptedTerminal((request, terminal) => { if (request[0] == '@') terminal.Write("*@" + A8FramingEdgeTests.Md5(reply) + reply); },
+                    () => result = Ecr(() => js.A8InitiatePayment("Credit Card#12.5#" + Who + Where)));
+                Assert.Equal("ShowFailResult(數據異常, 1000)", result);
+            }
+            finally { ecr.portClose(); }
+        }
     }
 
     /// <summary>The framing rules of the two terminal paths at their edges, with the test playing the terminal on a pty.</summary>
@@ -330,7 +430,7 @@ namespace Tests
             return port;
         }
 
-        static string Md5(string s) => string.Concat(MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(s)).Select(b => b.ToString("X2")));
+        internal static string Md5(string s) => string.Concat(MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(s)).Select(b => b.ToString("X2")));
 
         [Fact]
         public void EcrReplyWithAWrongMd5GetsANakAndIsReadAgainAndNoReplyTimesOut()
