@@ -555,6 +555,7 @@ namespace SoldaTro
                         catch (Exception ex5)
                         {
                             Log.Instance.SaveLogAt(LogType.EXCEPTION, "[PollStatusTaskCharge] " + ex5.Message);
+                            FormResult = null;
                         }
                         if (FormResult != null)
                         {
