@@ -409,6 +409,18 @@ namespace Tests
             }
             finally { ecr.portClose(); }
         }
+
+        [Fact]
+        public void PaidSaleWhoseInvoiceIsMissingMailsTheAlertWithoutTheSecrets()
+        {
+            LoggedIn();
+            js.A8SalesCharge(Who + "4#2#M5102");
+            int mails = k.Recorded("SendMail").Length;
+            Assert.StartsWith("ShowPollStatusFail(扣費成功，設施預訂失敗", Page(() => js.A8PollStatusCharge(Who + "Alipay(線下支付終端)#999999#M5102")));
+            string content = (string)JObject.Parse((string)JObject.Parse(k.Recorded("SendMail").Skip(mails).Single())["Request"]["JsonData"])["Content"];
+            Assert.Contains("\"UserToken\":null", content);
+            Assert.DoesNotContain(Settings.MasterSecretCode, content);
+        }
     }
 
     /// <summary>The framing rules of the two terminal paths at their edges, with the test playing the terminal on a pty.</summary>
