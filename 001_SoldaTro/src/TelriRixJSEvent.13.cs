@@ -447,8 +447,8 @@ namespace SoldaTro
             try
             {
                 #region 保存交易数据
-                // This is serialized while _Parameter is still empty. The TransID added later does
-                // not reach the saved record.
+                // Serialized while _Parameter is still empty; it is serialized again once the
+                // TransID is added.
                 octopusParam.RequestParameters = JsonConvert.SerializeObject(_Parameter);
                 octopusParam.MasterSecret = Settings.MasterSecretCode;
                 // Enquiry has no user context, so the record is saved with user 0 and an empty
@@ -517,6 +517,7 @@ namespace SoldaTro
                 if (!string.IsNullOrWhiteSpace(HostTransID))
                 {
                     _Parameter.Add("TransID", HostTransID);
+                    octopusParam.RequestParameters = JsonConvert.SerializeObject(_Parameter);
                     Int32 NumPollsRequired = 0;
                     Int32 retv = 0;//操作八达通返回值
                     Boolean IsLedOn = false;
