@@ -415,11 +415,17 @@ namespace Tests
         {
             LoggedIn();
             js.A8SalesCharge(Who + "4#2#M5102");
-            int mails = k.Recorded("SendMail").Length;
-            Assert.StartsWith("ShowPollStatusFail(扣費成功，設施預訂失敗", Page(() => js.A8PollStatusCharge(Who + "Alipay(線下支付終端)#999999#M5102")));
-            string content = (string)JObject.Parse((string)JObject.Parse(k.Recorded("SendMail").Skip(mails).Single())["Request"]["JsonData"])["Content"];
-            Assert.Contains("\"UserToken\":null", content);
-            Assert.DoesNotContain(Settings.MasterSecretCode, content);
+            foreach (Action call in new Action[] {
+                () => js.A8PollStatusCharge(Who + "Alipay(線下支付終端)#999999#M5102"),
+                () => js.A8QueryCharge(Who + "M5102#999999#Alipay") }) // the paid sale re-linked to the missing invoice
+            {
+                int mails = k.Recorded("SendMail").Length;
+                Assert.StartsWith("ShowPollStatusFail(扣費成功，設施預訂失敗", Page(call));
+                string content = (string)JObject.Parse((string)JObject.Parse(k.Recorded("SendMail").Skip(mails).Single())["Request"]["JsonData"])["Content"];
+                Assert.Contains("\"UserToken\":null", content);
+                Assert.DoesNotContain(Settings.MasterSecretCode, content);
+                StaffInfo.CurrentUser.IsPayment = false;
+            }
         }
     }
 

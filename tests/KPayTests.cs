@@ -71,6 +71,18 @@ namespace Tests
         }
 
         [Fact]
+        public void PaidSaleWhoseInvoiceIsMissingMailsTheAlertWithoutTheSecrets()
+        {
+            int mails = k.Recorded("SendMail").Length;
+            TelriRixJSEvent.Instance.KPaySalesCharge("7#token7#12.50#1#KP-LOST#999999");
+            Assert.True(Until(() => k.Recorded("SendMail").Length > mails, 20000));
+            string content = (string)JObject.Parse((string)JObject.Parse(k.Recorded("SendMail").Last())["Request"]["JsonData"])["Content"];
+            Assert.Contains("\"UserToken\":null", content);
+            Assert.DoesNotContain(Settings.MasterSecretCode, content);
+            StaffInfo.CurrentUser.IsPayment = false;
+        }
+
+        [Fact]
         public void CloseOfAnUnpaidSale()
         {
             int sales = Count("ShowSalesSuccess"), closed = Count("ShowCancelSuccess(\"取消成功\"");
