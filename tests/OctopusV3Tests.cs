@@ -144,6 +144,10 @@ namespace Tests
         [Fact]
         public void SchemeEnquiryAndTheQueuedReaderInstructions()
         {
+            // a tick whose reader does not open gives up; the later ticks still run
+            StaffInfo.CurrentUser.OctopusChargesReaderPort = 0;
+            k.Call(k.Kiosk, "ORTimeEvent", null, null);
+            StaffInfo.CurrentUser.OctopusChargesReaderPort = 1;
             js.SchemeEnquiryPerform("7#tok-scheme");
             Assert.Equal("ShowSuccessResult", StaffInfo.CurrentUser.WBJSFunctionName);
             Assert.NotNull(Report("SchemeEnquiryPerform", "tok-scheme"));
