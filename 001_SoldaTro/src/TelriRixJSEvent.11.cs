@@ -482,7 +482,9 @@ namespace SoldaTro
                 param3.Add("AppEstateId", param.AppEstateId);
                 param3.Add("AddIpAddress", param.Location);
                 param3.Add("RequestType", "Settle");
-                RequestMerchant("A8RequestData", param3);
+                // Unset only on the not-logged-in path, which has posted its own record.
+                if (param.RequestParameters != null)
+                    RequestMerchant("A8RequestData", param3);
             }
         }
     }
