@@ -490,16 +490,7 @@ namespace SoldaTro
                             content = content != null ? content : "";
                             content = content + "MAC：" + PublishFunction.GetMacAddr_Local() + "<br/>";
                             content = content + "IP：" + PublishFunction.GetIpAddress() + "<br/>";
-                            // The master secret and token are blanked only while the parameters are written
-                            // into the mail body. They are restored afterwards so the SendMail request itself
-                            // still carries them.
-                            var savedMasterSecret = octopusParameters.MasterSecret;
-                            var savedUserToken = octopusParameters.UserToken;
-                            octopusParameters.MasterSecret = null;
-                            octopusParameters.UserToken = null;
-                            string contentParameter = "OctopusParam：" + JsonConvert.SerializeObject(octopusParameters) + "<br/>";
-                            octopusParameters.MasterSecret = savedMasterSecret;
-                            octopusParameters.UserToken = savedUserToken;
+                            string contentParameter = "OctopusParam：" + PublishFunction.SerializeForMail(octopusParameters) + "<br/>";
                             contentParameter = contentParameter + "ReturnData：" + jsonStr + "<br/>";
                             octopusParameters.EmaiList = "N/A";
                             octopusParameters.Title = mailTitle;

@@ -9,6 +9,22 @@ namespace SoldaTro
 {
     public class PublishFunction
     {
+        /// <summary>
+        /// The parameters as JSON for an alert mail's body, with the master secret and user token
+        /// left out; they are put back, so the SendMail request itself still carries them.
+        /// </summary>
+        public static string SerializeForMail(Model.OctopusParam param)
+        {
+            var masterSecret = param.MasterSecret;
+            var userToken = param.UserToken;
+            param.MasterSecret = null;
+            param.UserToken = null;
+            string json = Newtonsoft.Json.JsonConvert.SerializeObject(param);
+            param.MasterSecret = masterSecret;
+            param.UserToken = userToken;
+            return json;
+        }
+
         #region Publish Function
         /// <summary>
         /// Reads two uppercase hex characters into one byte, for example "3F" gives 3*16+15=63.

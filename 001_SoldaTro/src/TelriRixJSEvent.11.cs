@@ -201,16 +201,7 @@ namespace SoldaTro
                                     string Content = Model.StaffInfo.CurrentUser.AppEstateName + " TelriRix Admin A8收費系統扣費成功但通知雲端系統失敗，相關參數已同步至系統，請立即通知開發人員進行驗證與修復！！！<br/>";
                                     Content += "MAC：" + PublishFunction.GetMacAddr_Local() + "<br/>";
                                     Content += "IP：" + PublishFunction.GetIpAddress() + "<br/>";
-                                    // The master secret and token are blanked only while the parameters are written
-                                    // into the mail body. They are restored afterwards so the SendMail request itself
-                                    // still carries them.
-                                    var SavedMasterSecret = param.MasterSecret;
-                                    var SavedUserToken = param.UserToken;
-                                    param.MasterSecret = null;
-                                    param.UserToken = null;
-                                    string SecondContent = "OctopusParam：" + JsonConvert.SerializeObject(param) + "<br/>";
-                                    param.MasterSecret = SavedMasterSecret;
-                                    param.UserToken = SavedUserToken;
+                                    string SecondContent = "OctopusParam：" + PublishFunction.SerializeForMail(param) + "<br/>";
                                     SecondContent += "ReturnData：" + ReturnData + "<br/>";
                                     param.EmaiList = "N/A";
                                     param.Title = Title;

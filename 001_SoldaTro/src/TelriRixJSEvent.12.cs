@@ -585,16 +585,7 @@ namespace SoldaTro
                                 Content += "MAC：" + PublishFunction.GetMacAddr_Local() + "<br/>";
                                 Content += "IP：" + PublishFunction.GetIpAddress() + "<br/>";
 
-                                // The master secret and token are blanked only while the parameters are written
-                                // into the mail body. They are restored afterwards so the SendMail request itself
-                                // still carries them.
-                                var SavedMasterSecret = octopusParam.MasterSecret;
-                                var SavedUserToken = octopusParam.UserToken;
-                                octopusParam.MasterSecret = null;
-                                octopusParam.UserToken = null;
-                                string SecondContent = "OctopusParam：" + JsonConvert.SerializeObject(octopusParam) + "<br/>";
-                                octopusParam.MasterSecret = SavedMasterSecret;
-                                octopusParam.UserToken = SavedUserToken;
+                                string SecondContent = "OctopusParam：" + PublishFunction.SerializeForMail(octopusParam) + "<br/>";
                                 SecondContent += "ReturnData：" + ReturnData + "<br/>";
 
                                 octopusParam.EmaiList = "N/A";

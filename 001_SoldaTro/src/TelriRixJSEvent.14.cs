@@ -276,14 +276,7 @@ namespace SoldaTro
                                         Content += "IP：" + PublishFunction.GetIpAddress() + "<br/>";
 
 
-                                        // The master secret and token stay out of the mail body; the SendMail request itself carries them.
-                                        var SavedMasterSecret = octopusParameters.MasterSecret;
-                                        var SavedUserToken = octopusParameters.UserToken;
-                                        octopusParameters.MasterSecret = null;
-                                        octopusParameters.UserToken = null;
-                                        string Content1 = "OctopusParam：" + JsonConvert.SerializeObject(octopusParameters) + "<br/>";
-                                        octopusParameters.MasterSecret = SavedMasterSecret;
-                                        octopusParameters.UserToken = SavedUserToken;
+                                        string Content1 = "OctopusParam：" + PublishFunction.SerializeForMail(octopusParameters) + "<br/>";
                                         Content1 += "ReturnData：" + OctopusRetrunData + "<br/>";
 
 
@@ -323,14 +316,7 @@ namespace SoldaTro
                                     Content += "IP：" + PublishFunction.GetIpAddress() + "<br/>";
 
 
-                                    // The master secret and token stay out of the mail body; the SendMail request itself carries them.
-                                    var SavedMasterSecret = octopusParameters.MasterSecret;
-                                    var SavedUserToken = octopusParameters.UserToken;
-                                    octopusParameters.MasterSecret = null;
-                                    octopusParameters.UserToken = null;
-                                    string Content1 = "OctopusParam：" + JsonConvert.SerializeObject(octopusParameters) + "<br/>";
-                                    octopusParameters.MasterSecret = SavedMasterSecret;
-                                    octopusParameters.UserToken = SavedUserToken;
+                                    string Content1 = "OctopusParam：" + PublishFunction.SerializeForMail(octopusParameters) + "<br/>";
                                     Content1 += "ReturnData：" + OctopusRetrunData + "<br/>";
 
 
@@ -625,14 +611,7 @@ namespace SoldaTro
                                     Content += "IP：" + PublishFunction.GetIpAddress() + "<br/>";
 
 
-                                    // The master secret and token stay out of the mail body; the SendMail request itself carries them.
-                                    var SavedMasterSecret = octopusParameters.MasterSecret;
-                                    var SavedUserToken = octopusParameters.UserToken;
-                                    octopusParameters.MasterSecret = null;
-                                    octopusParameters.UserToken = null;
-                                    string Content1 = "OctopusParam：" + JsonConvert.SerializeObject(octopusParameters) + "<br/>";
-                                    octopusParameters.MasterSecret = SavedMasterSecret;
-                                    octopusParameters.UserToken = SavedUserToken;
+                                    string Content1 = "OctopusParam：" + PublishFunction.SerializeForMail(octopusParameters) + "<br/>";
                                     Content1 += "ReturnData：" + OctopusRetrunData + "<br/>";
 
 

@@ -179,14 +179,7 @@ namespace SoldaTro
                                     Content = StaffInfo.CurrentUser.AppEstateName + " TelriRix Admin八達通收費系統扣費成功但通知雲端系統失敗，相關參數已同步至系統，請立即通知開發人員進行驗證與修復！！！<br/>";
                                     Content = Content + "MAC：" + PublishFunction.GetMacAddr_Local() + "<br/>";
                                     Content = Content + "IP：" + PublishFunction.GetIpAddress() + "<br/>";
-                                    // The master secret and token stay out of the mail body; the SendMail request itself carries them.
-                                    var SavedMasterSecret = Param.MasterSecret;
-                                    var SavedUserToken = Param.UserToken;
-                                    Param.MasterSecret = null;
-                                    Param.UserToken = null;
-                                    string SecondContent = "OctopusParam：" + JsonConvert.SerializeObject(Param) + "<br/>";
-                                    Param.MasterSecret = SavedMasterSecret;
-                                    Param.UserToken = SavedUserToken;
+                                    string SecondContent = "OctopusParam：" + PublishFunction.SerializeForMail(Param) + "<br/>";
                                     SecondContent = SecondContent + "ReturnData：" + ReturnData + "<br/>";
                                     Param.EmaiList = "N/A";
                                     Param.Title = Title;
@@ -215,14 +208,7 @@ namespace SoldaTro
                                 Content = StaffInfo.CurrentUser.AppEstateName + " TelriRix Admin八達通收費系統扣費成功但通知雲端系統失敗，相關參數已同步至系統，請立即通知開發人員進行驗證與修復！！！<br/>";
                                 Content = Content + "MAC：" + PublishFunction.GetMacAddr_Local() + "<br/>";
                                 Content = Content + "IP：" + PublishFunction.GetIpAddress() + "<br/>";
-                                // The master secret and token stay out of the mail body; the SendMail request itself carries them.
-                                var SavedMasterSecret = Param.MasterSecret;
-                                var SavedUserToken = Param.UserToken;
-                                Param.MasterSecret = null;
-                                Param.UserToken = null;
-                                string SecondContent = "OctopusParam：" + JsonConvert.SerializeObject(Param) + "<br/>";
-                                Param.MasterSecret = SavedMasterSecret;
-                                Param.UserToken = SavedUserToken;
+                                string SecondContent = "OctopusParam：" + PublishFunction.SerializeForMail(Param) + "<br/>";
                                 SecondContent = SecondContent + "ReturnData：" + ReturnData + "<br/>";
                                 Param.EmaiList = "N/A";
                                 Param.Title = Title;
@@ -324,14 +310,7 @@ namespace SoldaTro
                                                             }
                                                             Content = Content + "MAC：" + PublishFunction.GetMacAddr_Local() + "<br/>";
                                                             Content = Content + "IP：" + PublishFunction.GetIpAddress() + "<br/>";
-                                                            // The master secret and token stay out of the mail body; the SendMail request itself carries them.
-                                                            var SavedMasterSecret = Param.MasterSecret;
-                                                            var SavedUserToken = Param.UserToken;
-                                                            Param.MasterSecret = null;
-                                                            Param.UserToken = null;
-                                                            string SecondContent = "OctopusParam：" + JsonConvert.SerializeObject(Param) + "<br/>";
-                                                            Param.MasterSecret = SavedMasterSecret;
-                                                            Param.UserToken = SavedUserToken;
+                                                            string SecondContent = "OctopusParam：" + PublishFunction.SerializeForMail(Param) + "<br/>";
                                                             SecondContent = SecondContent + "ReturnData：" + ReturnData + "<br/>";
                                                             Param.EmaiList = "N/A";
                                                             Param.Title = Title;
@@ -363,14 +342,7 @@ namespace SoldaTro
                                                         }
                                                         Content = Content + "MAC：" + PublishFunction.GetMacAddr_Local() + "<br/>";
                                                         Content = Content + "IP：" + PublishFunction.GetIpAddress() + "<br/>";
-                                                        // The master secret and token stay out of the mail body; the SendMail request itself carries them.
-                                                        var SavedMasterSecret = Param.MasterSecret;
-                                                        var SavedUserToken = Param.UserToken;
-                                                        Param.MasterSecret = null;
-                                                        Param.UserToken = null;
-                                                        string SecondContent = "OctopusParam：" + JsonConvert.SerializeObject(Param) + "<br/>";
-                                                        Param.MasterSecret = SavedMasterSecret;
-                                                        Param.UserToken = SavedUserToken;
+                                                        string SecondContent = "OctopusParam：" + PublishFunction.SerializeForMail(Param) + "<br/>";
                                                         SecondContent = SecondContent + "ReturnData：" + ReturnData + "<br/>";
                                                         Param.EmaiList = "N/A";
                                                         Param.Title = Title;
@@ -526,14 +498,7 @@ namespace SoldaTro
             {                
                 Content = Content + "MAC：" + PublishFunction.GetMacAddr_Local() + "<br/>";
                 Content = Content + "IP：" + PublishFunction.GetIpAddress() + "<br/>";
-                // The master secret and token stay out of the mail body; the SendMail request itself carries them.
-                var SavedMasterSecret = Param.MasterSecret;
-                var SavedUserToken = Param.UserToken;
-                Param.MasterSecret = null;
-                Param.UserToken = null;
-                string SecondContent = "OctopusParam：" + JsonConvert.SerializeObject(Param) + "<br/>";
-                Param.MasterSecret = SavedMasterSecret;
-                Param.UserToken = SavedUserToken;
+                string SecondContent = "OctopusParam：" + PublishFunction.SerializeForMail(Param) + "<br/>";
                 SecondContent = SecondContent + "Exception：" + ex.ToString() + "<br/>";
                 Param.EmaiList = "N/A";
                 Param.Title = Title;

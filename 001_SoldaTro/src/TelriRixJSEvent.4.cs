@@ -123,14 +123,7 @@ namespace SoldaTro {
                 Content = Model.StaffInfo.CurrentUser.AppEstateName + " TelriRix Admin八達通收費系統增值異常，相關參數已同步至系統，請立即通知開發人員進行驗證與修復！！！<br/>";
                 Content += "MAC：" + PublishFunction.GetMacAddr_Local() + "<br/>";
                 Content += "IP：" + PublishFunction.GetIpAddress() + "<br/>";
-                // The master secret and token stay out of the mail body; the SendMail request itself carries them.
-                var SavedMasterSecret = model.MasterSecret;
-                var SavedUserToken = model.UserToken;
-                model.MasterSecret = null;
-                model.UserToken = null;
-                string SecondContent = "OctopusParam：" + JsonConvert.SerializeObject(model) + "<br/>";
-                model.MasterSecret = SavedMasterSecret;
-                model.UserToken = SavedUserToken;
+                string SecondContent = "OctopusParam：" + PublishFunction.SerializeForMail(model) + "<br/>";
                 SecondContent += "Exception：" + ex.ToString() + "<br/>";
                 model.EmaiList = "N/A";
                 model.Title = Title;

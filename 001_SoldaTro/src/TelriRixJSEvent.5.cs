@@ -148,14 +148,7 @@ namespace SoldaTro
                             Content += "MAC：" + PublishFunction.GetMacAddr_Local() + "<br/>";
                             Content += "IP：" + PublishFunction.GetIpAddress() + "<br/>";
 
-                            // The master secret and token stay out of the mail body; the SendMail request itself carries them.
-                            var SavedMasterSecret = octopusParam.MasterSecret;
-                            var SavedUserToken = octopusParam.UserToken;
-                            octopusParam.MasterSecret = null;
-                            octopusParam.UserToken = null;
-                            string SecondContent = "OctopusParam：" + JsonConvert.SerializeObject(octopusParam) + "<br/>";
-                            octopusParam.MasterSecret = SavedMasterSecret;
-                            octopusParam.UserToken = SavedUserToken;
+                            string SecondContent = "OctopusParam：" + PublishFunction.SerializeForMail(octopusParam) + "<br/>";
                             SecondContent += "ReturnData：" + ReturnData + "<br/>";
 
                             octopusParam.EmaiList = "N/A";
@@ -270,14 +263,7 @@ namespace SoldaTro
                                                     Content += "MAC：" + PublishFunction.GetMacAddr_Local() + "<br/>";
                                                     Content += "IP：" + PublishFunction.GetIpAddress() + "<br/>";
 
-                                                    // The master secret and token stay out of the mail body; the SendMail request itself carries them.
-                                                    var SavedMasterSecret = octopusParam.MasterSecret;
-                                                    var SavedUserToken = octopusParam.UserToken;
-                                                    octopusParam.MasterSecret = null;
-                                                    octopusParam.UserToken = null;
-                                                    string SecondContent = "OctopusParam：" + JsonConvert.SerializeObject(octopusParam) + "<br/>";
-                                                    octopusParam.MasterSecret = SavedMasterSecret;
-                                                    octopusParam.UserToken = SavedUserToken;
+                                                    string SecondContent = "OctopusParam：" + PublishFunction.SerializeForMail(octopusParam) + "<br/>";
                                                     SecondContent += "ReturnData：" + ReturnData + "<br/>";
 
                                                     octopusParam.EmaiList = "N/A";
