@@ -27,9 +27,8 @@ namespace SoldaTro
 
         #region Publish Function
         /// <summary>
-        /// Reads two uppercase hex characters into one byte, for example "3F" gives 3*16+15=63.
-        /// Lowercase letters compare above "A" and yield wrong digits; a string shorter than two
-        /// characters throws.
+        /// Reads two hex characters into one byte, for example "3F" or "3f" gives 3*16+15=63; a
+        /// string shorter than two characters throws.
         /// </summary>
         public static byte toDec(string v)
         {
@@ -37,8 +36,8 @@ namespace SoldaTro
             byte mB;
             byte mbA;
             int mRtnData;
-            mB = System.Text.Encoding.ASCII.GetBytes(v.Substring(0, 1))[0];
-            mbA = System.Text.Encoding.ASCII.GetBytes(v.Substring(1, 1))[0];
+            mB = System.Text.Encoding.ASCII.GetBytes(v.ToUpper().Substring(0, 1))[0];
+            mbA = System.Text.Encoding.ASCII.GetBytes(v.ToUpper().Substring(1, 1))[0];
             if (mB >= System.Text.Encoding.ASCII.GetBytes("A")[0])
             {
                 mRtnData = mB - System.Text.Encoding.ASCII.GetBytes("A")[0] + 10;
