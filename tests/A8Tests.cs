@@ -48,7 +48,7 @@ namespace Tests
         public void Dispose() => pty.Dispose();
     }
 
-    /// <summary>The A8 terminal jobs of TelriRixJSEvent.7–.13 and Kiosk.A8TimeEvent, over EFT-ECR and spos, with the terminal stand-in.</summary>
+    /// <summary>The A8 terminal jobs of TelriRixJSEvent.ReaderConfigAndA8EftEcr to .A8ReprintAndRequestLog and Kiosk.A8TimeEvent, over EFT-ECR and spos, with the terminal stand-in.</summary>
     [Collection("Kiosk")]
     public class A8Tests : IClassFixture<A8Terminal>
     {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>The Octopus server API jobs (TelriRixJSEvent.6 → SoldaTro.Api.OctopusRequest) against the backend stand-in.</summary>
+    /// <summary>The Octopus server API jobs (TelriRixJSEvent.OctopusV3 → SoldaTro.Api.OctopusRequest) against the backend stand-in.</summary>
     [Collection("Kiosk")]
     public class OctopusApiTests
     {

@@ -1,4 +1,4 @@
-// Stand-in for the merchant interface's Octopus V2 calls (TelriRixJSEvent.2-.5): invoice check, receipt
+// Stand-in for the merchant interface's Octopus V2 calls (TelriRixJSEvent.OctopusCharge, .OctopusAddValue and their ends): invoice check, receipt
 // sequence numbers, paid invoices and recharges; invoices come from data.octopus.json, paid ones and recharges are kept in memory.
 using Newtonsoft.Json.Linq;
 using System;
