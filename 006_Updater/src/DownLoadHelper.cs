@@ -120,7 +120,7 @@ namespace Updater
             {
                 var path = Path.Combine(dir, "backup");
                 if (!Directory.Exists(path)) return false;
-                CopyDirectory2(path, dir);
+                CopyDirectoryWithoutBackup(path, dir);
                 return true;
             }
             catch (Exception ex)
@@ -129,7 +129,7 @@ namespace Updater
             }
         }
 
-        private static void CopyDirectory2(string sourcePath, string targetPath)
+        private static void CopyDirectoryWithoutBackup(string sourcePath, string targetPath)
         {
             try
             {
@@ -160,7 +160,7 @@ namespace Updater
                 string[] folders = Directory.GetDirectories(sourcePath);
                 foreach (string folder in folders)
                 {
-                    CopyDirectory2(folder, targetPath + @"\" + Path.GetFileName(folder));
+                    CopyDirectoryWithoutBackup(folder, targetPath + @"\" + Path.GetFileName(folder));
                 }
             }
             catch (Exception ex)
