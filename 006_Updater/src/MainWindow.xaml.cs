@@ -429,7 +429,7 @@ namespace Updater
             if (nextPointer == mouseDownTimes.Length) nextPointer = 0;
 
             var nextDown = mouseDownTimes[nextPointer];
-            if (start-nextDown <= 1000 * 1000 * 10)
+            if (start-nextDown <= TimeSpan.TicksPerSecond)
             {
                 if (vm.CurrentState == "程式恢復失敗" || vm.CurrentState == "獲取更新版本信息失敗")
                 {
