@@ -590,7 +590,7 @@ namespace Model
     }
 
     /// <summary>
-    /// Carries an amount next to misid. No class shown refers to this type.
+    /// Carries an amount next to misid. No class refers to this type.
     /// </summary>
     public class RefundPayloadInfo
     {
@@ -1526,7 +1526,7 @@ namespace Model
     public class StaffInfo
     {
         /// <summary>
-        /// Backing field for CurrentUser. It stays null until the first read, and nothing shown
+        /// Backing field for CurrentUser. It stays null until the first read, and nothing
         /// ever assigns it again.
         /// </summary>
         private static StaffInfo _CurrentUser;
@@ -1822,7 +1822,7 @@ namespace Model
 
         /// <summary>
         /// Lazily creates one shared StaffInfo on the first read and returns that same instance on
-        /// every later read, so every caller sees the same session state. None of the shown code
+        /// every later read, so every caller sees the same session state. Nothing
         /// replaces or clears it, so a new login has to overwrite the fields on this object rather
         /// than swap the object. The null check and the assignment are not synchronised, so two
         /// threads reading it for the first time at once could each create their own instance.
