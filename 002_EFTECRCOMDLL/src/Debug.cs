@@ -35,11 +35,11 @@ namespace EFTECRCOMDLL
         public static string Open(string FileName, string FilePath = "C:/LOG/")
         {
             LogFileName = FilePath + FileName;
-            bool success = false;
+            bool retry = false;
             int writeAttempts = 10;
             do
             {
-                success = false;
+                retry = false;
                 try
                 {
                     Directory.CreateDirectory(FilePath);
@@ -56,10 +56,10 @@ namespace EFTECRCOMDLL
                 catch (Exception ex)
                 {
                     Console.WriteLine(ex.ToString());
-                    success = true;
+                    retry = true;
                     Thread.Sleep(100);
                 }
-                if (!success)
+                if (!retry)
                 {
                     break;
                 }
@@ -88,7 +88,7 @@ namespace EFTECRCOMDLL
             {
                 return null;
             }
-            bool success = false;
+            bool retry = false;
             int writeAttempts = 10;
             do
             {
@@ -101,11 +101,11 @@ namespace EFTECRCOMDLL
                 {
                     if (e is IOException)
                     {
-                        success = true;
+                        retry = true;
                         Thread.Sleep(500);
                     }
                 }
-                if (!success)
+                if (!retry)
                 {
                     break;
                 }
@@ -156,7 +156,7 @@ namespace EFTECRCOMDLL
 
             // The timestamp is built once, so retried writes keep the time of the first attempt.
             string Log = DateTime.Now.ToString("dd-MMM-yyyy HH:mm:ss")+'.'+DateTime.Now.Millisecond.ToString().PadLeft(3, '0') + ": ";
-            bool success = false;
+            bool retry = false;
             int writeAttempts = 10;
             do
             {
@@ -169,11 +169,11 @@ namespace EFTECRCOMDLL
                 {
                     if (e is IOException)
                     {
-                        success = true;
+                        retry = true;
                         Thread.Sleep(500);
                     }
                 }
-                if (!success)
+                if (!retry)
                 {
                     break;
                 }
@@ -187,7 +187,7 @@ namespace EFTECRCOMDLL
             {
                 return null;
             }
-            bool success = false;
+            bool retry = false;
             int writeAttempts = 10;
             do
             {
@@ -200,11 +200,11 @@ namespace EFTECRCOMDLL
                 {
                     if (e is IOException)
                     {
-                        success = true;
+                        retry = true;
                         Thread.Sleep(500);
                     }
                 }
-                if (!success)
+                if (!retry)
                 {
                     break;
                 }
