@@ -49,7 +49,7 @@ namespace EFTECRCOMDLL
             serialPort = null;
             // The range check lets -1 through as a device value. No case in the switch statements
             // matches -1, so writes then send nothing and reads drop their data.
-            if (device < -1 || device > 2)
+            if (device < -1 || device > PAX)
             {
                 device_mode = A8;
             }
