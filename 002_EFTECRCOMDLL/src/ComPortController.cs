@@ -503,8 +503,7 @@ namespace EFTECRCOMDLL
 
         private string MD5errorResp()
         {
-            String md5ErrorResp = "{\"STATUS\": \"MD5 ERROR\",\"RESP\": \"NAK\"}";
-            return md5ErrorResp;
+            return "{\"STATUS\": \"MD5 ERROR\",\"RESP\": \"NAK\"}";
         }
 
         /// <summary>
