@@ -290,21 +290,20 @@ namespace SerialPortRequest
         /// 字符串转16进制字符串 
         /// eg: 14121615 00000000 00000000 (HEX) <-----> 3230313420202020 3230313320202020 (ASSCII)
         /// </summary> 
-        /// <param name="hexstring">要转换的原始字符串</param> 
+        /// <param name="text">要转换的原始字符串</param> 
         /// <param name="encode">字符编码</param> 
         /// <returns>以CA开头、FE结尾的16进制文本</returns> 
-        private static string StringToHexString(string hexstring, System.Text.Encoding encode, int Minus)
+        private static string StringToHexString(string text, System.Text.Encoding encode, int byteCount)
         {
             string returnstr = "";
             try
             {
-                int minus = Minus;
                 // Length prefix is the payload's UTF-8 byte count split into a high and low byte,
                 // e.g. 300 bytes gives iA 1 and iB 44, framed as "CA 01 2C ...".
-                int iA = minus / 256;
-                int iB = minus % 256;
+                int iA = byteCount / 256;
+                int iB = byteCount % 256;
 
-                byte[] b = encode.GetBytes(hexstring);//按照指定编码将string编程字节数组 
+                byte[] b = encode.GetBytes(text);//按照指定编码将string编程字节数组 
                 returnstr = "CA ";
                 returnstr = returnstr + iA.ToString("x2") + " ";
                 // Formatting as eight digits and taking the last two always yields exactly two hex
