@@ -74,7 +74,7 @@ namespace SerialPortRequest
 
                 // -1 is an infinite read timeout; reads here only take what BytesToRead reports,
                 // so they do not block.
-                serialport.ReadTimeout = -1;
+                serialport.ReadTimeout = SerialPort.InfiniteTimeout;
                 serialport.WriteTimeout = 10000;
                 serialport.Open();
                 Serial_Log_Write(PortName + "開啟串口成功");
