@@ -17,9 +17,7 @@ namespace SerialPortRequest
 
         private static string get_datetime()
         {
-            DateTime DT = DateTime.Now;
-            string datetime_str = DT.ToString("[yyyy-MM-dd HH:mm:ss.fff] ");
-            return datetime_str;
+            return DateTime.Now.ToString("[yyyy-MM-dd HH:mm:ss.fff] ");
         }
 
         private static void Serial_Log_Write(string SerialWriteStr)
@@ -34,8 +32,7 @@ namespace SerialPortRequest
                     // under Response. For example, the file for a write on 2024-05-01 is named
                     // 2024-05-01.txt.
                     CalveLix.LogFile.fileName = CalveLix.LogFile.Serial_Log_PathOR + "\\" + "Response" + "\\";
-                    bool isExistsDirectory = Directory.Exists(CalveLix.LogFile.fileName);
-                    if (isExistsDirectory == false)
+                    if (!Directory.Exists(CalveLix.LogFile.fileName))
                         Directory.CreateDirectory(CalveLix.LogFile.fileName);
                     CalveLix.LogFile.fileName = CalveLix.LogFile.fileName + DateTime.Now.ToString("yyyy-MM-dd") + ".txt";
                     File.AppendAllText(CalveLix.LogFile.fileName, get_datetime() + SerialWriteStr + "\r\n");
@@ -74,8 +71,7 @@ namespace SerialPortRequest
                     // Exceptions go to a separate Error folder with the same daily file naming as
                     // responses.
                     CalveLix.LogFile.fileName = CalveLix.LogFile.Serial_Log_PathOR + "\\" + "Error" + "\\";
-                    bool isExistsDirectory = Directory.Exists(CalveLix.LogFile.fileName);
-                    if (isExistsDirectory == false)
+                    if (!Directory.Exists(CalveLix.LogFile.fileName))
                         Directory.CreateDirectory(CalveLix.LogFile.fileName);
                     CalveLix.LogFile.fileName = CalveLix.LogFile.fileName + DateTime.Now.ToString("yyyy-MM-dd") + ".txt";
                     File.AppendAllText(CalveLix.LogFile.fileName, get_datetime() + logMsg + "\r\n");
