@@ -153,7 +153,7 @@ namespace SerialPortRequest
             int result = 0;
             int ret = 0;
             string responseText = "";
-            string errMsg = "";
+            string logMsg = "";
 
             try
             {
@@ -176,7 +176,7 @@ namespace SerialPortRequest
                 // Parsing the request only serves the indented log, but it throws on malformed
                 // JSON before write, so nothing reaches the reader and 0 is returned.
                 Dictionary<string, object> dictObj = JsonConvert.DeserializeObject<Dictionary<string, object>>(requestText);
-                errMsg += "Send:" + JsonConvert.SerializeObject(dictObj, Formatting.Indented) + "\r\n";
+                logMsg += "Send:" + JsonConvert.SerializeObject(dictObj, Formatting.Indented) + "\r\n";
                 ret = write(requestText, out responseText);
                 if (ret >= 0)
                 {
@@ -187,7 +187,7 @@ namespace SerialPortRequest
                         // ResponseData is only set when the reply parses as JSON; otherwise the
                         // caller's value is left as it was.
                         ResponseData = responseText;
-                        errMsg += "Receive:" + JsonConvert.SerializeObject(dictObj, Formatting.Indented) + "\r\n";
+                        logMsg += "Receive:" + JsonConvert.SerializeObject(dictObj, Formatting.Indented) + "\r\n";
                         dictObj.TryGetValue("result", out objResult);
                         // A reply without "result" leaves objResult null, so this throws into the
                         // inner catch and the method returns 0. The return code is 1 for "ok", -1
@@ -204,12 +204,12 @@ namespace SerialPortRequest
                     }
                     catch (Exception ex)
                     {
-                        errMsg += "Response JSON Error:$" + ex.Message + "\n" + responseText + "\r\n";
+                        logMsg += "Response JSON Error:$" + ex.Message + "\n" + responseText + "\r\n";
                     }
                 }
                 else
                 {
-                    errMsg += string.Format("cmdExchange({0})\r\n", ret);
+                    logMsg += string.Format("cmdExchange({0})\r\n", ret);
                 }
             }
             catch (Exception ex)
@@ -220,7 +220,7 @@ namespace SerialPortRequest
             {
                 // Runs on every path, so the Send/Receive text gathered so far is logged even
                 // after an exception.
-                Helper.Log.Instance.OctopusSaveLog(get_datetime() + errMsg, DateTime.Now);
+                Helper.Log.Instance.OctopusSaveLog(get_datetime() + logMsg, DateTime.Now);
             }
 
             return result;
@@ -231,13 +231,13 @@ namespace SerialPortRequest
             int result = 0;
             int ret = 0;
             string responseText = "";
-            string errMsg = "";
+            string logMsg = "";
 
             try
             {
                 // These fixed commands are parsed only to produce the indented "Send:" log text.
                 Dictionary<string, object> dictObj = JsonConvert.DeserializeObject<Dictionary<string, object>>(setOffIPJson);
-                errMsg += "Send:" + JsonConvert.SerializeObject(dictObj, Formatting.Indented) + "\r\n";
+                logMsg += "Send:" + JsonConvert.SerializeObject(dictObj, Formatting.Indented) + "\r\n";
                 ret = write(setOffIPJson, out responseText);
                 if (ret >= 0)
                 {
@@ -246,7 +246,7 @@ namespace SerialPortRequest
                         object objResult = null;
                         dictObj = JsonConvert.DeserializeObject<Dictionary<string, object>>(responseText);
                         ResponseData = responseText;
-                        errMsg += "Receive:" + JsonConvert.SerializeObject(dictObj, Formatting.Indented) + "\r\n";
+                        logMsg += "Receive:" + JsonConvert.SerializeObject(dictObj, Formatting.Indented) + "\r\n";
                         dictObj.TryGetValue("result", out objResult);
                         if (objResult.ToString() == "fail")
                         {
@@ -259,12 +259,12 @@ namespace SerialPortRequest
                     }
                     catch (Exception ex)
                     {
-                        errMsg += "Response JSON Error:$" + ex.Message + "\n" + responseText + "\r\n";
+                        logMsg += "Response JSON Error:$" + ex.Message + "\n" + responseText + "\r\n";
                     }
                 }
                 else
                 {
-                    errMsg += string.Format("cmdExchange({0})\r\n", ret);
+                    logMsg += string.Format("cmdExchange({0})\r\n", ret);
                 }
             }
             catch (Exception ex)
@@ -273,7 +273,7 @@ namespace SerialPortRequest
             }
             finally
             {
-                Helper.Log.Instance.OctopusSaveLog(get_datetime() + errMsg, DateTime.Now);
+                Helper.Log.Instance.OctopusSaveLog(get_datetime() + logMsg, DateTime.Now);
             }
 
             return result;
@@ -284,7 +284,7 @@ namespace SerialPortRequest
             int result = 0;
             int ret = 0;
             string responseText = "";
-            string errMsg = "";
+            string logMsg = "";
 
             try
             {
@@ -296,7 +296,7 @@ namespace SerialPortRequest
                 // the reader.
                 if (dictObj != null && dictObj.ContainsKey("ssidPin"))
                     dictObj["ssidPin"] = "****";
-                errMsg += "Send:" + JsonConvert.SerializeObject(dictObj, Formatting.Indented) + "\r\n";
+                logMsg += "Send:" + JsonConvert.SerializeObject(dictObj, Formatting.Indented) + "\r\n";
                 ret = write(requestText, out responseText);
                 if (ret >= 0)
                 {
@@ -305,7 +305,7 @@ namespace SerialPortRequest
                         object objResult = null;
                         dictObj = JsonConvert.DeserializeObject<Dictionary<string, object>>(responseText);
                         ResponseData = responseText;
-                        errMsg += "Receive:" + JsonConvert.SerializeObject(dictObj, Formatting.Indented) + "\r\n";
+                        logMsg += "Receive:" + JsonConvert.SerializeObject(dictObj, Formatting.Indented) + "\r\n";
                         dictObj.TryGetValue("result", out objResult);
                         if (objResult.ToString() == "fail")
                         {
@@ -318,12 +318,12 @@ namespace SerialPortRequest
                     }
                     catch (Exception ex)
                     {
-                        errMsg += "Response JSON Error:$" + ex.Message + "\n" + responseText + "\r\n";
+                        logMsg += "Response JSON Error:$" + ex.Message + "\n" + responseText + "\r\n";
                     }
                 }
                 else
                 {
-                    errMsg += string.Format("cmdExchange({0})\r\n", ret);
+                    logMsg += string.Format("cmdExchange({0})\r\n", ret);
                 }
             }
             catch (Exception ex)
@@ -332,7 +332,7 @@ namespace SerialPortRequest
             }
             finally
             {
-                Helper.Log.Instance.OctopusSaveLog(get_datetime() + errMsg, DateTime.Now);
+                Helper.Log.Instance.OctopusSaveLog(get_datetime() + logMsg, DateTime.Now);
             }
 
             return result;
@@ -343,12 +343,12 @@ namespace SerialPortRequest
             int result = 0;
             int ret = 0;
             string responseText = "";
-            string errMsg = "";
+            string logMsg = "";
 
             try
             {
                 Dictionary<string, object> dictObj = JsonConvert.DeserializeObject<Dictionary<string, object>>(setOffWifiJson);
-                errMsg += "Send:" + JsonConvert.SerializeObject(dictObj, Formatting.Indented) + "\r\n";
+                logMsg += "Send:" + JsonConvert.SerializeObject(dictObj, Formatting.Indented) + "\r\n";
                 ret = write(setOffWifiJson, out responseText);
                 if (ret >= 0)
                 {
@@ -357,7 +357,7 @@ namespace SerialPortRequest
                         object objResult = null;
                         dictObj = JsonConvert.DeserializeObject<Dictionary<string, object>>(responseText);
                         ResponseData = responseText;
-                        errMsg += "Receive:" + JsonConvert.SerializeObject(dictObj, Formatting.Indented) + "\r\n";
+                        logMsg += "Receive:" + JsonConvert.SerializeObject(dictObj, Formatting.Indented) + "\r\n";
                         dictObj.TryGetValue("result", out objResult);
                         if (objResult.ToString() == "fail")
                         {
@@ -370,12 +370,12 @@ namespace SerialPortRequest
                     }
                     catch (Exception ex)
                     {
-                        errMsg += "Response JSON Error:$" + ex.Message + "\n" + responseText + "\r\n";
+                        logMsg += "Response JSON Error:$" + ex.Message + "\n" + responseText + "\r\n";
                     }
                 }
                 else
                 {
-                    errMsg += string.Format("cmdExchange({0})\r\n", ret);
+                    logMsg += string.Format("cmdExchange({0})\r\n", ret);
                 }
             }
             catch (Exception ex)
@@ -384,7 +384,7 @@ namespace SerialPortRequest
             }
             finally
             {
-                Helper.Log.Instance.OctopusSaveLog(get_datetime() + errMsg, DateTime.Now);
+                Helper.Log.Instance.OctopusSaveLog(get_datetime() + logMsg, DateTime.Now);
             }
             
 
@@ -396,12 +396,12 @@ namespace SerialPortRequest
             int result = 0;
             int ret = 0;
             string responseText = "";
-            string errMsg = "";
+            string logMsg = "";
 
             try
             {
                 Dictionary<string, object> dictObj = JsonConvert.DeserializeObject<Dictionary<string, object>>(configGetJson);
-                errMsg += "Send:" + JsonConvert.SerializeObject(dictObj, Formatting.Indented) + "\r\n";
+                logMsg += "Send:" + JsonConvert.SerializeObject(dictObj, Formatting.Indented) + "\r\n";
                 ret = write(configGetJson, out responseText);
                 if (ret >= 0)
                 {
@@ -410,7 +410,7 @@ namespace SerialPortRequest
                         object objResult = null;
                         dictObj = JsonConvert.DeserializeObject<Dictionary<string, object>>(responseText);
                         ResponseData = responseText;
-                        errMsg += "Receive:" + JsonConvert.SerializeObject(dictObj, Formatting.Indented) + "\r\n";
+                        logMsg += "Receive:" + JsonConvert.SerializeObject(dictObj, Formatting.Indented) + "\r\n";
                         dictObj.TryGetValue("result", out objResult);
                         if (objResult.ToString() == "fail")
                         {
@@ -423,12 +423,12 @@ namespace SerialPortRequest
                     }
                     catch (Exception ex)
                     {
-                        errMsg += "Response JSON Error:$" + ex.Message + "\n" + responseText + "\r\n";
+                        logMsg += "Response JSON Error:$" + ex.Message + "\n" + responseText + "\r\n";
                     }
                 }
                 else
                 {
-                    errMsg += string.Format("cmdExchange({0})\r\n", ret);
+                    logMsg += string.Format("cmdExchange({0})\r\n", ret);
                 }
             }
             catch (Exception ex)
@@ -437,7 +437,7 @@ namespace SerialPortRequest
             }
             finally
             {
-                Helper.Log.Instance.OctopusSaveLog(get_datetime() + errMsg, DateTime.Now);
+                Helper.Log.Instance.OctopusSaveLog(get_datetime() + logMsg, DateTime.Now);
             }
            
             return result;
@@ -452,12 +452,12 @@ namespace SerialPortRequest
             int result = 0;
             int ret = 0;
             string responseText = "";
-            string errMsg = "";
+            string logMsg = "";
 
             try
             {
                 Dictionary<string, object> dictObj = JsonConvert.DeserializeObject<Dictionary<string, object>>(upgradeRequestJson);
-                errMsg += "Send:" + JsonConvert.SerializeObject(dictObj, Formatting.Indented) + "\r\n";
+                logMsg += "Send:" + JsonConvert.SerializeObject(dictObj, Formatting.Indented) + "\r\n";
                 ret = write(upgradeRequestJson, out responseText);
                 if (ret >= 0)
                 {
@@ -466,7 +466,7 @@ namespace SerialPortRequest
                         object objResult = null;
                         dictObj = JsonConvert.DeserializeObject<Dictionary<string, object>>(responseText);
                         ResponseData = responseText;
-                        errMsg += "Receive:" + JsonConvert.SerializeObject(dictObj, Formatting.Indented) + "\r\n";
+                        logMsg += "Receive:" + JsonConvert.SerializeObject(dictObj, Formatting.Indented) + "\r\n";
                         dictObj.TryGetValue("result", out objResult);
                         if (objResult.ToString() == "fail")
                         {
@@ -475,7 +475,7 @@ namespace SerialPortRequest
                             // A missing "errorMessage" leaves objErrMsg null, so ToString throws
                             // into the inner catch; result stays -1 and errorMsg is unchanged.
                             dictObj.TryGetValue("errorMessage", out objErrMsg);
-                            errMsg += string.Format("Response JSON errorMessage:${0}\r\n", objErrMsg);
+                            logMsg += string.Format("Response JSON errorMessage:${0}\r\n", objErrMsg);
                             errorMsg = objErrMsg.ToString();
                         }
                         else if (objResult.ToString() == "ok")
@@ -485,12 +485,12 @@ namespace SerialPortRequest
                     }
                     catch (Exception ex)
                     {
-                        errMsg += "Response JSON Error:$" + ex.Message + "\n" + responseText + "\r\n";
+                        logMsg += "Response JSON Error:$" + ex.Message + "\n" + responseText + "\r\n";
                     }
                 }
                 else
                 {
-                    errMsg += string.Format("cmdExchange({0})\r\n", ret);
+                    logMsg += string.Format("cmdExchange({0})\r\n", ret);
                 }
             }
             catch (Exception ex)
@@ -499,7 +499,7 @@ namespace SerialPortRequest
             }
             finally
             {
-                Helper.Log.Instance.OctopusSaveLog(get_datetime() + errMsg, DateTime.Now);
+                Helper.Log.Instance.OctopusSaveLog(get_datetime() + logMsg, DateTime.Now);
             }
             
             return result;
