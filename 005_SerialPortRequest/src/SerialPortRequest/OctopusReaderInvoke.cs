@@ -823,8 +823,7 @@ namespace SerialPortRequest
 
             try
             {
-                string request = settleRequestJson;
-                result = RequestAction(request, ref ResponseData, ref errorMessage);
+                result = RequestAction(settleRequestJson, ref ResponseData, ref errorMessage);
             }
             catch (Exception ex)
             {
@@ -839,12 +838,11 @@ namespace SerialPortRequest
         {
             try
             {
-                string request = schemeEnquiryJson;
                 string schemeResponseData = "";
                 // The full reply is kept locally; the caller only receives the "schemes" value as
                 // JSON text. ResponseData is left unchanged when "schemes" is absent or the
                 // exchange fails.
-                RequestAction(request, ref schemeResponseData, ref errorMessage);
+                RequestAction(schemeEnquiryJson, ref schemeResponseData, ref errorMessage);
                 if (!string.IsNullOrEmpty(schemeResponseData))
                 {
                     // This throws on an unparsable reply, for example one that is not JSON; the
