@@ -32,7 +32,6 @@ namespace SoldaTro
         /// 伺服器（HandheldSameTransaction）發起的交易號，其狀態由伺服器 API 查詢
         /// </summary>
         private readonly HashSet<string> ServerTransIDs = new HashSet<string>();
-        private TelriRixJSEvent sb => this;
 
         /// <summary>
         /// 通知接口 八達通繳費狀態
@@ -55,8 +54,8 @@ namespace SoldaTro
                 octopusParameters.AppEstateId = Model.StaffInfo.CurrentUser.AppEstateId;
                 octopusParameters.DeviceInfo = "TelriRix Admin";
                 octopusParameters.Location = PublishFunction.GetMacAddr_Local();
-                octopusParameters.Language = (long)1;
-                octopusParameters.ClientType = (long)5;
+                octopusParameters.Language = 1;
+                octopusParameters.ClientType = 5;
                 octopusParameters.InvoiceIdList = HInvoiceIdList;
                 if (String.IsNullOrWhiteSpace(TransID) || TransID == "undefined")
                 {
@@ -71,7 +70,7 @@ namespace SoldaTro
                     string OctopusErrData = "";
                     string waitTimeMsgStr = "";
 
-                    if (sb.CheckTime(ref waitTimeMsgStr))
+                    if (CheckTime(ref waitTimeMsgStr))
                     {
                         var cancelFlg = OctopusReaderInvoke.ORInstance.CancelAction(TransID, ref OctopusReturnData, ref OctopusErrData);
 
@@ -87,17 +86,17 @@ namespace SoldaTro
                     }
                     else
                     {
-                        if ((PerformAction == "Deduct") && sb.isCancelPayment)
+                        if ((PerformAction == "Deduct") && isCancelPayment)
                         {
                             // Outside the try: a call arriving while a cancel runs leaves its flags
                             // to that cancel's finally.
-                            if (sb.isCancelling)
+                            if (isCancelling)
                             {
                                 return;
                             }
                             try
                             {
-                                sb.isCancelling = true;
+                                isCancelling = true;
                                 var cancelFlg = OctopusReaderInvoke.ORInstance.CancelAction(TransID, ref OctopusReturnData, ref OctopusErrData);
                                 if (cancelFlg)
                                 {
@@ -105,7 +104,7 @@ namespace SoldaTro
                                         "已取消八達通機上一步操作"
                                         , Convert.ToInt32(State.Code.ExResult).ToString()
                                     };
-                                    sb.chromeBrowser?.ExecuteScriptAsync("ShowCancelResult", objArray1);
+                                    chromeBrowser?.ExecuteScriptAsync("ShowCancelResult", objArray1);
                                     return;
                                 }
                                 else
@@ -114,7 +113,7 @@ namespace SoldaTro
                                         string.IsNullOrWhiteSpace(OctopusErrData) ? $"取消失敗，當前無法取消" : PublishFunction.FormatErrMsg(OctopusErrData)
                                         , Convert.ToInt32(State.Code.Fail).ToString()
                                     };
-                                    sb.chromeBrowser?.ExecuteScriptAsync("ShowCancelResult", objArray1);
+                                    chromeBrowser?.ExecuteScriptAsync("ShowCancelResult", objArray1);
                                     await Task.Delay(1000);
                                 }
                             }
@@ -123,8 +122,8 @@ namespace SoldaTro
                             }
                             finally
                             {
-                                sb.isCancelling = false;
-                                sb.isCancelPayment = false;
+                                isCancelling = false;
+                                isCancelPayment = false;
                             }
 
                         }
@@ -192,29 +191,29 @@ namespace SoldaTro
 
 
                                 string OctopusRetrunData = "";
-                                sb.parameters = new Dictionary<object, object>();
-                                sb.parameters.Add("JsonData", CryptoUtils.DESEncodeWithUTF8(JsonConvert.SerializeObject(octopusParameters), Settings.MasterSecretCode));
-                                OctopusRetrunData = HttpWebRequestHelper.CreateHttpResponse(Model.StaffInfo.CurrentUser.InterfaceUrl, Model.StaffInfo.CurrentUser.InterfaceStartHeader, sb.parameters, "KioskHasPaySuccessInvoiceByOctopus", 60000);
+                                this.parameters = new Dictionary<object, object>();
+                                this.parameters.Add("JsonData", CryptoUtils.DESEncodeWithUTF8(JsonConvert.SerializeObject(octopusParameters), Settings.MasterSecretCode));
+                                OctopusRetrunData = HttpWebRequestHelper.CreateHttpResponse(Model.StaffInfo.CurrentUser.InterfaceUrl, Model.StaffInfo.CurrentUser.InterfaceStartHeader, this.parameters, "KioskHasPaySuccessInvoiceByOctopus", 60000);
                                 if (string.IsNullOrWhiteSpace(OctopusRetrunData))
                                 {
-                                    await sb.ShowMessageBoxAsync("網絡異常，系統正在重試中，請稍後。Network exception, system is retrying, please wait.", "提示", 3000);
+                                    await ShowMessageBoxAsync("網絡異常，系統正在重試中，請稍後。Network exception, system is retrying, please wait.", "提示", 3000);
                                     Thread.Sleep(3000);
                                     Log.Instance.SaveLog("KioskHasPaySuccessInvoiceByOctopus 重試第一次");
-                                    OctopusRetrunData = HttpWebRequestHelper.CreateHttpResponse(Model.StaffInfo.CurrentUser.InterfaceUrl, Model.StaffInfo.CurrentUser.InterfaceStartHeader, sb.parameters, "KioskHasPaySuccessInvoiceByOctopus", 60000);
+                                    OctopusRetrunData = HttpWebRequestHelper.CreateHttpResponse(Model.StaffInfo.CurrentUser.InterfaceUrl, Model.StaffInfo.CurrentUser.InterfaceStartHeader, this.parameters, "KioskHasPaySuccessInvoiceByOctopus", 60000);
                                 }
                                 if (string.IsNullOrWhiteSpace(OctopusRetrunData))
                                 {
-                                    await sb.ShowMessageBoxAsync("網絡異常，系統正在重試中，請稍後。Network exception, system is retrying, please wait.", "提示", 5000);
+                                    await ShowMessageBoxAsync("網絡異常，系統正在重試中，請稍後。Network exception, system is retrying, please wait.", "提示", 5000);
                                     Thread.Sleep(6000);
                                     Log.Instance.SaveLog("KioskHasPaySuccessInvoiceByOctopus 重試第二次");
-                                    OctopusRetrunData = HttpWebRequestHelper.CreateHttpResponse(Model.StaffInfo.CurrentUser.InterfaceUrl, Model.StaffInfo.CurrentUser.InterfaceStartHeader, sb.parameters, "KioskHasPaySuccessInvoiceByOctopus", 60000);
+                                    OctopusRetrunData = HttpWebRequestHelper.CreateHttpResponse(Model.StaffInfo.CurrentUser.InterfaceUrl, Model.StaffInfo.CurrentUser.InterfaceStartHeader, this.parameters, "KioskHasPaySuccessInvoiceByOctopus", 60000);
                                 }
                                 if (string.IsNullOrWhiteSpace(OctopusRetrunData))
                                 {
-                                    await sb.ShowMessageBoxAsync("網絡異常，系統正在重試中，請稍後。Network exception, system is retrying, please wait.", "提示", 9000);
+                                    await ShowMessageBoxAsync("網絡異常，系統正在重試中，請稍後。Network exception, system is retrying, please wait.", "提示", 9000);
                                     Thread.Sleep(9000);
                                     Log.Instance.SaveLog("KioskHasPaySuccessInvoiceByOctopus 重試第三次");
-                                    OctopusRetrunData = HttpWebRequestHelper.CreateHttpResponse(Model.StaffInfo.CurrentUser.InterfaceUrl, Model.StaffInfo.CurrentUser.InterfaceStartHeader, sb.parameters, "KioskHasPaySuccessInvoiceByOctopus", 60000);
+                                    OctopusRetrunData = HttpWebRequestHelper.CreateHttpResponse(Model.StaffInfo.CurrentUser.InterfaceUrl, Model.StaffInfo.CurrentUser.InterfaceStartHeader, this.parameters, "KioskHasPaySuccessInvoiceByOctopus", 60000);
                                 }
                                 if (!string.IsNullOrWhiteSpace(OctopusRetrunData))
                                 {
@@ -293,10 +292,10 @@ namespace SoldaTro
                                         {
                                             InterfaceName = "SendMailVJ";
                                         }
-                                        sb.parameters = new Dictionary<object, object>();
-                                        sb.parameters.Add("JsonData", JsonConvert.SerializeObject(octopusParameters));
+                                        this.parameters = new Dictionary<object, object>();
+                                        this.parameters.Add("JsonData", JsonConvert.SerializeObject(octopusParameters));
                                         EmailReturnData = HttpWebRequestHelper.CreateHttpResponse(Model.StaffInfo.CurrentUser.InterfaceUrl, Model.StaffInfo.CurrentUser.InterfaceStartHeader,
-                                            sb.parameters, InterfaceName, 60000);
+                                            this.parameters, InterfaceName, 60000);
 
 
                                         Message = "修改繳費狀態失敗，請聯繫技術支持。";
@@ -308,7 +307,7 @@ namespace SoldaTro
                                 }
                                 else
                                 {
-                                    Log.Instance.SaveLogAtByFtp(LogType.KioskHasPaySuccessInvoiceByOctopus, JsonConvert.SerializeObject(sb.parameters));
+                                    Log.Instance.SaveLogAtByFtp(LogType.KioskHasPaySuccessInvoiceByOctopus, JsonConvert.SerializeObject(this.parameters));
 
                                     string title = "【緊急通知，網絡異常修改繳費狀態失敗】" + Model.StaffInfo.CurrentUser.AppEstateName + " TelriRix Admin八達通收費系統扣費異常：" + DateTime.Now;
                                     string Content = Model.StaffInfo.CurrentUser.AppEstateName + " TelriRix Admin八達通收費系統扣費成功但通知雲端系統失敗，相關參數已同步至系統，請立即通知開發人員進行驗證與修復！！！<br/>";
@@ -333,10 +332,10 @@ namespace SoldaTro
                                     {
                                         InterfaceName = "SendMailVJ";
                                     }
-                                    sb.parameters = new Dictionary<object, object>();
-                                    sb.parameters.Add("JsonData", JsonConvert.SerializeObject(octopusParameters));
+                                    this.parameters = new Dictionary<object, object>();
+                                    this.parameters.Add("JsonData", JsonConvert.SerializeObject(octopusParameters));
                                     EmailReturnData = HttpWebRequestHelper.CreateHttpResponse(Model.StaffInfo.CurrentUser.InterfaceUrl, Model.StaffInfo.CurrentUser.InterfaceStartHeader,
-                                        sb.parameters, InterfaceName, 60000);
+                                        this.parameters, InterfaceName, 60000);
 
 
                                     Message = "網絡異常，修改繳費狀態失敗";
@@ -352,19 +351,19 @@ namespace SoldaTro
                                 string msg = PublishFunction.FormatErrMsg(OctopusErrData);
                                 if (isRtyErr && !string.IsNullOrEmpty(msg))
                                 {
-                                    sb.chromeBrowser?.Invoke(new Action(() => sb.chromeBrowser.Enabled = false));
+                                    chromeBrowser?.Invoke(new Action(() => chromeBrowser.Enabled = false));
                                     var msg3Box = MyMsgBox.Show(ParentForm, msg, "OctopusPayRetry", MyMsgBox.MyButtons.RetryCancel, new string[] { "重試", "取消" });
                                     if (msg3Box == DialogResult.Retry)
                                     {
                                         object[] objArray1 = { "", flag };
-                                        sb.chromeBrowser?.ExecuteScriptAsync("ShowWaitResult", objArray1);
+                                        chromeBrowser?.ExecuteScriptAsync("ShowWaitResult", objArray1);
                                     }
                                     else if (msg3Box == DialogResult.Cancel)
                                     {
                                         object[] objArray1 = { flag };
-                                        sb.chromeBrowser?.ExecuteScriptAsync("CancelTask", objArray1);
+                                        chromeBrowser?.ExecuteScriptAsync("CancelTask", objArray1);
                                     }
-                                    sb.chromeBrowser?.Invoke(new Action(() => sb.chromeBrowser.Enabled = true));
+                                    chromeBrowser?.Invoke(new Action(() => chromeBrowser.Enabled = true));
                                 }
                                 else
                                 {
@@ -372,26 +371,26 @@ namespace SoldaTro
                                         string.IsNullOrWhiteSpace(OctopusErrData) ? $"獲取交易結果失敗" : msg
                                         , Convert.ToInt32(State.Code.Fail).ToString()
                                     };
-                                    sb.chromeBrowser?.ExecuteScriptAsync("ShowFailResult", objArray1);
+                                    chromeBrowser?.ExecuteScriptAsync("ShowFailResult", objArray1);
                                 }
                             }
                             else
                             {
                                 if (result == -2)
                                 {
-                                    sb.chromeBrowser?.Invoke(new Action(() => sb.chromeBrowser.Enabled = false));
+                                    chromeBrowser?.Invoke(new Action(() => chromeBrowser.Enabled = false));
                                     var msg3Box = MyMsgBox.Show(ParentForm, "檢測到八達通設備已經斷連，您要 [重試] 還是 [取消]?", "OctopusPayRetry", MyMsgBox.MyButtons.RetryCancel, new string[] { "重試", "取消" });
                                     if (msg3Box == DialogResult.Retry)
                                     {
                                         object[] objArray1 = { "", flag };
-                                        sb.chromeBrowser?.ExecuteScriptAsync("ShowWaitResult", objArray1);
+                                        chromeBrowser?.ExecuteScriptAsync("ShowWaitResult", objArray1);
                                     }
                                     else if (msg3Box == DialogResult.Cancel)
                                     {
                                         object[] objArray1 = { flag };
-                                        sb.chromeBrowser?.ExecuteScriptAsync("CancelTask", objArray1);
+                                        chromeBrowser?.ExecuteScriptAsync("CancelTask", objArray1);
                                     }
-                                    sb.chromeBrowser?.Invoke(new Action(() => sb.chromeBrowser.Enabled = true));
+                                    chromeBrowser?.Invoke(new Action(() => chromeBrowser.Enabled = true));
                                 }
                                 else
                                 {
@@ -400,7 +399,7 @@ namespace SoldaTro
                                     string.IsNullOrWhiteSpace(OctopusErrData) ? $"正在等待八達通機返回繳費結果" : msg
                                     , flag
                                 };
-                                    sb.chromeBrowser?.ExecuteScriptAsync("ShowWaitResult", objArray1);
+                                    chromeBrowser?.ExecuteScriptAsync("ShowWaitResult", objArray1);
                                 }
 
 
@@ -565,9 +564,9 @@ namespace SoldaTro
 
 
                                 string OctopusRetrunData = "";
-                                sb.parameters = new Dictionary<object, object>();
-                                sb.parameters.Add("JsonData", CryptoUtils.DESEncodeWithUTF8(JsonConvert.SerializeObject(octopusParameters), Settings.MasterSecretCode));
-                                OctopusRetrunData = HttpWebRequestHelper.CreateHttpResponse(Model.StaffInfo.CurrentUser.InterfaceUrl, Model.StaffInfo.CurrentUser.InterfaceStartHeader, sb.parameters, "OctopusRecharge", 60000);
+                                this.parameters = new Dictionary<object, object>();
+                                this.parameters.Add("JsonData", CryptoUtils.DESEncodeWithUTF8(JsonConvert.SerializeObject(octopusParameters), Settings.MasterSecretCode));
+                                OctopusRetrunData = HttpWebRequestHelper.CreateHttpResponse(Model.StaffInfo.CurrentUser.InterfaceUrl, Model.StaffInfo.CurrentUser.InterfaceStartHeader, this.parameters, "OctopusRecharge", 60000);
 
 
 
@@ -628,10 +627,10 @@ namespace SoldaTro
                                     {
                                         InterfaceName = "SendMailVJ";
                                     }
-                                    sb.parameters = new Dictionary<object, object>();
-                                    sb.parameters.Add("JsonData", JsonConvert.SerializeObject(octopusParameters));
+                                    this.parameters = new Dictionary<object, object>();
+                                    this.parameters.Add("JsonData", JsonConvert.SerializeObject(octopusParameters));
                                     EmailReturnData = HttpWebRequestHelper.CreateHttpResponse(Model.StaffInfo.CurrentUser.InterfaceUrl, Model.StaffInfo.CurrentUser.InterfaceStartHeader,
-                                        sb.parameters, InterfaceName, 60000);
+                                        this.parameters, InterfaceName, 60000);
 
 
                                     Message = "增值失敗。";
@@ -743,7 +742,7 @@ namespace SoldaTro
                 paramDic.Add("AppEstateId", octopusParameters.AppEstateId);
                 paramDic.Add("AddIpAddress", octopusParameters.Location);
                 paramDic.Add("RequestType", "PerformAction");
-                sb.RequestMerchant("ORRequestData", paramDic);
+                RequestMerchant("ORRequestData", paramDic);
             }
         }
         #endregion
