@@ -352,13 +352,13 @@ namespace SoldaTro
                                 if (isRtyErr && !string.IsNullOrEmpty(msg))
                                 {
                                     chromeBrowser?.Invoke(new Action(() => chromeBrowser.Enabled = false));
-                                    var msg3Box = MyMsgBox.Show(ParentForm, msg, "OctopusPayRetry", MyMsgBox.MyButtons.RetryCancel, new string[] { "重試", "取消" });
-                                    if (msg3Box == DialogResult.Retry)
+                                    var retryAnswer = MyMsgBox.Show(ParentForm, msg, "OctopusPayRetry", MyMsgBox.MyButtons.RetryCancel, new string[] { "重試", "取消" });
+                                    if (retryAnswer == DialogResult.Retry)
                                     {
                                         object[] objArray1 = { "", flag };
                                         chromeBrowser?.ExecuteScriptAsync("ShowWaitResult", objArray1);
                                     }
-                                    else if (msg3Box == DialogResult.Cancel)
+                                    else if (retryAnswer == DialogResult.Cancel)
                                     {
                                         object[] objArray1 = { flag };
                                         chromeBrowser?.ExecuteScriptAsync("CancelTask", objArray1);
@@ -379,13 +379,13 @@ namespace SoldaTro
                                 if (result == -2)
                                 {
                                     chromeBrowser?.Invoke(new Action(() => chromeBrowser.Enabled = false));
-                                    var msg3Box = MyMsgBox.Show(ParentForm, "檢測到八達通設備已經斷連，您要 [重試] 還是 [取消]?", "OctopusPayRetry", MyMsgBox.MyButtons.RetryCancel, new string[] { "重試", "取消" });
-                                    if (msg3Box == DialogResult.Retry)
+                                    var retryAnswer = MyMsgBox.Show(ParentForm, "檢測到八達通設備已經斷連，您要 [重試] 還是 [取消]?", "OctopusPayRetry", MyMsgBox.MyButtons.RetryCancel, new string[] { "重試", "取消" });
+                                    if (retryAnswer == DialogResult.Retry)
                                     {
                                         object[] objArray1 = { "", flag };
                                         chromeBrowser?.ExecuteScriptAsync("ShowWaitResult", objArray1);
                                     }
-                                    else if (msg3Box == DialogResult.Cancel)
+                                    else if (retryAnswer == DialogResult.Cancel)
                                     {
                                         object[] objArray1 = { flag };
                                         chromeBrowser?.ExecuteScriptAsync("CancelTask", objArray1);
@@ -690,8 +690,8 @@ namespace SoldaTro
                                         var time = type == "firmware" ? 120 : 600;
                                         for (int i = 0; i < time; i++)
                                         {
-                                            var getConfig = SerialPortRequest.OctopusReaderInvoke.ORInstance.InitComm("COM" + StaffInfo.CurrentUser.OctopusChargesReaderPort);
-                                            if (getConfig == 0)
+                                            var initCommResult = SerialPortRequest.OctopusReaderInvoke.ORInstance.InitComm("COM" + StaffInfo.CurrentUser.OctopusChargesReaderPort);
+                                            if (initCommResult == 0)
                                             {
                                                 break;
                                             }
