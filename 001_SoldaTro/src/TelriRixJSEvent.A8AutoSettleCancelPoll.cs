@@ -44,39 +44,38 @@ namespace SoldaTro
                     dictionary.Add("AppEstateId", octopusParam.AppEstateId);
                     dictionary.Add("AddIpAddress", octopusParam.Location);
                     dictionary.Add("RequestType", "");
-                    Dictionary<object, object> param = dictionary;
-                    string value = new TelriRixJSEvent().RequestMerchant("GetA8LoginInfo", param);
-                    if (!string.IsNullOrWhiteSpace(value))
+                    string loginInfo = new TelriRixJSEvent().RequestMerchant("GetA8LoginInfo", dictionary);
+                    if (!string.IsNullOrWhiteSpace(loginInfo))
                     {
                         try
                         {
-                            LoginResult loginResult = JsonConvert.DeserializeObject<LoginResult>(value);
+                            LoginResult loginResult = JsonConvert.DeserializeObject<LoginResult>(loginInfo);
                             if (loginResult != null && loginResult.ResultData != null)
                             {
                                 AccountNo = loginResult.ResultData.AccountNo;
                                 Password = loginResult.ResultData.Password;
                             }
                         }
-                        catch (Exception ex5)
+                        catch (Exception ex)
                         {
-                            Log.Instance.SaveLogAt(LogType.EXCEPTION, "[SettleTaskCharge] " + ex5.Message);
+                            Log.Instance.SaveLogAt(LogType.EXCEPTION, "[SettleTaskCharge] " + ex.Message);
                         }
                     }
-                    string text = "";
+                    string responseData = "";
                     if (!string.IsNullOrWhiteSpace(AccountNo))
                     {
                         UserInfo userInfo = new UserInfo();
                         PinReturn pinReturn = new PinReturn();
-                        string text2 = "";
+                        string loginReply = "";
                         try
                         {
                             userInfo.name = "spos.pin";
                             userInfo.payload.username = AccountNo;
                             userInfo.payload.password = Password;
-                            text2 = OBDEVANInvoker.SyncCall(StaffInfo.CurrentUser.A8Port, JsonConvert.SerializeObject(userInfo), true);
-                            if (!string.IsNullOrWhiteSpace(text2))
+                            loginReply = OBDEVANInvoker.SyncCall(StaffInfo.CurrentUser.A8Port, JsonConvert.SerializeObject(userInfo), true);
+                            if (!string.IsNullOrWhiteSpace(loginReply))
                             {
-                                pinReturn = JsonConvert.DeserializeObject<PinReturn>(text2);
+                                pinReturn = JsonConvert.DeserializeObject<PinReturn>(loginReply);
                             }
 
                             if (pinReturn != null)
@@ -86,19 +85,19 @@ namespace SoldaTro
                                 {
 
                                     string request = "{\"name\":\"spos.signin\",\"token\":\"" + pinReturn.payload.token + "\"}";
-                                    text2 = OBDEVANInvoker.SyncCall(StaffInfo.CurrentUser.A8Port, request, Convert.ToBoolean(1));
-                                    if (!string.IsNullOrWhiteSpace(text2)) commonReturn = JsonConvert.DeserializeObject<CommonReturn>(text2);
+                                    loginReply = OBDEVANInvoker.SyncCall(StaffInfo.CurrentUser.A8Port, request, true);
+                                    if (!string.IsNullOrWhiteSpace(loginReply)) commonReturn = JsonConvert.DeserializeObject<CommonReturn>(loginReply);
 
                                 }
-                                catch (Exception ex6)
+                                catch (Exception ex)
                                 {
-                                    Log.Instance.SaveLogAt(LogType.EXCEPTION, "[SettleTaskCharge] " + ex6.Message);
+                                    Log.Instance.SaveLogAt(LogType.EXCEPTION, "[SettleTaskCharge] " + ex.Message);
                                     commonReturn = new CommonReturn();
                                 }
                                 if (commonReturn.result != 200)
                                 {
-                                    text = text + "簽到失敗，" + TelriRixJSEvent.ErrorMessage(commonReturn.result);
-                                    Log.Instance.SaveLog("[SettleTaskCharge] " + text);
+                                    responseData = responseData + "簽到失敗，" + TelriRixJSEvent.ErrorMessage(commonReturn.result);
+                                    Log.Instance.SaveLog("[SettleTaskCharge] " + responseData);
                                 }
                                 else
                                 {
@@ -107,28 +106,26 @@ namespace SoldaTro
                                 }
                             }
                         }
-                        catch (Exception ex7)
+                        catch (Exception ex)
                         {
-                            Log.Instance.SaveLogAt(LogType.EXCEPTION, "[SettleTaskCharge] " + ex7.Message);
-                            text += ex7.Message;
+                            Log.Instance.SaveLogAt(LogType.EXCEPTION, "[SettleTaskCharge] " + ex.Message);
+                            responseData += ex.Message;
                         }
                         if (string.IsNullOrWhiteSpace(StaffInfo.CurrentUser.A8Token))
                         {
                             Log.Instance.SaveLog("[SettleTaskCharge] " + Message);
-                            string text3 = text;
-                            text = text3 + "---MAC地址：" + octopusParam.Location + "線下支付終端未登錄";
+                            responseData += "---MAC地址：" + octopusParam.Location + "線下支付終端未登錄";
                         }
                     }
                     else
                     {
-                        string text4 = text;
-                        text = text4 + "---MAC地址：" + octopusParam.Location + "未配置線下支付終端";
+                        responseData += "---MAC地址：" + octopusParam.Location + "未配置線下支付終端";
                     }
                     if (string.IsNullOrWhiteSpace(StaffInfo.CurrentUser.A8Token))
                     {
                         Dictionary<object, object> dictionary2 = new Dictionary<object, object>();
                         dictionary2.Add("RequestParameters", octopusParam.RequestParameters);
-                        dictionary2.Add("ResponseData", text);
+                        dictionary2.Add("ResponseData", responseData);
                         dictionary2.Add("UserId", 0);
                         dictionary2.Add("UserToken", "");
                         dictionary2.Add("AppEstateId", octopusParam.AppEstateId);
@@ -139,24 +136,24 @@ namespace SoldaTro
                     }
                 }
                 Settle settle = new Settle();
-                CommonReturn commonReturn2 = new CommonReturn();
-                string value2 = "";
-                string result2 = "";
+                CommonReturn settleReturn = new CommonReturn();
+                string a8Request = "";
+                string a8Reply = "";
                 try
                 {
                     try
                     {
                         for (int i = 0; i < 2; i++)
                         {
-                            value2 = "";
-                            result2 = "";
+                            a8Request = "";
+                            a8Reply = "";
                             try
                             {
-                                value2 = "{\"name\":\"spos.poll\",\"token\":\"" + StaffInfo.CurrentUser.A8Token + "\"}";
-                                result2 = OBDEVANInvoker.PollStatus(StaffInfo.CurrentUser.A8Port, value2);
-                                if (!string.IsNullOrWhiteSpace(result2))
+                                a8Request = "{\"name\":\"spos.poll\",\"token\":\"" + StaffInfo.CurrentUser.A8Token + "\"}";
+                                a8Reply = OBDEVANInvoker.PollStatus(StaffInfo.CurrentUser.A8Port, a8Request);
+                                if (!string.IsNullOrWhiteSpace(a8Reply))
                                 {
-                                    if (result2.Contains("state.done"))
+                                    if (a8Reply.Contains("state.done"))
                                     {
                                         break;
                                     }
@@ -169,8 +166,8 @@ namespace SoldaTro
                             finally
                             {
                                 Dictionary<object, object> dictionary3 = new Dictionary<object, object>();
-                                dictionary3.Add("RequestParameters", value2);
-                                dictionary3.Add("ResponseData", result2);
+                                dictionary3.Add("RequestParameters", a8Request);
+                                dictionary3.Add("ResponseData", a8Reply);
                                 dictionary3.Add("UserId", 0);
                                 dictionary3.Add("UserToken", "");
                                 dictionary3.Add("AppEstateId", octopusParam.AppEstateId);
@@ -179,27 +176,27 @@ namespace SoldaTro
                                 RequestMerchant("A8RequestData", dictionary3);
                             }
                         }
-                        value2 = "";
-                        result2 = "";
+                        a8Request = "";
+                        a8Reply = "";
                         settle.name = "spos.settle";
                         settle.token = StaffInfo.CurrentUser.A8Token;
                         settle.payload.channel = 2;
-                        value2 = JsonConvert.SerializeObject(settle);
-                        result2 = OBDEVANInvoker.AsyncCall(StaffInfo.CurrentUser.A8Port, value2, Convert.ToBoolean(1));
-                        if (!string.IsNullOrWhiteSpace(result2))
-                            commonReturn2 = JsonConvert.DeserializeObject<CommonReturn>(result2);
+                        a8Request = JsonConvert.SerializeObject(settle);
+                        a8Reply = OBDEVANInvoker.AsyncCall(StaffInfo.CurrentUser.A8Port, a8Request, true);
+                        if (!string.IsNullOrWhiteSpace(a8Reply))
+                            settleReturn = JsonConvert.DeserializeObject<CommonReturn>(a8Reply);
                     }
-                    catch (Exception ex8)
+                    catch (Exception ex)
                     {
-                        Log.Instance.SaveLogAt(LogType.EXCEPTION, "[SettleTaskCharge] " + ex8.Message);
-                        commonReturn2 = new CommonReturn();
+                        Log.Instance.SaveLogAt(LogType.EXCEPTION, "[SettleTaskCharge] " + ex.Message);
+                        settleReturn = new CommonReturn();
                     }
                 }
                 finally
                 {
                     Dictionary<object, object> dictionary4 = new Dictionary<object, object>();
-                    dictionary4.Add("RequestParameters", value2);
-                    dictionary4.Add("ResponseData", result2);
+                    dictionary4.Add("RequestParameters", a8Request);
+                    dictionary4.Add("ResponseData", a8Reply);
                     dictionary4.Add("UserId", 0);
                     dictionary4.Add("UserToken", "");
                     dictionary4.Add("AppEstateId", octopusParam.AppEstateId);
@@ -207,27 +204,27 @@ namespace SoldaTro
                     dictionary4.Add("RequestType", "AutoSettle");
                     RequestMerchant("A8RequestData", dictionary4);
                 }
-                if (commonReturn2 == null)
+                if (settleReturn == null)
                 {
-                    commonReturn2 = new CommonReturn();
+                    settleReturn = new CommonReturn();
                 }
-                if (commonReturn2.result != 200)
+                if (settleReturn.result != 200)
                 {
-                    Message = "結算失敗，" + TelriRixJSEvent.ErrorMessage(commonReturn2.result);
+                    Message = "結算失敗，" + TelriRixJSEvent.ErrorMessage(settleReturn.result);
                     octopusParam.RequestParameters = JsonConvert.SerializeObject(settle);
-                    octopusParam.ResponseData = result2;
+                    octopusParam.ResponseData = a8Reply;
                     Log.Instance.SaveLog("[SettleTaskCharge] " + Message);
                 }
                 else
                 {
                     result = true;
                     octopusParam.RequestParameters = JsonConvert.SerializeObject(settle);
-                    octopusParam.ResponseData = result2;
+                    octopusParam.ResponseData = a8Reply;
                 }
             }
-            catch (Exception ex9)
+            catch (Exception ex)
             {
-                Log.Instance.SaveLogAt(LogType.EXCEPTION, "[SettleTaskCharge] " + ex9.Message);
+                Log.Instance.SaveLogAt(LogType.EXCEPTION, "[SettleTaskCharge] " + ex.Message);
             }
             return result;
         }
