@@ -324,7 +324,7 @@ namespace SoldaTro
                     octopusParam.ResponseData = temp;
                 }
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
                 object[] objArray = new object[2]
                 {
@@ -333,7 +333,7 @@ namespace SoldaTro
                 };
                 StaffInfo.CurrentUser.WBJSFunctionName = "ShowCancelFail";
                 StaffInfo.CurrentUser.objArray = objArray;
-                Log.Instance.SaveLogAt(LogType.EXCEPTION, "[CancelTaskCharge] " + ex2.Message);
+                Log.Instance.SaveLogAt(LogType.EXCEPTION, "[CancelTaskCharge] " + ex.Message);
             }
             finally
             {
@@ -549,9 +549,9 @@ namespace SoldaTro
                                 FormResult = JsonConvert.DeserializeObject<BookPayResult>(ReturnData);
                             }
                         }
-                        catch (Exception ex5)
+                        catch (Exception ex)
                         {
-                            Log.Instance.SaveLogAt(LogType.EXCEPTION, "[PollStatusTaskCharge] " + ex5.Message);
+                            Log.Instance.SaveLogAt(LogType.EXCEPTION, "[PollStatusTaskCharge] " + ex.Message);
                             FormResult = null;
                         }
                         if (FormResult != null)
@@ -681,7 +681,7 @@ namespace SoldaTro
                     }
                 }
             }
-            catch (Exception ex7)
+            catch (Exception ex)
             {
                 object[] objArray = new object[2]
                 {
@@ -690,7 +690,7 @@ namespace SoldaTro
                 };
                 StaffInfo.CurrentUser.WBJSFunctionName = "ShowPollStatusFail";
                 StaffInfo.CurrentUser.objArray = objArray;
-                Log.Instance.SaveLogAt(LogType.EXCEPTION, "[PollStatusTaskCharge] " + ex7.Message);
+                Log.Instance.SaveLogAt(LogType.EXCEPTION, "[PollStatusTaskCharge] " + ex.Message);
             }
             finally
             {

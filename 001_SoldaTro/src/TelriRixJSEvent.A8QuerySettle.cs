@@ -170,9 +170,9 @@ namespace SoldaTro
                                     FormResult = JsonConvert.DeserializeObject<BookPayResult>(ReturnData);
                                 }
                             }
-                            catch (Exception ex2)
+                            catch (Exception ex)
                             {
-                                Helper.Log.Instance.SaveLogAt(LogType.Damage, "[PollStatusTaskCharge] " + ex2.Message);
+                                Helper.Log.Instance.SaveLogAt(LogType.Damage, "[PollStatusTaskCharge] " + ex.Message);
                                 FormResult = null;
                             }
                             if (FormResult != null)
@@ -258,7 +258,7 @@ namespace SoldaTro
                     }
                 }
             }
-            catch (Exception ex3)
+            catch (Exception ex)
             {
                 object[] objArray = new object[2]
                 {
@@ -267,7 +267,7 @@ namespace SoldaTro
                 };
                 Model.StaffInfo.CurrentUser.WBJSFunctionName = "ShowQueryFail";
                 Model.StaffInfo.CurrentUser.objArray = objArray;
-                Helper.Log.Instance.SaveLogAt(LogType.Damage, "[QueryTaskCharge] " + ex3.Message);
+                Helper.Log.Instance.SaveLogAt(LogType.Damage, "[QueryTaskCharge] " + ex.Message);
             }
         }
         public void A8SettleCharge(string ChargeCode)
@@ -452,7 +452,7 @@ namespace SoldaTro
                     param.ResponseData = temp2;
                 }
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
                 object[] objArray = new object[2]
                 {
@@ -461,7 +461,7 @@ namespace SoldaTro
                 };
                 Model.StaffInfo.CurrentUser.WBJSFunctionName = "ShowSettleFail";
                 Model.StaffInfo.CurrentUser.objArray = objArray;
-                Helper.Log.Instance.SaveLogAt(LogType.Damage, "[SettleTaskCharge] " + ex2.Message);
+                Helper.Log.Instance.SaveLogAt(LogType.Damage, "[SettleTaskCharge] " + ex.Message);
             }
             finally
             {
