@@ -670,19 +670,19 @@ namespace SoldaTro
                 long UserId = Convert.ToInt64(ChargeCode.Split('#')[0]);
                 string UserToken = ChargeCode.Split('#')[1];
                 string Misid = ChargeCode.Split('#')[2];
-                string Channel = "";
-                string Amount = "";
-                // Channel and Amount are passed only when exactly five fields are present. With
+                string InvoiceId = "";
+                string ChargeMethod = "";
+                // InvoiceId and ChargeMethod are passed only when exactly five fields are present. With
                 // three or four fields they stay empty strings, and with six or more they are
                 // ignored too.
                 if (ChargeCode.Split('#').Length == 5)
                 {
-                    Channel = ChargeCode.Split('#')[3];
-                    Amount = ChargeCode.Split('#')[4];
+                    InvoiceId = ChargeCode.Split('#')[3];
+                    ChargeMethod = ChargeCode.Split('#')[4];
                 }
                 // The catch covers only the parsing above. QueryTaskCharge's result is not awaited
                 // here, so failures inside it are not caught by this block.
-                QueryTaskCharge(UserId, UserToken, Misid, Channel, Amount);
+                QueryTaskCharge(UserId, UserToken, Misid, InvoiceId, ChargeMethod);
 
             }
             catch (Exception ex)
