@@ -51,8 +51,8 @@ namespace SoldaTro
                 //如沒有初始化交易串口就先進行串口初始操作
                 if (!StaffInfo.CurrentUser.IsInitComm)
                 {
-                    int RInt = OctopusReaderInvoke.ORInstance.InitComm("COM" + StaffInfo.CurrentUser.OctopusChargesReaderPort.ToString());
-                    if (RInt != 0)
+                    int InitCommResult = OctopusReaderInvoke.ORInstance.InitComm("COM" + StaffInfo.CurrentUser.OctopusChargesReaderPort.ToString());
+                    if (InitCommResult != 0)
                     {
                         Data.ResponseData = "八達通機連接異常，請檢查連接線和COM口";
                         object[] parameter = new[] { "八達通機連接異常，請檢查連接線和COM口", Convert.ToInt32(Model.State.Code._1000).ToString() };

@@ -44,11 +44,11 @@ namespace SoldaTro
                 {
                     // The port number is stored on its own, so "COM" is prefixed here. For
                     // example, a value of 3 opens "COM3".
-                    var one = OctopusReaderInvoke.ORInstance.InitComm("COM" + StaffInfo.CurrentUser.OctopusChargesReaderPort.ToString());
+                    var initCommResult = OctopusReaderInvoke.ORInstance.InitComm("COM" + StaffInfo.CurrentUser.OctopusChargesReaderPort.ToString());
 
                     // Any nonzero result counts as a failed connection. The page gets the error,
                     // and the finally block still reports this message to the server.
-                    if (one != 0)//連接讀頭
+                    if (initCommResult != 0)//連接讀頭
                     {
                         op.ResponseData = "八達通機連接異常，請檢查連接線和COM口";
                         StaffInfo.CurrentUser.WBJSFunctionName = "ShowFailResult";
@@ -178,9 +178,9 @@ namespace SoldaTro
                 // runs first opens the port for all of them.
                 if (!StaffInfo.CurrentUser.IsInitComm)
                 {
-                    var one = OctopusReaderInvoke.ORInstance.InitComm("COM" + StaffInfo.CurrentUser.OctopusChargesReaderPort.ToString());
+                    var initCommResult = OctopusReaderInvoke.ORInstance.InitComm("COM" + StaffInfo.CurrentUser.OctopusChargesReaderPort.ToString());
 
-                    if (one != 0)//連接讀頭
+                    if (initCommResult != 0)//連接讀頭
                     {
                         op.ResponseData = "八達通機連接異常，請檢查連接線和COM口";
                         StaffInfo.CurrentUser.WBJSFunctionName = "ShowFailResult";
@@ -303,9 +303,9 @@ namespace SoldaTro
                 {
                     // Opens the port the same way as the enquiry methods and shares the same
                     // IsInitComm flag.
-                    var one2 = OctopusReaderInvoke.ORInstance.InitComm("COM" + StaffInfo.CurrentUser.OctopusChargesReaderPort.ToString());
+                    var initCommResult = OctopusReaderInvoke.ORInstance.InitComm("COM" + StaffInfo.CurrentUser.OctopusChargesReaderPort.ToString());
 
-                    if (one2 != 0)//連接讀頭
+                    if (initCommResult != 0)//連接讀頭
                     {
                         op.ResponseData = "八達通機連接異常，請檢查連接線和COM口";
                         StaffInfo.CurrentUser.WBJSFunctionName = "ShowFailResult";
@@ -416,9 +416,9 @@ namespace SoldaTro
 
                 if (!StaffInfo.CurrentUser.IsInitComm)
                 {
-                    var one3 = OctopusReaderInvoke.ORInstance.InitComm("COM" + StaffInfo.CurrentUser.OctopusChargesReaderPort.ToString());
+                    var initCommResult = OctopusReaderInvoke.ORInstance.InitComm("COM" + StaffInfo.CurrentUser.OctopusChargesReaderPort.ToString());
 
-                    if (one3 != 0)//連接讀頭
+                    if (initCommResult != 0)//連接讀頭
                     {
                         op.ResponseData = "八達通機連接異常，請檢查連接線和COM口";
                         StaffInfo.CurrentUser.WBJSFunctionName = "ShowFailResult";
