@@ -117,9 +117,8 @@ namespace SoldaTro
                 // CommonReturn holds, is shown through ErrorMessage.
                 if (salesResult.result != 200)
                 {
-                    // The result is cast to int. Codes that are not listed get the generic text
-                    // with the number in brackets.
-                    Message = "打印收據失敗，" + ErrorMessage((int)salesResult.result);
+                    // Codes that are not listed get the generic text with the number in brackets.
+                    Message = "打印收據失敗，" + ErrorMessage(salesResult.result);
                     object[] objArray = new object[]
                                 {
                                     Message,

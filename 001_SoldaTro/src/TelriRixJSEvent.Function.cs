@@ -182,12 +182,11 @@ namespace SoldaTro
             }
             catch (Exception ex)
             {
-                Exception exception = ex;
                 Data.RequestParameters = JsonConvert.SerializeObject(Parameters);
                 object[] parameter = new[] { "八達通機連接異常，請檢查連接線和COM口", Convert.ToInt32(Model.State.Code._1000).ToString() };
                 StaffInfo.CurrentUser.WBJSFunctionName = "ShowFailResult";
                 StaffInfo.CurrentUser.objArray = parameter;
-                Log.Instance.SaveLogAt(LogType.Error, "[TaskChargeV3] " + exception.Message);
+                Log.Instance.SaveLogAt(LogType.Error, "[TaskChargeV3] " + ex.Message);
             }
             finally
             {

@@ -477,7 +477,7 @@ namespace SoldaTro
                 MyMsgBox.ShowMessageBoxWithTimer("八達通上數中,請勿關閉POS,此過程預計最多持續5分鐘", OCTOPUS_BOXTITLE);
                 if (timer != null)
                 {
-                    (timer as System.Windows.Forms.Timer).Stop();
+                    timer.Stop();
                 }
             }
         }
