@@ -1207,14 +1207,14 @@ namespace SoldaTro
                         object settlementDataObj = null;
                         // ResponseStr must be a JSON object. The upgrade and settlementData keys
                         // are both optional.
-                        Dictionary<string, object> HandheldSameTransData = JsonConvert.DeserializeObject<Dictionary<string, object>>(ResponseStr);
+                        Dictionary<string, object> replyData = JsonConvert.DeserializeObject<Dictionary<string, object>>(ResponseStr);
                         object upgradeObj = null;
                         string upgradeStr = "";
 
                         object xfileNameObj = "";
 
-                        HandheldSameTransData.TryGetValue("upgrade", out upgradeObj);
-                        HandheldSameTransData.TryGetValue("settlementData", out settlementDataObj);
+                        replyData.TryGetValue("upgrade", out upgradeObj);
+                        replyData.TryGetValue("settlementData", out settlementDataObj);
                         if (upgradeObj != null)
                         {
                             upgradeStr = upgradeObj.ToString();
@@ -1338,11 +1338,11 @@ namespace SoldaTro
                 // object.
                 if (UpgradeResult == 1)
                 {
-                    Dictionary<string, object> HandheldSameTransData = JsonConvert.DeserializeObject<Dictionary<string, object>>(ResponseStr);
+                    Dictionary<string, object> replyData = JsonConvert.DeserializeObject<Dictionary<string, object>>(ResponseStr);
                     object upgradeObj = null;
                     string upgradeStr = "";
 
-                    HandheldSameTransData.TryGetValue("upgrade", out upgradeObj);
+                    replyData.TryGetValue("upgrade", out upgradeObj);
                     if (upgradeObj != null)
                     {
                         upgradeStr = upgradeObj.ToString();
