@@ -217,7 +217,7 @@ namespace SoldaTro
                             if (!string.IsNullOrWhiteSpace(ResponseStr))
                             {
                                 // Deserialising the literal "null" yields null, and
-                                // pinReturn.result would then throw at the 220 check, which the
+                                // pinReturn.result would then throw at the 401 check, which the
                                 // outer catch turns into a connection failure.
                                 pinReturn = Newtonsoft.Json.JsonConvert.DeserializeObject<Model.PinReturn>(ResponseStr);
                             }

@@ -534,7 +534,7 @@ namespace SoldaTro
                 string TransID = ChargeCode.Split('#')[3];
 
                 string ChargeType = "";
-                // This length check always passes once line 611 has succeeded.
+                // This length check always passes once index 4 has been read above.
                 if (ChargeCode.Split('#').Length > 4)
                 {
                     if (ChargeCode.Contains("#CarPark"))
