@@ -521,7 +521,7 @@ namespace SoldaTro
                     Int32 retv = 0;//操作八达通返回值
                     Boolean IsLedOn = false;
                     // At most 60 PerformAction calls, stopping at the first that returns 1. The
-                    // shown loop has no delay between calls.
+                    // loop has no delay between calls.
                     for (int i = 0; i < 60; i++)
                     {
                         #region 查询八达通信息
