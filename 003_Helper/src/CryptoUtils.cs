@@ -17,18 +17,18 @@ namespace Helper
 
         public static string Encrypt(string strText, string strEncrKey)
         {
-            byte[] iv = new byte[0];
-            byte[] byKey = new byte[]
+            byte[] byKey = new byte[0];
+            byte[] iv = new byte[]
             {
                 0x7C, 0x2F, 0x16, 0x1B, 0x99, 0x82, 0xF1, 0xF2
             };
             try
             {
-                iv = Encoding.UTF8.GetBytes(strEncrKey.Substring(0, 8));
+                byKey = Encoding.UTF8.GetBytes(strEncrKey.Substring(0, 8));
                 DESCryptoServiceProvider des = new DESCryptoServiceProvider();
                 byte[] inputByteArray = Encoding.UTF8.GetBytes(strText);
                 MemoryStream mStream = new MemoryStream();
-                CryptoStream cStream = new CryptoStream(mStream, des.CreateEncryptor(iv, byKey), CryptoStreamMode.Write);
+                CryptoStream cStream = new CryptoStream(mStream, des.CreateEncryptor(byKey, iv), CryptoStreamMode.Write);
                 cStream.Write(inputByteArray, 0, inputByteArray.Length);
                 cStream.FlushFinalBlock();
                 return Convert.ToBase64String(mStream.ToArray());
@@ -47,19 +47,19 @@ namespace Helper
 
         public static string Decrypt(string strText, string sDecrKey)
         {
-            byte[] iv = new byte[0];
-            byte[] byKey = new byte[]
+            byte[] byKey = new byte[0];
+            byte[] iv = new byte[]
             {
                 0x7C, 0x2F, 0x16, 0x1B, 0x99, 0x82, 0xF1, 0xF2
             };
             byte[] inputByteArray = new byte[strText.Length];
             try
             {
-                iv = Encoding.UTF8.GetBytes(sDecrKey.Substring(0, 8));
+                byKey = Encoding.UTF8.GetBytes(sDecrKey.Substring(0, 8));
                 DESCryptoServiceProvider des = new DESCryptoServiceProvider();
                 inputByteArray = Convert.FromBase64String(strText);
                 MemoryStream ms = new MemoryStream();
-                CryptoStream cs = new CryptoStream(ms, des.CreateDecryptor(iv, byKey), CryptoStreamMode.Write);
+                CryptoStream cs = new CryptoStream(ms, des.CreateDecryptor(byKey, iv), CryptoStreamMode.Write);
                 cs.Write(inputByteArray, 0, inputByteArray.Length);
                 cs.FlushFinalBlock();
                 Encoding encoding = Encoding.UTF8;
