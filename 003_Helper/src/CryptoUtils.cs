@@ -62,8 +62,7 @@ namespace Helper
                 CryptoStream cs = new CryptoStream(ms, des.CreateDecryptor(byKey, iv), CryptoStreamMode.Write);
                 cs.Write(inputByteArray, 0, inputByteArray.Length);
                 cs.FlushFinalBlock();
-                Encoding encoding = Encoding.UTF8;
-                return encoding.GetString(ms.ToArray());
+                return Encoding.UTF8.GetString(ms.ToArray());
             }
             catch (System.Exception e)
             {
@@ -115,8 +114,7 @@ namespace Helper
             byte[] btDecreptBytes = new byte[strTxt.Length / 2];
             for (int x = 0; x < strTxt.Length / 2; x++)
             {
-                int i = (Convert.ToInt32(strTxt.Substring(x * 2, 2), 16));
-                btDecreptBytes[x] = (byte)i;
+                btDecreptBytes[x] = (byte)Convert.ToInt32(strTxt.Substring(x * 2, 2), 16);
             }
             MemoryStream ms = new MemoryStream();
             CryptoStream cs = new CryptoStream(ms, descsp.CreateDecryptor(), CryptoStreamMode.Write);

@@ -102,8 +102,7 @@ namespace Helper
                 XmlDocument resultxmldoc = new XmlDocument();
                 resultxmldoc.XmlResolver = null;
                 resultxmldoc.LoadXml(jsonstr);
-                string resultParameter = resultxmldoc.ChildNodes[0].LastChild.InnerText;
-                return resultParameter;
+                return resultxmldoc.ChildNodes[0].LastChild.InnerText;
             }
             catch (ThreadAbortException ex)
             {

@@ -33,8 +33,7 @@ namespace Helper
         /// <returns>返回16进制</returns>
         public static String StrToHex(String mStr)
         {
-            String strMa = Convert.ToInt32(mStr).ToString("X");
-            return strMa;
+            return Convert.ToInt32(mStr).ToString("X");
         }
 
         /// <summary>
