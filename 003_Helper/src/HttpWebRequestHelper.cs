@@ -95,13 +95,13 @@ namespace Helper
                 HttpWebResponse rsp = (HttpWebResponse)req.GetResponse();
                 //读取响应数据  
                 StreamReader stream = new StreamReader(rsp.GetResponseStream(), Encoding.UTF8);
-                string jsonstr = stream.ReadToEnd();
+                string xmlstr = stream.ReadToEnd();
                 stream.Close();
                 rsp.Close();
                 req.Abort();
                 XmlDocument resultxmldoc = new XmlDocument();
                 resultxmldoc.XmlResolver = null;
-                resultxmldoc.LoadXml(jsonstr);
+                resultxmldoc.LoadXml(xmlstr);
                 return resultxmldoc.ChildNodes[0].LastChild.InnerText;
             }
             catch (ThreadAbortException ex)
