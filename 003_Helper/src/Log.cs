@@ -39,12 +39,12 @@ namespace Helper
         {
             get
             {
-                string skipFilter = string.Empty;
+                string isSaveLog = string.Empty;
                 if (ConfigurationManager.AppSettings.Get("IsSaveLog") != null)
-                    skipFilter = ConfigurationManager.AppSettings.Get("IsSaveLog");
+                    isSaveLog = ConfigurationManager.AppSettings.Get("IsSaveLog");
 
-                if (!string.IsNullOrEmpty(skipFilter))
-                    return skipFilter.ToLower() == "true";
+                if (!string.IsNullOrEmpty(isSaveLog))
+                    return isSaveLog.ToLower() == "true";
                 else
                     return false;
             }
