@@ -231,7 +231,7 @@ namespace SoldaTro
                             // Go to OR
                             if (iA8InstructionsRs.ResultData.Instructions == "Settle")
                             {
-                                // Step 2: Get the Transaction Record from Octopus device.
+                                // Get the Transaction Record from Octopus device.
                                 string xFileName = "";
                                 bool checkOctUpload = TelriRixJSEvent.Instance.AutoSettlePerform(ref xFileName);
 
