@@ -407,7 +407,7 @@ namespace SoldaTro
 
                     IntPtr messageBoxHandle = FindWindow(null, caption);
                     if (messageBoxHandle != IntPtr.Zero)
-                        PostMessage(messageBoxHandle, (int) 0x0010, IntPtr.Zero, IntPtr.Zero);
+                        PostMessage(messageBoxHandle, 0x0010, IntPtr.Zero, IntPtr.Zero);
                 };
                 timer.Start();
                 MessageBox.Show(message, caption);

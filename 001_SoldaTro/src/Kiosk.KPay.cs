@@ -85,7 +85,7 @@ namespace SoldaTro
                                         message = "交易失敗，請重新發起支付";
                                     }
 
-                                    chromeBrowser.ExecuteScriptAsync("ShowPollStatusFail", message, Convert.ToInt32((int)State.Code.HttpFail).ToString(), "0");
+                                    chromeBrowser.ExecuteScriptAsync("ShowPollStatusFail", message, Convert.ToInt32(State.Code.HttpFail).ToString(), "0");
                                 }
                             }
                             // 交易已關閉
@@ -96,7 +96,7 @@ namespace SoldaTro
                                 {
                                     //success
                                     Log.Instance.SaveLog("回調返回" + actionName + "成功(OrderNo:" + data.outTradeNO + ")");
-                                    chromeBrowser.ExecuteScriptAsync("ShowCancelResultSuccess", actionName + "成功", Convert.ToInt32((int)State.Code.HttpOK).ToString());
+                                    chromeBrowser.ExecuteScriptAsync("ShowCancelResultSuccess", actionName + "成功", Convert.ToInt32(State.Code.HttpOK).ToString());
                                 }
                                 else
                                 {
@@ -107,7 +107,7 @@ namespace SoldaTro
                                         message = message + "(" + msg + ")";
                                     }
 
-                                    chromeBrowser.ExecuteScriptAsync("ShowCancelResultFail", message, Convert.ToInt32((int)State.Code.HttpFail).ToString());
+                                    chromeBrowser.ExecuteScriptAsync("ShowCancelResultFail", message, Convert.ToInt32(State.Code.HttpFail).ToString());
                                 }
                             }
                         }
@@ -135,7 +135,7 @@ namespace SoldaTro
                     {
                         //成功
                         paras[0] = "發起支付成功，請提示用戶進行繳費";
-                        paras[1] = Convert.ToInt32((int)State.Code.HttpOK).ToString();
+                        paras[1] = Convert.ToInt32(State.Code.HttpOK).ToString();
                         js = "ShowSalesSuccess";
                         mqttService.currentSalesId = "";
                     }
@@ -143,7 +143,7 @@ namespace SoldaTro
                     {
                         //成功
                         paras[0] = "取消成功";
-                        paras[1] = Convert.ToInt32((int)State.Code.HttpOK).ToString();
+                        paras[1] = Convert.ToInt32(State.Code.HttpOK).ToString();
                         js = "ShowCancelSuccess";
                         mqttService.currentCloseId = "";
                     }
@@ -161,8 +161,8 @@ namespace SoldaTro
                             }
                             else
                             {
-                                paras[0] = "查詢結果：" + SearchResultMessage((int)data.payResult);
-                                paras[1] = Convert.ToInt32((int)State.Code.HttpFail).ToString();
+                                paras[0] = "查詢結果：" + SearchResultMessage(data.payResult);
+                                paras[1] = Convert.ToInt32(State.Code.HttpFail).ToString();
                                 js = "ShowQueryFail";
                             }
                         }
@@ -171,14 +171,14 @@ namespace SoldaTro
                     {
                         mqttService.currentCancelId = "";
                         paras[0] = "發起撤銷交易成功";
-                        paras[1] = Convert.ToInt32((int)State.Code.HttpOK).ToString();
+                        paras[1] = Convert.ToInt32(State.Code.HttpOK).ToString();
                         js = "ShowCancelSuccess";
                     }
                     else if (res.mqttUUId == mqttService.currentRefundId)
                     {
                         mqttService.currentRefundId = "";
                         paras[0] = "發起退款交易成功";
-                        paras[1] = Convert.ToInt32((int)State.Code.HttpOK).ToString();
+                        paras[1] = Convert.ToInt32(State.Code.HttpOK).ToString();
                         js = "ShowCancelSuccess";
                     }
                     else if (res.mqttUUId == mqttService.currentPrintId)
@@ -190,21 +190,21 @@ namespace SoldaTro
                     {
                         mqttService.currentPrintResultId = "";
                         paras[0] = "打印成功";
-                        paras[1] = Convert.ToInt32((int)State.Code.HttpOK).ToString();
+                        paras[1] = Convert.ToInt32(State.Code.HttpOK).ToString();
                         js = "ShowPrintSuccess";
                     }
                     break;
                 case 20010:
                     //支付已關閉
                     paras[0] = "交易已完成，無法關閉，請等待結果返回或主動查詢交易結果";
-                    paras[1] = Convert.ToInt32((int)State.Code.HttpTradeFinished).ToString();
+                    paras[1] = Convert.ToInt32(State.Code.HttpTradeFinished).ToString();
                     js = "ShowCancelFail";
                     mqttService.currentCloseId = "";
                     break;
                 case 20011:
                     //支付已關閉
                     paras[0] = "交易處理中，請等待或主動查詢交易結果";
-                    paras[1] = Convert.ToInt32((int)State.Code.HttpPaying).ToString();
+                    paras[1] = Convert.ToInt32(State.Code.HttpPaying).ToString();
                     js = "ShowCancelFail";
                     mqttService.currentCloseId = "";
                     break;
@@ -212,14 +212,14 @@ namespace SoldaTro
                     if (res.mqttUUId == mqttService.currentSalesId)
                     {
                         paras[0] = string.Format("發起支付失敗(code:{0})", res.resultData.code);
-                        paras[1] = Convert.ToInt32((int)State.Code.HttpFail).ToString();
+                        paras[1] = Convert.ToInt32(State.Code.HttpFail).ToString();
                         js = "ShowSalesFail";
                         mqttService.currentSalesId = "";
                     }
                     else if (res.mqttUUId == mqttService.currentCloseId)
                     {
                         paras[0] = string.Format("取消交易失敗(code:{0})", res.resultData.code);
-                        paras[1] = Convert.ToInt32((int)State.Code.HttpFail).ToString();
+                        paras[1] = Convert.ToInt32(State.Code.HttpFail).ToString();
                         js = "ShowCancelFail";
                         mqttService.currentCloseId = "";
                     }
@@ -229,7 +229,7 @@ namespace SoldaTro
                         if (!string.IsNullOrEmpty(res.resultData.message))
                             err = res.resultData.message;
                         paras[0] = string.Format("{0}(code:{1})", err, res.resultData.code);
-                        paras[1] = Convert.ToInt32((int)State.Code.HttpFail).ToString();
+                        paras[1] = Convert.ToInt32(State.Code.HttpFail).ToString();
                         js = "ShowQueryFail";
                         mqttService.currentQueryId = "";
                     }
@@ -239,7 +239,7 @@ namespace SoldaTro
                         if (!string.IsNullOrEmpty(res.resultData.message))
                             err = res.resultData.message;
                         paras[0] = string.Format("{0}(code:{1})", err, res.resultData.code);
-                        paras[1] = Convert.ToInt32((int)State.Code.HttpFail).ToString();
+                        paras[1] = Convert.ToInt32(State.Code.HttpFail).ToString();
                         js = "ShowPrintFail";
                         mqttService.currentPrintResultId = "";
                     }
@@ -249,7 +249,7 @@ namespace SoldaTro
                         if (!string.IsNullOrEmpty(res.resultData.message))
                             err = res.resultData.message;
                         paras[0] = string.Format("{0}(code:{1})", err, res.resultData.code);
-                        paras[1] = Convert.ToInt32((int)State.Code.HttpFail).ToString();
+                        paras[1] = Convert.ToInt32(State.Code.HttpFail).ToString();
                         js = "ShowCancelFail";
                         mqttService.currentCancelId = "";
                     }
@@ -259,7 +259,7 @@ namespace SoldaTro
                         if (!string.IsNullOrEmpty(res.resultData.message))
                             err = res.resultData.message;
                         paras[0] = string.Format("{0}(code:{1})", err, res.resultData.code);
-                        paras[1] = Convert.ToInt32((int)State.Code.HttpFail).ToString();
+                        paras[1] = Convert.ToInt32(State.Code.HttpFail).ToString();
                         js = "ShowCancelFail";
                         mqttService.currentRefundId = "";
                     }
@@ -393,13 +393,13 @@ namespace SoldaTro
                         msg = "查詢成功";
                         paras = new object[2];
                         paras[0] = msg;
-                        paras[1] = Convert.ToInt32((int)State.Code.HttpOK).ToString();
+                        paras[1] = Convert.ToInt32(State.Code.HttpOK).ToString();
                         js = "ShowQuerySuccess";
                     }
                     else
                     {
                         paras[0] = "交易成功";
-                        paras[1] = Convert.ToInt32((int)State.Code.HttpOK).ToString();
+                        paras[1] = Convert.ToInt32(State.Code.HttpOK).ToString();
                         paras[2] = "0";
                         js = "ShowPollStatusSuccess";
                     }
@@ -478,7 +478,7 @@ namespace SoldaTro
 
                             }
                             paras[0] = "交易成功";
-                            paras[1] = Convert.ToInt32((int)State.Code.HttpOK).ToString();
+                            paras[1] = Convert.ToInt32(State.Code.HttpOK).ToString();
                             paras[2] = "0";
                             js = "ShowPollStatusSuccess";
                         }
@@ -514,7 +514,7 @@ namespace SoldaTro
                             msg = "扣費成功，上傳雲端狀態失敗";
 
                             paras[0] = msg;
-                            paras[1] = Convert.ToInt32((int)State.Code.HttpFail).ToString();
+                            paras[1] = Convert.ToInt32(State.Code.HttpFail).ToString();
                             paras[2] = "0";
                             js = "ShowPollStatusFail";
                         }
@@ -523,7 +523,7 @@ namespace SoldaTro
                     {
                         msg = "扣費成功，上傳雲端狀態失敗";
                         paras[0] = msg;
-                        paras[1] = Convert.ToInt32((int)State.Code.HttpFail).ToString();
+                        paras[1] = Convert.ToInt32(State.Code.HttpFail).ToString();
                         paras[2] = "0";
                         js = "ShowPollStatusFail";
                     }
@@ -533,7 +533,7 @@ namespace SoldaTro
             {
                 Log.Instance.SaveLog(error);
                 paras[0] = "扣費成功，上傳雲端狀態失敗";
-                paras[1] = Convert.ToInt32((int)State.Code.HttpFail).ToString();
+                paras[1] = Convert.ToInt32(State.Code.HttpFail).ToString();
                 paras[2] = "0";
                 js = "ShowPollStatusFail";
             }
@@ -553,7 +553,7 @@ namespace SoldaTro
                 if (data == null)
                 {
                     paras[0] = "系統異常";
-                    paras[1] = Convert.ToInt32((int)State.Code.HttpFail).ToString();
+                    paras[1] = Convert.ToInt32(State.Code.HttpFail).ToString();
                     js = "ShowPrintFail";
                 }
                 PrintData printData = new PrintData
@@ -578,7 +578,7 @@ namespace SoldaTro
                 if (printData.steps.Count <= 0)
                 {
                     paras[0] = "訂單狀態有誤，無法打印";
-                    paras[1] = Convert.ToInt32((int)State.Code.HttpFail).ToString();
+                    paras[1] = Convert.ToInt32(State.Code.HttpFail).ToString();
                     js = "ShowPrintFail";
                     return;
                 }
@@ -602,7 +602,7 @@ namespace SoldaTro
             {
                 Log.Instance.SaveLog(ex);
                 paras[0] = "系統異常";
-                paras[1] = Convert.ToInt32((int)State.Code.HttpFail).ToString();
+                paras[1] = Convert.ToInt32(State.Code.HttpFail).ToString();
                 js = "ShowPrintFail";
             }
             finally
