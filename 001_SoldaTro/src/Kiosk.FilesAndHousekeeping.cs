@@ -366,7 +366,7 @@ namespace SoldaTro
                 parameters.Add("JsonData", CryptoUtils.Encrypt(JsonConvert.SerializeObject(data), Settings.MerchantCallKey));
                 back = HttpWebRequestHelper.CreateHttpResponse(Settings.IoTInterfaceUrl, Settings.IoTInterfaceStartHeader, parameters, "DeviceOperationEncrypt", 60000);
                 SubmitDeviceOperationResult result = JsonConvert.DeserializeObject<SubmitDeviceOperationResult>(back);
-                if (result.StateList[0].StateCode == 1001 && result.ResultData.ResultType == 1)
+                if (result.StateList[0].StateCode == State.Success && result.ResultData.ResultType == 1)
                 {
                 }
             }

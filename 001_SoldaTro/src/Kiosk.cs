@@ -149,7 +149,7 @@ namespace SoldaTro
                 parameters.Add("JsonData", JsonConvert.SerializeObject(data));
                 string back = HttpWebRequestHelper.CreateHttpResponse(Settings.IoTInterfaceUrl, Settings.IoTInterfaceStartHeader, parameters, "DeviceOperation", 60000);
                 Model.ReturnData.SubmitDeviceOperationResult result = JsonConvert.DeserializeObject<Model.ReturnData.SubmitDeviceOperationResult>(back);
-                if (result.StateList[0].StateCode == 1001)
+                if (result.StateList[0].StateCode == State.Success)
                 {
                     foreach (var property in typeof(Model.ReturnData.SubmitDeviceOperation).GetProperties())
                     {
