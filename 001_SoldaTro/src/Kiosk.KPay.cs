@@ -55,7 +55,7 @@ namespace SoldaTro
                             // 交易付款
                             if (data.transactionType == 1)
                             {
-                                if (data.payResult == 2)
+                                if (data.payResult == (int)KPayPayResult.Succeed)
                                 {
                                     //success
                                     Log.Instance.SaveLog("回調返回支付成功(OrderNo:" + data.outTradeNO + ")");
@@ -72,7 +72,7 @@ namespace SoldaTro
                                     DoSuccessAction(data, resObj.mqttUUId);
 
                                 }
-                                else if (data.payResult != 1)
+                                else if (data.payResult != (int)KPayPayResult.Pending)
                                 {
                                     string msg = data.reason;
                                     string message = "";
@@ -80,7 +80,7 @@ namespace SoldaTro
                                     {
                                         message = "交易失敗，請重新發起支付(" + msg + ")";
                                     }
-                                    else if (data.payResult == 3 && string.IsNullOrEmpty(msg))
+                                    else if (data.payResult == (int)KPayPayResult.Failed && string.IsNullOrEmpty(msg))
                                     {
                                         message = "交易失敗，請重新發起支付";
                                     }
@@ -92,7 +92,7 @@ namespace SoldaTro
                             else if (data.transactionType == 2 || data.transactionType == 6)
                             {
                                 string actionName = data.transactionType == 2 ? "退款" : "撤銷";
-                                if (data.payResult == 2)
+                                if (data.payResult == (int)KPayPayResult.Succeed)
                                 {
                                     //success
                                     Log.Instance.SaveLog("回調返回" + actionName + "成功(OrderNo:" + data.outTradeNO + ")");
@@ -154,7 +154,7 @@ namespace SoldaTro
                         // 交易付款
                         if (data.transactionType == 1)
                         {
-                            if (data.payResult == 2)
+                            if (data.payResult == (int)KPayPayResult.Succeed)
                             {
                                 //success
                                 DoSuccessAction(data, res.mqttUUId, "query");

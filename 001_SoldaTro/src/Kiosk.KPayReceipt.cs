@@ -21,7 +21,7 @@ namespace SoldaTro
             List<PrintItem> list = new List<PrintItem>();
             // QR wallet group. Each code here must have a case in the name switch below, or the
             // heading falls back to the bare "收款".
-            if (data.payMethod == 4 || data.payMethod == 5 || data.payMethod == 9 || data.payMethod == 12 || data.payMethod == 14)
+            if (data.payMethod == (int)KPayPayMethod.WeChatPay || data.payMethod == (int)KPayPayMethod.Alipay || data.payMethod == (int)KPayPayMethod.ChinaUnionPayCloud || data.payMethod == (int)KPayPayMethod.PayMegift || data.payMethod == (int)KPayPayMethod.FPS)
             {
                 if (data.transactionType == 1)
                 {
@@ -45,19 +45,19 @@ namespace SoldaTro
                     string payMethodName = "";
                     switch (data.payMethod)
                     {
-                        case 4:
+                        case (int)KPayPayMethod.WeChatPay:
                             payMethodName = "微信支付 收款";
                             break;
-                        case 5:
+                        case (int)KPayPayMethod.Alipay:
                             payMethodName = "支付寶 收款";
                             break;
-                        case 9:
+                        case (int)KPayPayMethod.ChinaUnionPayCloud:
                             payMethodName = "銀聯雲閃付 收款";
                             break;
-                        case 12:
+                        case (int)KPayPayMethod.PayMegift:
                             payMethodName = "Payme 收款";
                             break;
-                        case 14:
+                        case (int)KPayPayMethod.FPS:
                             payMethodName = "FPS 收款";
                             break;
                         default:
@@ -121,7 +121,7 @@ namespace SoldaTro
                 {
                 }
             }
-            else if (data.payMethod == 1 || data.payMethod == 2 || data.payMethod == 3 || data.payMethod == 6 || data.payMethod == 7 || data.payMethod == 8)
+            else if (data.payMethod == (int)KPayPayMethod.Visa || data.payMethod == (int)KPayPayMethod.MasterCard || data.payMethod == (int)KPayPayMethod.ChinaUnionPayQuickPass || data.payMethod == (int)KPayPayMethod.AmericanExpress || data.payMethod == (int)KPayPayMethod.DinersCard || data.payMethod == (int)KPayPayMethod.JCB)
             {
                 if (data.transactionType == 1)
                 {
@@ -137,22 +137,22 @@ namespace SoldaTro
                     string payMethodName="";
                     switch (data.payMethod)
                     {
-                        case 1:
+                        case (int)KPayPayMethod.Visa:
                            payMethodName= "Visa";
                             break;
-                        case 2:
+                        case (int)KPayPayMethod.MasterCard:
                             payMethodName = "Mastercard";
                             break;
-                        case 3:
+                        case (int)KPayPayMethod.ChinaUnionPayQuickPass:
                             payMethodName = "中國銀聯";
                             break;
-                        case 6:
+                        case (int)KPayPayMethod.AmericanExpress:
                             payMethodName = "American Express";
                             break;
-                        case 7:
+                        case (int)KPayPayMethod.DinersCard:
                             payMethodName = "Diners Club";
                             break;
-                        case 8:
+                        case (int)KPayPayMethod.JCB:
                             payMethodName = "JCB";
                             break;
                     }
@@ -211,7 +211,7 @@ namespace SoldaTro
                     list.Add(new PrintItem { printType = "FEED", feedLine = 5 });
                 }
             }
-            else if (data.payMethod == 11)
+            else if (data.payMethod == (int)KPayPayMethod.Octopus)
             {
                 if (data.transactionType == 1)
                 {
