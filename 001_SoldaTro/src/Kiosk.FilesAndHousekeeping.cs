@@ -731,9 +731,8 @@ namespace SoldaTro
 
         public string GetMacAdressForLogin()
         {
-            string str = CryptoUtils.DESEncode(CryptoUtils.Encrypt(PublishFunction.GetMacAddr_Local() + "|" 
+            return CryptoUtils.DESEncode(CryptoUtils.Encrypt(PublishFunction.GetMacAddr_Local() + "|" 
                 + StaffInfo.CurrentUser.CurrentServerTime.ToString(), Settings.MasterSecretCode), Settings.MasterSecretCode);
-            return str;
         }
 
         private void btnSpeedTest_Click(object sender, EventArgs e)

@@ -65,8 +65,7 @@ namespace SoldaTro
         /// </summary>
         public static string StrToHex(string mStr)
         {
-            string x = Convert.ToInt32(mStr).ToString("X");
-            return x;
+            return Convert.ToInt32(mStr).ToString("X");
         }
 
         /// <summary>

@@ -151,9 +151,8 @@ namespace SoldaTro
                         // taken.
                         await Task.Delay(1000);
                         var response = t.Result;
-                        object x;
-                        if (!response.Success) x = response.Message; else x = response.Result ?? "null";
-                        var msg = x;
+                        object msg;
+                        if (!response.Success) msg = response.Message; else msg = response.Result ?? "null";
 
                         // A failed script puts its error message here, so the parse throws; the
                         // fault is logged below and the form closes.
