@@ -42,8 +42,8 @@ namespace SoldaTro
                     ResultType = 2;
                 }
                 string GuidName = Guid.NewGuid().ToString();
-                string _often = "FTP://" + hostname + ":" + Port + "//" + targetDir + "/" + GuidName;
-                var request = GetRequest(_often, username, password, FTPEnableSsl);
+                string uri = "FTP://" + hostname + ":" + Port + "//" + targetDir + "/" + GuidName;
+                var request = GetRequest(uri, username, password, FTPEnableSsl);
                 // STOR writes the GUID name, and the RENAME and DELE below reuse this same URI, so
                 // all three address one remote file.
                 request.Method = "STOR";
@@ -93,7 +93,7 @@ namespace SoldaTro
                 // 更改文件名
                 request = null;
                 // A new request is required because an FtpWebRequest can carry only one command.
-                request = GetRequest(_often, username, password, FTPEnableSsl);
+                request = GetRequest(uri, username, password, FTPEnableSsl);
                 request.Method = "RENAME";
                 // The target is a bare name, so the file stays in targetDir. Example: settle.dat
                 // becomes settle.dat followed by 14 digits of local time. After a failed write the
@@ -117,7 +117,7 @@ namespace SoldaTro
                     {
                         // Removes the GUID-named file so an unrenamed upload does not stay on the
                         // server.
-                        request = GetRequest(_often, username, password, FTPEnableSsl);
+                        request = GetRequest(uri, username, password, FTPEnableSsl);
                         request.Method = "DELE";
                         request.GetResponse();
                     }
@@ -218,8 +218,8 @@ namespace SoldaTro
                     ResultType = 2;
                 }
                 string GuidName = Guid.NewGuid().ToString();
-                string _often = "FTP://" + hostname + ":" + Port + "//" + targetDir + "/" + GuidName;
-                var request = GetRequest(_often, username, password, FTPEnableSsl);
+                string uri = "FTP://" + hostname + ":" + Port + "//" + targetDir + "/" + GuidName;
+                var request = GetRequest(uri, username, password, FTPEnableSsl);
                 try
                 {
                     request.Method = "STOR";
@@ -269,12 +269,12 @@ namespace SoldaTro
                 }
                 catch (Exception ex)
                 {
-                    Helper.Log.Instance.SaveLog(ex.ToString() + "\r\n URI:" + _often);
+                    Helper.Log.Instance.SaveLog(ex.ToString() + "\r\n URI:" + uri);
                 }
 
                 // 更改文件名
                 request = null;
-                request = GetRequest(_often, username, password, FTPEnableSsl);
+                request = GetRequest(uri, username, password, FTPEnableSsl);
                 request.Method = "RENAME";
                 // Prefix the device name so that files with the same name from different devices do not clash
                 if (!string.IsNullOrWhiteSpace(Device))
@@ -303,7 +303,7 @@ namespace SoldaTro
                     //如果出現錯誤會刪除上傳的文件
                     try
                     {
-                        request = GetRequest(_often, username, password, FTPEnableSsl);
+                        request = GetRequest(uri, username, password, FTPEnableSsl);
                         request.Method = "DELE";
                         request.GetResponse();
                     }
@@ -319,11 +319,11 @@ namespace SoldaTro
                     // folder.
                     if (targetDir.Trim() == "log")
                     {
-                        Helper.Log.Instance.SaveLog("第" + Again.ToString() + "次重試上載【Log文件】URI：" + _often);
+                        Helper.Log.Instance.SaveLog("第" + Again.ToString() + "次重試上載【Log文件】URI：" + uri);
                     }
                     else
                     {
-                        Helper.Log.Instance.SaveLog("第" + Again.ToString() + "次重試上載【上數文件】URI：" + _often);
+                        Helper.Log.Instance.SaveLog("第" + Again.ToString() + "次重試上載【上數文件】URI：" + uri);
                     }
                 }
                 finally
@@ -428,11 +428,11 @@ namespace SoldaTro
         {
             Int32 ResultType = 1;
             // Only one slash after the port here, unlike the upload URIs.
-            string _often = "FTP://" + hostname + ":" + Port + "/" + FtpDir + "/" + FtpFile;
+            string uri = "FTP://" + hostname + ":" + Port + "/" + FtpDir + "/" + FtpFile;
             string GuidName = Guid.NewGuid().ToString();
             string _localfile = localDir + "/" + GuidName;
 
-            var request = GetRequest(_often, username, password, FTPEnableSsl);
+            var request = GetRequest(uri, username, password, FTPEnableSsl);
             try
             {
 
@@ -491,7 +491,7 @@ namespace SoldaTro
             catch (Exception ex)
             {
                 ResultType = 3;
-                Helper.Log.Instance.SaveLog(ex.ToString() + "\r\n URI:" + _often + "\r\n FtpFile：" + FtpFile);
+                Helper.Log.Instance.SaveLog(ex.ToString() + "\r\n URI:" + uri + "\r\n FtpFile：" + FtpFile);
             }
 
             // File.Move will not overwrite an existing file, so any old copy is deleted first,
@@ -505,7 +505,7 @@ namespace SoldaTro
             }
             catch (Exception ex)
             {
-                Helper.Log.Instance.SaveLog("第" + index.ToString() + "次重試下載文件URI：" + _often);
+                Helper.Log.Instance.SaveLog("第" + index.ToString() + "次重試下載文件URI：" + uri);
                 Helper.Log.Instance.SaveLog(ex);
                 ResultType = 3;
                 // Also harmless when the temp file was never created.
@@ -517,7 +517,7 @@ namespace SoldaTro
                 string Mesaage = "<Date & Time><" + DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss") + ">\r\n";
                 Mesaage += "<Function call><Download File>\r\n";
                 Mesaage += "<Log Message>\r\n";
-                Mesaage += "<return code,file name,FTP><success," + localDir + "\\" + FtpFile + "," + _often.ToString() + ">";
+                Mesaage += "<return code,file name,FTP><success," + localDir + "\\" + FtpFile + "," + uri.ToString() + ">";
                 if (StaffInfo.CurrentUser.ProhibitWritingToLogOctopus)
                 {
                     Helper.Log.Instance.SaveLog(Mesaage);
@@ -535,7 +535,7 @@ namespace SoldaTro
                     string Mesaage = "<Date & Time><" + DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss") + ">\r\n";
                     Mesaage += "<Function call><Download File>\r\n";
                     Mesaage += "<Log Message>\r\n";
-                    Mesaage += "<return code,file name,FTP><failed," + localDir + "\\" + FtpFile + "," + _often.ToString() + ">";
+                    Mesaage += "<return code,file name,FTP><failed," + localDir + "\\" + FtpFile + "," + uri.ToString() + ">";
                     if (StaffInfo.CurrentUser.ProhibitWritingToLogOctopus)
                     {
                         Helper.Log.Instance.SaveLog(Mesaage);
@@ -561,7 +561,7 @@ namespace SoldaTro
                     _para.Content += "機器MAC：" + PublishFunction.GetMacAddr_Local() + "<br>";
                     _para.Content += "機器IP：" + PublishFunction.GetIpAddress() + "<br>";
                     _para.Content += "需下載文件位置：" + localDir + "\\" + FtpFile + "<br>";
-                    _para.Content += "下載位置：" + _often.ToString();
+                    _para.Content += "下載位置：" + uri.ToString();
                     string CallbackUrl = "";
                     string Operation = "SendMail";
                     if ((StaffInfo.CurrentUser.AppMerchantId == "7EF9D42AB0EB7BEB") || (StaffInfo.CurrentUser.AppMerchantId == "2690D4C0B8C9C1F6"))
