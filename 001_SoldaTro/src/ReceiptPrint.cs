@@ -109,7 +109,7 @@ namespace SoldaTro
             chromeBrowser.FrameLoadEnd += ChromeBrowser_FrameLoadEnd;
         }
 
-        private void Kiosk_FormClosing(object sender, FormClosingEventArgs e)
+        private void ReceiptPrint_FormClosing(object sender, FormClosingEventArgs e)
         {
             Cef.Shutdown();
         }
