@@ -18,17 +18,17 @@ namespace SoldaTro
         /// </summary>
         private void button1_Click(object sender, EventArgs e)
         {
-            string streal;
+            string codeStr;
 
-            streal = "PY5nNWe2c5UwoVxKB4Y6LIPawPfHKY2yVUhapRTNdc+LwV/Cf+3ccw==";
+            codeStr = "PY5nNWe2c5UwoVxKB4Y6LIPawPfHKY2yVUhapRTNdc+LwV/Cf+3ccw==";
             TSCLIB_DLL.openport("TSC TDP-225");
             TSCLIB_DLL.setup("26", "279", "4", "8", "1", "2", "0");
             TSCLIB_DLL.clearbuffer();
             TSCLIB_DLL.sendcommand("SET TEAR ON\n");
 
-            string QRCode1 = "QRCODE " + "35" + "," + "944" + ",Q,4,A,0,M2,S7,\"" + streal + "\"";
+            string QRCode1 = "QRCODE " + "35" + "," + "944" + ",Q,4,A,0,M2,S7,\"" + codeStr + "\"";
             TSCLIB_DLL.sendcommand(QRCode1);
-            string QRCode2 = "QRCODE " + "35" + "," + "1751" + ",Q,4,A,0,M2,S7,\"" + streal + "\"";
+            string QRCode2 = "QRCODE " + "35" + "," + "1751" + ",Q,4,A,0,M2,S7,\"" + codeStr + "\"";
             TSCLIB_DLL.sendcommand(QRCode2);
             //vertical description
             TSCLIB_DLL.windowsfont(37,
