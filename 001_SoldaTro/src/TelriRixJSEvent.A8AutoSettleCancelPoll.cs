@@ -556,7 +556,7 @@ namespace SoldaTro
                         }
                         if (FormResult != null)
                         {
-                            if (FormResult.StateList[0].StateCode == 1001)
+                            if (FormResult.StateList[0].StateCode == State.Success)
                             {
                                 //列印收據
                                 if (!string.IsNullOrWhiteSpace(HInvoiceIdList) && StaffInfo.CurrentUser.AutoPrint)

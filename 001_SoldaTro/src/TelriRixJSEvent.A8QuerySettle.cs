@@ -177,7 +177,7 @@ namespace SoldaTro
                             }
                             if (FormResult != null)
                             {
-                                if (FormResult.StateList[0].StateCode == 1001)
+                                if (FormResult.StateList[0].StateCode == State.Success)
                                 {
                                     if (!string.IsNullOrWhiteSpace(InvoiceId) && Model.StaffInfo.CurrentUser.AutoPrint)
                                     {

@@ -134,7 +134,7 @@ namespace SoldaTro
                         string OctopusSequenceNo = "";
                         // If StateList is null or empty, this throws. The catch block then shows
                         // the COM-port error message, not a network one.
-                        if (BookInfoJson.StateList[0].StateCode == 1001)
+                        if (BookInfoJson.StateList[0].StateCode == State.Success)
                         {
                             OctopusSequenceNo = BookInfoJson.ResultData.OctopusSequenceNo;
                         }

@@ -57,7 +57,7 @@ namespace SoldaTro
                 ReturnDataOctopusSequenceNo = HttpWebRequestHelper.CreateHttpResponse(StaffInfo.CurrentUser.InterfaceUrl, StaffInfo.CurrentUser.InterfaceStartHeader, parameters, "GetOctopusSequenceNo", 60000);
                 BookInfoResult FormResultOctopusSequenceNo = JsonConvert.DeserializeObject<BookInfoResult>(ReturnDataOctopusSequenceNo);
                 string ReceiptNumber = "";
-                if (FormResultOctopusSequenceNo.StateList[0].StateCode == 1001)
+                if (FormResultOctopusSequenceNo.StateList[0].StateCode == State.Success)
                 {
                     ReceiptNumber = FormResultOctopusSequenceNo.ResultData.OctopusSequenceNo;
                 }
@@ -110,7 +110,7 @@ namespace SoldaTro
                         parameters.Add("JsonData", CryptoUtils.DESEncode(JsonConvert.SerializeObject(octopusParam), Settings.MasterSecretCode));
                         ReturnData = HttpWebRequestHelper.CreateHttpResponse(StaffInfo.CurrentUser.InterfaceUrl, StaffInfo.CurrentUser.InterfaceStartHeader, parameters, "OctopusRecharge", 60000);
                         BookInfoResult FormResult = JsonConvert.DeserializeObject<BookInfoResult>(ReturnData);
-                        if (FormResult != null && FormResult.StateList[0].StateCode == 1001)
+                        if (FormResult != null && FormResult.StateList[0].StateCode == State.Success)
                         {
                             if (TempIsDoTxnAmt)
                             {
@@ -222,7 +222,7 @@ namespace SoldaTro
                                                 parameters.Add("JsonData", CryptoUtils.DESEncode(JsonConvert.SerializeObject(octopusParam), Settings.MasterSecretCode));
                                                 ReturnData = HttpWebRequestHelper.CreateHttpResponse(StaffInfo.CurrentUser.InterfaceUrl, StaffInfo.CurrentUser.InterfaceStartHeader, parameters, "OctopusRecharge", 60000);
                                                 BookInfoResult FormResult = JsonConvert.DeserializeObject<BookInfoResult>(ReturnData);
-                                                if (FormResult != null && FormResult.StateList[0].StateCode == 1001)
+                                                if (FormResult != null && FormResult.StateList[0].StateCode == State.Success)
                                                 {
                                                     if (TempIsDoTxnAmt)
                                                     {

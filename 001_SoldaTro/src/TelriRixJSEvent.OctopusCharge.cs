@@ -452,7 +452,7 @@ namespace SoldaTro
                             BookInfoResult FormResultaCheckInvoice = JsonConvert.DeserializeObject<BookInfoResult>(ReturnDataCheckInvoice);
                             // Only state code 1001 lets the charge go ahead. Any other code is
                             // shown as an expired unpaid bill.
-                            if (FormResultaCheckInvoice.StateList[0].StateCode == 1001)
+                            if (FormResultaCheckInvoice.StateList[0].StateCode == State.Success)
                             {
                                 // The amount is converted to tenths for the reader. For example,
                                 // 12.5 becomes 125. Convert.ToInt32 rounds any finer fraction to

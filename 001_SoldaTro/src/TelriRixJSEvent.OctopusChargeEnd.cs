@@ -64,7 +64,7 @@ namespace SoldaTro
                     ReturnDataOctopusSequenceNo = HttpWebRequestHelper.CreateHttpResponse(StaffInfo.CurrentUser.InterfaceUrl, StaffInfo.CurrentUser.InterfaceStartHeader, parameters, "GetOctopusSequenceNo",60000);
                     BookInfoResult FormResultOctopusSequenceNo = JsonConvert.DeserializeObject<BookInfoResult>(ReturnDataOctopusSequenceNo);
                     string ReceiptNumber = "";
-                    if (FormResultOctopusSequenceNo.StateList[0].StateCode == 1001)
+                    if (FormResultOctopusSequenceNo.StateList[0].StateCode == State.Success)
                     {
                         ReceiptNumber = FormResultOctopusSequenceNo.ResultData.OctopusSequenceNo;
                     }
@@ -146,7 +146,7 @@ namespace SoldaTro
                             if (!string.IsNullOrWhiteSpace(ReturnData))
                             {
                                 BookPayResult FormResult = JsonConvert.DeserializeObject<BookPayResult>(ReturnData);
-                                if (FormResult.StateList[0].StateCode == 1001)//1.1.8修改
+                                if (FormResult.StateList[0].StateCode == State.Success)//1.1.8修改
                                 {
                                     //重置动态码、扣除金额、恢复交易量
                                     if(TempIsDoTxnAmt)
@@ -273,7 +273,7 @@ namespace SoldaTro
                                                     if (!string.IsNullOrWhiteSpace(ReturnData))
                                                     {
                                                         BookPayResult FormResult = JsonConvert.DeserializeObject<BookPayResult>(ReturnData);
-                                                        if (FormResult.StateList[0].StateCode == 1001)//1.1.8修改
+                                                        if (FormResult.StateList[0].StateCode == State.Success)//1.1.8修改
                                                         {
                                                             //重置动态码、扣除金额、恢复交易量
                                                             if (TempIsDoTxnAmt)

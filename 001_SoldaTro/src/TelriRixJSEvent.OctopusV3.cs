@@ -98,7 +98,7 @@ namespace SoldaTro
                         // A band is printed only when the first state is 1001 and ResultType is 1.
                         // Any other response is skipped without a message to the front end, and
                         // the loop goes on to the next entry.
-                        if (AccessCredentialsResult.StateList[0].StateCode == 1001 && AccessCredentialsResult.ResultData.ResultType == 1)
+                        if (AccessCredentialsResult.StateList[0].StateCode == State.Success && AccessCredentialsResult.ResultData.ResultType == 1)
                         {
                             #region 新打印机模版
                             // OtherParam stays empty unless both the lift name and the locker name
@@ -431,7 +431,7 @@ namespace SoldaTro
                     // 1001 means the server accepted the payment and the reader step runs. 1130
                     // returns the raw data to the page with the Error code. Any other code shows a
                     // failure message.
-                    if (PaymentRequestResult.StateList[0].StateCode == 1001)
+                    if (PaymentRequestResult.StateList[0].StateCode == State.Success)
                     {
                         Log.Instance.OctopusSaveLog("PaymentRequest-交易ID " + PaymentRequestResult.ResultData.TransactionId + "|交易金额 " + PaymentRequestResult.ResultData.DeductAmount, DateTime.Now);
                         // ChargeAction drives the reader for this transaction and returns whether
@@ -453,7 +453,7 @@ namespace SoldaTro
                         // handheldSameData is present. Otherwise ApiData goes to the page
                         // unchanged.
                         HandheldSameTransResult dr = JsonConvert.DeserializeObject<HandheldSameTransResult>(ApiData);
-                        if (dr.StateList[0].StateCode == 1001 && dr.ResultData.handheldSameData != null)
+                        if (dr.StateList[0].StateCode == State.Success && dr.ResultData.handheldSameData != null)
                         {
                             dr.ResultData.TransactionId = PaymentRequestResult.ResultData.TransactionId;
                             DataResult = JsonConvert.SerializeObject(dr);
@@ -631,7 +631,7 @@ namespace SoldaTro
                     PaymentRequestResult PaymentRequestResult = JsonConvert.DeserializeObject<PaymentRequestResult>(ApiData);
                     // The null check covers only this branch. A null result falls through to the
                     // next condition and throws there, and the catch shows "交易狀態查詢失敗".
-                    if (PaymentRequestResult != null && PaymentRequestResult.StateList[0].StateCode == 1001)
+                    if (PaymentRequestResult != null && PaymentRequestResult.StateList[0].StateCode == State.Success)
                     {
                         // A success with no TransID leaves the reader nothing to act on, so it is
                         // reported as an error.
@@ -750,7 +750,7 @@ namespace SoldaTro
                     string OctopusResponseData = PublishFunction.BaiduTJAPILogHead(UserId, "CancelPerform");
                     string ApiData = _octopusRequest.CancelPerform(Newtonsoft.Json.JsonConvert.SerializeObject(OctopusParam), ref OctopusResponseData);
                     PaymentRequestResult PaymentRequestResult = JsonConvert.DeserializeObject<PaymentRequestResult>(ApiData);
-                    if (PaymentRequestResult.StateList[0].StateCode == 1001)
+                    if (PaymentRequestResult.StateList[0].StateCode == State.Success)
                     {
                         StaffInfo.CurrentUser.objArray = new object[2] { $"var model = {ApiData}", Convert.ToInt32(State.Code.Success) };
                         StaffInfo.CurrentUser.WBJSFunctionName = "eval";
@@ -827,7 +827,7 @@ namespace SoldaTro
                     string OctopusResponseData = PublishFunction.BaiduTJAPILogHead(UserId, "EnquireOctopus");
                     string ApiData = _octopusRequest.EnquireOctopus(Newtonsoft.Json.JsonConvert.SerializeObject(OctopusParam), ref OctopusResponseData);
                     EnquireOctopusResult EnquireOctopusResult = JsonConvert.DeserializeObject<EnquireOctopusResult>(ApiData);
-                    if (EnquireOctopusResult.StateList[0].StateCode != 1001)
+                    if (EnquireOctopusResult.StateList[0].StateCode != State.Success)
                     {
                         object[] jsobjArray = new object[2];
                         jsobjArray[0] = PublishFunction.FormatErrMsg(EnquireOctopusResult.StateList[0].Message);
@@ -921,7 +921,7 @@ namespace SoldaTro
                     if (!string.IsNullOrEmpty(ApiData))
                     {
                         EnquireOctopusResult EnquireOctopusResult = JsonConvert.DeserializeObject<EnquireOctopusResult>(ApiData);
-                        if (EnquireOctopusResult.StateList[0].StateCode != 1001)
+                        if (EnquireOctopusResult.StateList[0].StateCode != State.Success)
                         {
                             object[] jsobjArray = new object[2];
                             jsobjArray[0] = PublishFunction.FormatErrMsg(EnquireOctopusResult.StateList[0].Message);
@@ -1022,7 +1022,7 @@ namespace SoldaTro
                     string OctopusResponseData = PublishFunction.BaiduTJAPILogHead(UserId, "AddValue");
                     string ApiData = _octopusRequest.AddValue(Newtonsoft.Json.JsonConvert.SerializeObject(OctopusParam), ref OctopusResponseData);
                     AddValueResult AddValueResult = JsonConvert.DeserializeObject<AddValueResult>(ApiData);
-                    if (AddValueResult.StateList[0].StateCode != 1001)
+                    if (AddValueResult.StateList[0].StateCode != State.Success)
                     {
                         object[] jsobjArray = new object[2];
                         jsobjArray[0] = PublishFunction.FormatErrMsg(AddValueResult.StateList[0].Message);
@@ -1108,7 +1108,7 @@ namespace SoldaTro
                     string OctopusResponseData = PublishFunction.BaiduTJAPILogHead(UserId, "Settlement");
                     string ApiData = _octopusRequest.Settlement(JsonConvert.SerializeObject(OctopusParam), ref OctopusResponseData);
                     DataResult<SettlementResultData> SettlementResult = JsonConvert.DeserializeObject<DataResult<SettlementResultData>>(ApiData);
-                    if (SettlementResult.StateList[0].StateCode != 1001)
+                    if (SettlementResult.StateList[0].StateCode != State.Success)
                     {
                         object[] jsobjArray = new object[2];
                         jsobjArray[0] = PublishFunction.FormatErrMsg(SettlementResult.StateList[0].Message);

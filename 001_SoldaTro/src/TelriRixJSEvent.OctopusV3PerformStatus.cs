@@ -218,7 +218,7 @@ namespace SoldaTro
                                 if (!string.IsNullOrWhiteSpace(OctopusRetrunData))
                                 {
                                     var resultInfo = JsonConvert.DeserializeObject<BookPayResult>(OctopusRetrunData);
-                                    if (resultInfo.StateList[0].StateCode == 1001)
+                                    if (resultInfo.StateList[0].StateCode == State.Success)
                                     {
                                         string OctopusReply1 = "<p>繳費成功</p>";
                                         if (model.octopusType != 1)
@@ -571,7 +571,7 @@ namespace SoldaTro
 
 
                                 var resultInfo = JsonConvert.DeserializeObject<BookInfoResult>(OctopusRetrunData);
-                                if (resultInfo != null && resultInfo.StateList[0].StateCode == 1001)
+                                if (resultInfo != null && resultInfo.StateList[0].StateCode == State.Success)
                                 {
                                     string OctopusReply1 = "Value added success 增值成功 \r\n";
                                     OctopusReply1 += "Add value amount: $" + (Convert.ToDecimal(model.transactionValue) / 10).ToString("0.0") + "\r\n";

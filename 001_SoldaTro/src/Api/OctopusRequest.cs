@@ -44,7 +44,7 @@ namespace SoldaTro.Api
             {
                 string ApiData = HttpWebRequestHelper.HttpPostJson(Settings.Kinetics_URL + "GetSettlementFile", JsonConvert.SerializeObject(new { XFileName }), 1);
                 DataResult<TelriRixFileInfo> result = JsonConvert.DeserializeObject<DataResult<TelriRixFileInfo>>(ApiData);
-                if (result.StateList[0].StateCode != 1001)
+                if (result.StateList[0].StateCode != State.Success)
                 {
                     Log.Instance.SaveLogAt(LogType.Custom, "[GetSettlementFile]" + ApiData);
                     return;
